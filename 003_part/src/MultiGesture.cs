@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public abstract class MultiGesture : Gesture
+{
+	protected Vector2[] startPositions;
+	protected Vector2[] positions;
+}

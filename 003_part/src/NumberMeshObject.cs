@@ -1,0 +1,181 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// Number made from independent sprite-sheet elements that are created on demand inside
+/// GenerateElements.
+/// </summary>
+public class NumberMeshObject : NumberElementSuper
+{
+	private HUDElementIndependentSpriteSheet[] digits;
+
+	public override HUDElementSuper[] Digits
+	{
+		get
+		{
+			return this.digits;
+		}
+	}
+
+	public override ISpriteSheetHudElement[] DigitsSpriteSheet
+	{
+		get
+		{
+			return this.digits;
+		}
+	}
+
+	public NumberMeshObject(HUDManager hudManager, bool italic, bool rolling) : base(hudManager, italic, rolling)
+	{
+		// Starts with an empty array so the first Set goes through ExpandDigitSize.
+		this.digits = new HUDElementIndependentSpriteSheet[0];
+	}
+
+	public override void Destroy()
+	{
+		foreach (HUDElementIndependentSpriteSheet o in this.digits)
+		{
+			this.hudManager.RemoveElement(o);
+		}
+		this.digits = null;
+	}
+
+	protected override void ShrinkDigits(int size)
+	{
+		// A target equal to or above the current length does nothing.
+		if (size >= this.digits.Length)
+		{
+			return;
+		}
+		// Begins at size - 1, so the last kept slot is destroyed too and nulled. GenerateElements
+		// then creates a fresh sprite for it.
+		for (int i = size - 1; i < this.digits.Length; i++)
+		{
+			if (this.digits[i] != null)
+			{
+				this.digits[i].Hidden = true;
+				this.digits[i].Destroy();
+				UnityEngine.Object.Destroy(this.digits[i].gameObject);
+				this.digits[i] = null;
+			}
+		}
+		HUDElementIndependentSpriteSheet[] array = this.digits;
+		this.digits = new HUDElementIndependentSpriteSheet[size];
+		for (int j = 0; j < this.digits.Length; j++)
+		{
+			this.digits[j] = array[j];
+		}
+		this.GenerateElements();
+	}
+
+	protected override void ExpandDigitSize(int expandAmount)
+	{
+		HUDElementIndependentSpriteSheet[] array = this.digits;
+		// The new slots stay null until GenerateElements fills them.
+		this.digits = new HUDElementIndependentSpriteSheet[array.Length + expandAmount];
+		array.CopyTo(this.digits, 0);
+		this.GenerateElements();
+	}
+
+	public override Vector3 GetVertAtIndex(int index)
+	{
+		if (this.digits != null && this.digits.Length > 0)
+		{
+			return this.digits[0].GetVertAtIndex(index);
+		}
+		return Vector3.zero;
+	}
+
+	public override void GenerateElements()
+	{
+		float num = HUDElement.uvMapAvergeWidth * this.size;
+		float num2 = num * this.digitSpacingFactor;
+		float num3 = num * this.afterCoinSpacingFactor;
+		float num4 = num * this.colonSpacingFactor;
+		float num5 = num2;
+		float num6 = num4;
+		float num7 = num4;
+		float num8 = num3;
+		// num9 is the x position of slot 0. Slots step leftward from it, so left and centre
+		// origins shift the number right by its width, or by half its width when centred.
+		float num9 = 0f;
+		if (this.m_origin == HUDElementSuper.OriginPosition.BottomLeft || this.m_origin == HUDElementSuper.OriginPosition.MiddleLeft || this.m_origin == HUDElementSuper.OriginPosition.TopLeft || this.m_origin == HUDElementSuper.OriginPosition.TopCenter || this.m_origin == HUDElementSuper.OriginPosition.BottomCenter)
+		{
+			num9 = (float)(this.digits.Length - 1) * num2;
+			if (this.m_numberAlignment == NumberElementSuper.Alignment.CENTRE)
+			{
+				num9 *= 0.5f;
+			}
+			if (this._hasCoinPrefix)
+			{
+				// Gives the coin slot its narrower after-coin gap in place of a full digit step.
+				float num10 = num + num5 - num8;
+				if (this.m_numberAlignment == NumberElementSuper.Alignment.CENTRE)
+				{
+					num10 *= 0.5f;
+				}
+				num9 -= num10;
+			}
+		}
+		if (this.digits != null)
+		{
+			Vector2[] array = new Vector2[this.digits.Length];
+			for (int i = 0; i < this.digits.Length; i++)
+			{
+				if (this.digits[i] == null)
+				{
+					// Fills empty slots with a zero sprite, which Set then overwrites with the
+					// real character.
+					GameObject gameObject = (GameObject)UnityEngine.Object.Instantiate(HUDManager.Me.hudCustomElementPrefab);
+					gameObject.transform.parent = HUDManager.Me.transform;
+					this.digits[i] = gameObject.GetComponent<HUDElementIndependentSpriteSheet>();
+					this.digits[i].InitWithType(HUDManager.Me, this.GetNumberType(0L));
+					this.digits[i].IgnoresInput = true;
+					this.digits[i].IgnoreCanvasRotation = this.ignoreCanvasRotation;
+					this.digits[i].Origin = this.m_origin;
+					// The vertices are updated before the colours so that a new digit matches the
+					// colour already set on the others.
+					if (this.normalColor != null)
+					{
+						this.digits[i].normalColor = this.normalColor.Value;
+						this.digits[i].UpdateVertexPositions();
+						this.digits[i].UpdateColors(-1f);
+					}
+				}
+				if (i == 0)
+				{
+					array[i] = new Vector2(num9, 0f);
+				}
+				else if (this.digits[i].Type == HUDElement.ImageType.colon || this.digits[i].Type == HUDElement.ImageType.Dot)
+				{
+					array[i] = new Vector2(array[i - 1].x - num6, 0f);
+				}
+				else if (this.digits[i - 1].Type == HUDElement.ImageType.colon || this.digits[i - 1].Type == HUDElement.ImageType.Dot)
+				{
+					array[i] = new Vector2(array[i - 1].x - num7, 0f);
+				}
+				else if (this.digits[i].Type == HUDElement.ImageType.coin)
+				{
+					array[i] = new Vector2(array[i - 1].x - num8, 0f);
+				}
+				else
+				{
+					array[i] = new Vector2(array[i - 1].x - num5, 0f);
+				}
+			}
+			for (int j = 0; j < this.digits.Length; j++)
+			{
+				this.digits[j].Size = this.size;
+				this.digits[j].Offset = this.m_offset + array[j];
+				this.digits[j].PivotOffset = new Vector2(-num5 * (float)j, 0f);
+			}
+			if (this.digits.Length >= 1)
+			{
+				this.elementWidth = 0f;
+				// Span from slot 0 to the far edge of the last slot, measured with the final
+				// offsets.
+				this.elementWidth = -array[this.digits.Length - 1].x + num9 + this.digits[this.digits.Length - 1].ElementWidth;
+			}
+		}
+	}
+}

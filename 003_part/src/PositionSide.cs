@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+using UnityEngine;
+
+public enum PositionSide
+{
+	TOP,
+	BOTTOM
+}
