@@ -37,6 +37,19 @@ namespace CubeData
             return count;
         }
 
+        public static unsafe void Update_LOD2(MMapData raw, int rawStride, int rawDimen, byte[] lodBuffer, int lodStride)
+        {
+            fixed (byte* dst = lodBuffer)
+            {
+                Update_LOD2_Pointers(raw.Ptr, rawStride, rawDimen, dst, lodStride, 4, (rawDimen + 3) / 4);
+            }
+        }
+
+        public static void Update_LOD2Texel(MMapData raw, int rawStride, int rawDimen, byte[] lodBuffer, int lodStride, int lodX, int lodY)
+        {
+            SubSampledLOD_GeneralOptimised.Update_GeneralSolutionTexel(raw, rawStride, rawDimen, 2, lodBuffer, lodStride, lodX, lodY);
+        }
+
         /// <summary>
         /// Each source byte covers 8 fine columns and so fills two coarse cells: the low nibble the
         /// left one, the high nibble the right.
@@ -112,7 +125,7 @@ namespace CubeData
                         *currentDstP0 = (byte)blockCountA;
                     }
                     currentDstP0++;
-                    if (*currentDstP0 > (byte)blockCountB)
+                    if (2 * x + 1 < lodDimen && *currentDstP0 > (byte)blockCountB)
                     {
                         *currentDstP0 = (byte)blockCountB;
                     }
