@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Curiosity;
 using Ionic.Zlib;
 using UnityEngine;
 

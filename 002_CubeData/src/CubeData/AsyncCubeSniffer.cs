@@ -1,4 +1,3 @@
-using CubeAlgorithms;
 using System;
 
 namespace CubeData {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Curiosity;
 using System;
 
 namespace CubeData

@@ -311,7 +311,7 @@ namespace CubeData
         const string DEFAULT_SERVER_DOMAIN = "cube-server.example";
 
         public string ServerDomainForNextGame {
-            get { return DEFAULT_SERVER_DOMAIN; }
+            get { return PlayerPrefs.GetString (SERVER_DOMAIN_PLAYER_PREFS_KEY, DEFAULT_SERVER_DOMAIN); }
             set {
                 InvalidateCacheOnInit ("Server domain for next game changed");
                 PlayerPrefs.SetString (SERVER_DOMAIN_PLAYER_PREFS_KEY, value);
@@ -319,7 +319,7 @@ namespace CubeData
         }
 
         public string ServerPrefixForNextGame {
-            get { return DEFAULT_SERVER_PREFIX; }
+            get { return PlayerPrefs.GetString (SERVER_PREFIX_PLAYER_PREFS_KEY, DEFAULT_SERVER_PREFIX); }
             set {
                 InvalidateCacheOnInit ("Server prefix for next game changed");
                 PlayerPrefs.SetString (SERVER_PREFIX_PLAYER_PREFS_KEY, value);
@@ -488,7 +488,7 @@ namespace CubeData
             m_persister = new AsyncCubePersister (this, Application.temporaryCachePath);
 
             if (PlayerPrefsObf.HasKey (PLAYER_PREFS_GAME_OVER)) {
-                m_gameOver = PlayerPrefs.GetInt (PLAYER_PREFS_GAME_OVER) != 0;
+                m_gameOver = PlayerPrefsObf.GetInt (PLAYER_PREFS_GAME_OVER) != 0;
             }
         }
 

@@ -859,9 +859,8 @@ namespace CubeData
                 using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
 				{
                     byte[] fullText = new byte[packet.Length - 16];
-                    // A single Read is assumed to return the whole plaintext; a short read would
-                    // drop bytes and fail the digest check.
-                    int bytesRead = cryptoStream.Read(fullText, 0, fullText.Length);
+                    // Read to the end: one Read may stop short of the last block.
+                    int bytesRead = cryptoStream.ReadAtLeast(fullText, fullText.Length, false);
                     if (bytesRead < 12)
 					{
                         throw new Exception("Something went wrong with decryption, expected at least 12 bytes (got " + bytesRead + ")");

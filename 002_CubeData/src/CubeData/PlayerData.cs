@@ -4,7 +4,6 @@ using System.Text;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using FaceBookRegistration;
 
 namespace CubeData {
 	/// <summary>
