@@ -206,10 +206,10 @@ public class AudioManager : MonoBehaviour
 	
 	private void SetLastCubeTapTime (GameEventType type)
 	{
-		if (type == GameEventType.CUBE_TAP || type == GameEventType.CUBE_TAP_BIG_CHISEL || type == GameEventType.MISS) {
+		if (type == GameEventType.CubeTap || type == GameEventType.CUBE_TAP_BIG_CHISEL || type == GameEventType.MISS) {
 			// MISS passes the outer check but never updates the tap time, so misses do not delay
 			// resolving to root.
-			if (type == GameEventType.CUBE_TAP
+			if (type == GameEventType.CubeTap
                 || type == GameEventType.CUBE_TAP_BIG_CHISEL)
             {
 				lastCubeTap = Time.realtimeSinceStartup;

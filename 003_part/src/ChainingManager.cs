@@ -1,6 +1,5 @@
 using UnityEngine;
 using CubeData;
-using CubeModel;
 
 /// <summary>
 /// Tracks the tap combo chain: taps within maxTapInterval of each other count toward the next

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Runtime.InteropServices;
+using CubeData.Algorithms;
 using UnityEngine;
 
 /// <summary>

@@ -23,7 +23,7 @@ public partial class GameManager : MonoBehaviour
 	public PlacedToolMeshManagers placedToolMeshManagers;
 	public Vector3 CameraOriginPos;
 	[HideInInspector]
-	public InputState IState = InputState.iNormal;
+	public InputState IState = InputState.Ready;
 	[HideInInspector]
 	public LodState lodState = LodState.Lod4;
 	public ToolManager toolManager;
@@ -1698,8 +1698,8 @@ public partial class GameManager : MonoBehaviour
 				
 				if (SplashScreenManager.me.FinishedLoading() && cubeDataManager != null && cubeDataManager.cubeData != null)
 				{
-					if (cubeDataManager.cubeData.ReadyToPlay() == CubeManager.READY_STATE.REQUIRES_USER_SPECIFIED ||
-						cubeDataManager.cubeData.ReadyToPlay() == CubeManager.READY_STATE.READY)
+					if (cubeDataManager.cubeData.ReadyToPlay() == CubeManager.READY_STATE.READY_STATE_TIMEOUT ||
+						cubeDataManager.cubeData.ReadyToPlay() == CubeManager.READY_STATE.READY_STATE_HAVE_TEXTURES)
 					{
 						// Only allow it to be closed if server has accepted an action
 						fWelcomeScreenTimer += Time.deltaTime;
@@ -1915,7 +1915,7 @@ public partial class GameManager : MonoBehaviour
 			case State.None:
 				autoZoomingSoundEvent = false;
 				chainingManager.CameraIsAdjusting(false);
-				if (lodState == LodState.Lod4 && IState == InputState.iNormal && AllowCubeAutoRotate)
+				if (lodState == LodState.Lod4 && IState == InputState.Ready && AllowCubeAutoRotate)
 				{
 					cubeDataManager.UpdateAutoRotate();
 				}
@@ -3188,7 +3188,7 @@ public partial class GameManager : MonoBehaviour
 
 	private void SetNearestOrthogonalFace()
 	{
-		CubeFace cf = cubeDataManager.GetClosestFace();
+		cubeDataManager.GetClosestFace();
 		Vector3 worldPointFacePosition = viewData.CurrentFaceTransform.position;
 		cubeDataManager.CalculateRotation(ref worldPointFacePosition);
 		SetCameraTarget(worldPointFacePosition);

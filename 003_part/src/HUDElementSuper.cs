@@ -432,7 +432,7 @@ public abstract class HUDElementSuper : MonoBehaviour, IHUDFadeable, IHUDPositio
         return false;
     }
 
-    public bool BlocksForPosition(Vector2 screenPosition, bool dragging)
+    public bool BlocksForPosition(Vector2 screenPosition, bool dragging = false)
     {
         if (ignoresInput || AllowTapThrough() || disabledDelegate != null && disabledDelegate())
         {

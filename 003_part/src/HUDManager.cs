@@ -294,7 +294,7 @@ public class HUDManager : MonoBehaviour {
 		return found != null;
 	}
 
-	public void HideAll(bool hidden) {
+	public void HideAll(bool hidden, bool unused = false) {
 		allHidden = hidden;
 		
 		if(elements != null) {

@@ -222,10 +222,10 @@ public class HUDNotificationManager : MonoBehaviour
 
 		// Waits until all four elements finish sliding in; stopping early would let them drift out
 		// of step with each other.
-		while(background.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete ||
-			leftLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete ||
-			rightLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete ||
-			textElement.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete)
+		while(background.m_TransitionPhase != HUDElementSuper.TransitionPhase.None ||
+			leftLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.None ||
+			rightLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.None ||
+			textElement.m_TransitionPhase != HUDElementSuper.TransitionPhase.None)
 		{
 			yield return new WaitForEndOfFrame();
 		}
@@ -253,10 +253,10 @@ public class HUDNotificationManager : MonoBehaviour
 			HUDElementSuper.TransitionType.LinearSlideY,
 			HUDElementSuper.TransitionPhase.Out,0,false);
 
-		while(background.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete ||
-			leftLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete ||
-			rightLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete ||
-			textElement.m_TransitionPhase != HUDElementSuper.TransitionPhase.Complete)
+		while(background.m_TransitionPhase != HUDElementSuper.TransitionPhase.None ||
+			leftLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.None ||
+			rightLine.m_TransitionPhase != HUDElementSuper.TransitionPhase.None ||
+			textElement.m_TransitionPhase != HUDElementSuper.TransitionPhase.None)
 		{
 			yield return new WaitForEndOfFrame();
 		}

@@ -1,10 +1,11 @@
 using UnityEngine;
+using OriginPosition = HUDElementSuper.OriginPosition;
 public class HUDNumberElement : NumberElementSuper {
 	protected HUDElement[] digits;
 	protected bool _halfSpaceBigNumbers = true;
 	float halfSpaceFac = 0.35f;
 	
-	public HUDNumberElement (HUDManager hudManager, bool italic, bool rolling) : base(hudManager, italic, rolling) {
+	public HUDNumberElement (HUDManager hudManager, bool italic, bool rolling = false) : base(hudManager, italic, rolling) {
 		digits = new HUDElement[0];
 		this.hudManager = hudManager;
 	}

@@ -273,7 +273,7 @@ public class HUDTimeNumberElement : HUDNumberElement
 		}
 	}
 
-	public override void StartTransition(HUDElementSuper.TransitionType type, HUDElementSuper.TransitionPhase phase, float fTransitionTimeOffset, bool bInstant, bool transOutOffset, float extraOffset)
+	public override void StartTransition(HUDElementSuper.TransitionType type, HUDElementSuper.TransitionPhase phase, float fTransitionTimeOffset, bool bInstant, bool transOutOffset = false, float extraOffset = 0)
 	{
 		if(phase == HUDElementSuper.TransitionPhase.In)
 		{

@@ -1,6 +1,4 @@
 using UnityEngine;
-using DG.Tweening;
-using CubeMath = CubeAlgorithms.Math;
 using System;
 using System.Collections.Generic;
 
@@ -310,7 +308,7 @@ public static class InputExtension
         }
         else if (mc.IState == InputState.Dragging)
         {
-            if (mc.lodState == GameManager.LodState.ZoomedOut)
+            if (mc.lodState == LodState.Lod4)
             {
                 // When zoomed out, the swipe is incremental from the last position. Otherwise it
                 // is measured from the drag start.
@@ -377,7 +375,7 @@ public static class InputExtension
                     mc.viewData.CurrentFacePlane.Raycast(ray, out distance);
                     Vector3 currentPos = ray.GetPoint(distance);
 
-                    if (mc.lodState == GameManager.LodState.ZoomedOut)
+                    if (mc.lodState == LodState.Lod4)
                     {
                         mc.ProcessSwipe(lastPos - currentPos);
                     }
@@ -586,7 +584,7 @@ public static class InputExtension
         newCameraPosition.z -= gm.ClampToZLimits(newCameraPosition);
 
 
-        if ((gm.lodState == GameManager.LodState.ZoomedOut && cameraZ < newCameraPosition.z))
+        if ((gm.lodState == LodState.Lod4 && cameraZ < newCameraPosition.z))
         {
             // When zooming out, x and y are scaled toward the origin in proportion to the
             // remaining z travel, so the camera reaches centre at origin z.
@@ -599,7 +597,7 @@ public static class InputExtension
             return;
         }
 
-        if (gm.lodState != GameManager.LodState.ZoomedOut || GSHelpers.MoveDirection((oldOne - one).normalized, (oldTwo - two).normalized) < -0.65f)
+        if (gm.lodState != LodState.Lod4 || GSHelpers.MoveDirection((oldOne - one).normalized, (oldTwo - two).normalized) < -0.65f)
         {
             if (!gm.lastActionWasCubeletTapForDrag && gm.averageTapCount < 3)
             {
@@ -635,7 +633,7 @@ public static class InputExtension
                     pinchAccumulator += amount;
                 }
 
-                if (gm.lodState == GameManager.LodState.ZoomedOut && cameraZ > newCameraPosition.z)
+                if (gm.lodState == LodState.Lod4 && cameraZ > newCameraPosition.z)
                 {
                     Vector3 polePosition = gm.viewData.LastWorldFacePosition;
                     // Zooming in while zoomed out eases the camera 5% of the way toward the last
@@ -719,7 +717,7 @@ public static class InputExtension
 
         mc.cameraTransform.position = cameraPos;
 
-        if ((mc.lodState == GameManager.LodState.ZoomedOut && cameraZ < cameraPos.z))
+        if ((mc.lodState == LodState.Lod4 && cameraZ < cameraPos.z))
         {
             cameraPos.x = (cameraPos.x * (mc.CameraOriginPos.z - cameraPos.z)) / (mc.CameraOriginPos.z - cameraZ);
             cameraPos.y = (cameraPos.y * (mc.CameraOriginPos.z - cameraPos.z)) / (mc.CameraOriginPos.z - cameraZ);

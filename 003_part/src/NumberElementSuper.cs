@@ -1,6 +1,5 @@
 using System;
 using CubeData;
-using CubeModel;
 using UnityEngine;
 
 /// <summary>
@@ -475,7 +474,7 @@ public abstract class NumberElementSuper : IHUDElementSnappable, IHUDFadeable, I
 			for (int i = digits.Length - 1; i >= 0; i--)
 			{
 				digits[i].StartTransition(type, phase, fTransitionTimeOffset, bInstant, num + extraOffset);
-				if (type == HUDElementSuper.TransitionType.LinearSlideX || type == HUDElementSuper.TransitionType.EaseSlideX_DontUse)
+				if (type == HUDElementSuper.TransitionType.LinearSlideX || type == HUDElementSuper.TransitionType.SlideX)
 				{
 					num += ((!transOutOffset) ? 0f : (HUDElement.uvMapAvergeWidth * this.size * this.digitSpacingFactor));
 				}

@@ -25,7 +25,7 @@ public class NumberMeshObject : NumberElementSuper
 		}
 	}
 
-	public NumberMeshObject(HUDManager hudManager, bool italic, bool rolling) : base(hudManager, italic, rolling)
+	public NumberMeshObject(HUDManager hudManager, bool italic, bool rolling = false) : base(hudManager, italic, rolling)
 	{
 		// Starts with an empty array so the first Set goes through ExpandDigitSize.
 		this.digits = new HUDElementIndependentSpriteSheet[0];

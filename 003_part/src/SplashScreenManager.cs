@@ -115,7 +115,7 @@ public class SplashScreenManager : MonoBehaviour
 		if (this.finishedLoading && this.gameManager.cubeDataManager != null && this.gameManager.cubeDataManager.cubeData != null)
 		{
 			CubeManager.READY_STATE r = this.gameManager.cubeDataManager.cubeData.ReadyToPlay();
-			if (r == CubeManager.READY_STATE.NO_SAVED_DATA || r == CubeManager.READY_STATE.ALL_DATA_SET)
+			if (r == CubeManager.READY_STATE.READY_STATE_TIMEOUT || r == CubeManager.READY_STATE.READY_STATE_HAVE_TEXTURES)
 			{
 				// Counts down the frames set by restartSplash. In the first load it is 0, so the
 				// splash hides at once.

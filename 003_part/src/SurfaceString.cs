@@ -27,9 +27,9 @@ public class SurfaceString {
 	}
 	
 	public QuadTextDirection Direction {
-		// Direction is relative. It is NORMAL whenever it equals the default, and REVERSE for any
+		// Direction is relative. It is FORWARD whenever it equals the default, and REVERSE for any
 		// other value.
-		get { return this.direction == defaultDirection ? QuadTextDirection.NORMAL : QuadTextDirection.REVERSE; }
+		get { return this.direction == defaultDirection ? QuadTextDirection.FORWARD : QuadTextDirection.REVERSE; }
 	}
 	
 	public float DistanceFromEdge {

@@ -29,7 +29,7 @@ public class TapPerformer : MonoBehaviour {
         templateTypeTool = false;
 	}
 
-    public void PerformTapRoutine (int x, int y, ref Vector3 position, Tool tool, bool fingerTapped) {
+    public void PerformTapRoutine (int x, int y, ref Vector3 position, Tool tool, bool fingerTapped = false) {
 		toolFired = tool;
         // Any pattern larger than one cell counts as a template tool.
         templateTypeTool = toolFired.Affect.Length != 1;

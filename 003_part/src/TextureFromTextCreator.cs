@@ -18,6 +18,17 @@ public static class TextureFromTextCreator {
 		);
 	}
 	
+	// Adds the size of the text itself, which may be smaller than the texture.
+	public static void GetTextureAndDimensionsForTextAndTexture(
+		string text, SysFont.Alignment alignment, bool multiline, int textHeight,
+		out Texture2D texture, out Vector2 textureDims, out Vector2 textDims, int maxWidth = -1
+	) {
+		KeyValuePair<Texture, Vector2> textureAndDims = GetTextureAndDimensions(text, alignment, multiline, textHeight, maxWidth);
+		texture = textureAndDims.Key as Texture2D;
+		textureDims = textureAndDims.Value;
+		textDims = new Vector2(surfaceTextGObj.SysFontText.TextWidthPixels, surfaceTextGObj.SysFontText.TextHeightPixels);
+	}
+	
 	static void CreateTextTextureObject(string text, SysFont.Alignment alignment, bool multiline, int textHeight, int maxWidth, float fracWidthForceEmpty = 0) {
 		if(surfaceTextGObj == null) {
 			surfaceTextGObj = (

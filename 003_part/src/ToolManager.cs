@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Shatter;
-using Shatter.Constants;
-using Shatter.Templates;
 using UnityEngine;
 
 public class ToolManager : MonoBehaviour
@@ -367,7 +364,7 @@ public class ToolManager : MonoBehaviour
         return x + (y * 4096);
     }
 
-    public bool TriggerPlacedTool(int x, int y, ref Vector3 position, bool triggerByFinger)
+    public bool TriggerPlacedTool(int x, int y, ref Vector3 position, bool triggerByFinger = false)
     {
         PlacedTool placedTool = PlacedToolAtLocation(x, y);
 

@@ -1,6 +1,4 @@
 using CubeData;
-using CubeModel;
-using CubeAlgorithms;
 
 public enum GameMode
 {

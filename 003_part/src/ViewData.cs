@@ -442,10 +442,10 @@ public class ViewData : MonoBehaviour {
 
         // Check if we look to the x or y directions.
         if (Mathf.Abs(direction.x) <= Mathf.Abs(direction.y)) {
-            // A tie on |x| = |y|, or a zero vector, falls to the horizontal result.
-            return direction.y < 0 ? ViewDirection.REVERT_HORIZONTAL : ViewDirection.HORIZONTAL;
+            // A tie on |x| = |y|, or a zero vector, falls to the UP/DOWN result.
+            return direction.y < 0 ? ViewDirection.DOWN : ViewDirection.UP;
         } else {
-            return direction.x < 0 ? ViewDirection.VERTICAL : ViewDirection.REVERT_VERTICAL;
+            return direction.x < 0 ? ViewDirection.LEFT : ViewDirection.RIGHT;
         }
     }
 

@@ -1,9 +1,7 @@
 using UnityEngine;
 using System.Linq;
 
-using CubeModel;
 using CubeData;
-using CubeAlgorithms;
 
 
 /// <summary>

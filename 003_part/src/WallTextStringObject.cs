@@ -1,9 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-using CubeModel;
 using CubeData;
-using CubeAlgorithms;
 
 /// <summary>
 /// One textured quad holding a whole text banner, clipped at the wall edges.

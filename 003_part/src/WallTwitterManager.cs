@@ -2,9 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 
-using CubeModel;
 using CubeData;
-using CubeAlgorithms;
 
 /// <summary>
 /// Four walls with three message quads each, fed from a ring buffer of up to 32 strings. A quad
