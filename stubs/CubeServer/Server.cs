@@ -65,6 +65,8 @@ namespace CubeServer
         static X509Certificate2 LoadOrCreateCertificate(string certPath)
         {
             string keyPath = Path.ChangeExtension(certPath, ".key");
+            if (File.Exists(certPath) && !File.Exists(keyPath))
+                throw new IOException(certPath + " is not the stand-in's certificate (no key beside it)");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(certPath)));
             using (FileStream exclusive = Exclusive(certPath + ".lock"))
             {
@@ -114,7 +116,8 @@ namespace CubeServer
         async Task Handle(HttpContext context)
         {
             string script = Path.GetFileNameWithoutExtension(context.Request.Path.Value ?? string.Empty);
-            IFormCollection form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : FormCollection.Empty;
+            IFormCollection form = !context.Request.HasFormContentType ? FormCollection.Empty
+                : context.Request.ContentType.StartsWith("multipart/") ? await context.Request.ReadFormAsync() : await ReadUrlEncoded(context.Request);
             byte[] upload = null;
             IFormFile file = form.Files.GetFile("payload");
             if (file != null)
@@ -142,6 +145,19 @@ namespace CubeServer
             Log.WriteLine(script + ": " + note);
             context.Response.ContentType = "application/octet-stream";
             await context.Response.Body.WriteAsync(reply);
+        }
+
+        // ASP.NET's form reader refuses %00, which the client's random nonce (cn) can hold.
+        static async Task<IFormCollection> ReadUrlEncoded(HttpRequest request)
+        {
+            string body = await new StreamReader(request.Body).ReadToEndAsync();
+            Dictionary<string, Microsoft.Extensions.Primitives.StringValues> fields = new Dictionary<string, Microsoft.Extensions.Primitives.StringValues>();
+            foreach (string pair in body.Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = pair.IndexOf('=');
+                fields[WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq))] = WebUtility.UrlDecode(eq < 0 ? string.Empty : pair.Substring(eq + 1));
+            }
+            return new FormCollection(fields);
         }
 
         // One JSON key, then the binary payload right after its closing brace.

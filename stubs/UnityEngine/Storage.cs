@@ -97,7 +97,7 @@ namespace UnityEngine
 	public static class Resources
 	{
 		static readonly Dictionary<string, Object> s_Assets = new Dictionary<string, Object>();
-		static readonly string[] Textures = { "badger", "painted_cube", "glow", "env2dtest" };
+		static readonly string[] Textures = { "badger", "painted_cube", "glow", "env2dtest", "WallTextDigits" };
 		internal static string s_Folder;
 
 		public static Object Load(string path)
