@@ -1,0 +1,83 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using CubeData;
+using CubeServer;
+using Host;
+using UnityEngine;
+
+namespace Tests
+{
+    /// <summary>
+    /// The game as the host starts it, on a fresh phone, against the game-server stand-in: Run feeds
+    /// typed commands and steps frames until a condition holds.
+    /// </summary>
+    public sealed class GameSession : IDisposable
+    {
+        public readonly Server Server = new Server();
+        public readonly StringWriter Log = new StringWriter();
+        public readonly Commands Commands = new Commands();
+        public readonly int Port;
+        public Scene Scene;
+
+        public GameSession()
+        {
+            // The server writes its certificate where SSL_CERT_FILE points (cube.runsettings).
+            Server.Log = TextWriter.Synchronized(Log);
+            Port = Server.Start(0, Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? Server.DefaultCertPath);
+        }
+
+        public void Dispose()
+        {
+            EngineHost.Reset();
+            Server.Stop();
+        }
+
+        public CubeManager CubeData
+        {
+            get { return Scene.Cube.cubeData; }
+        }
+
+        // A fresh phone: engine and the statics a new process starts without, then the host's scene.
+        public void Launch()
+        {
+            EngineHost.Reset();
+            AndroidUIBinding.Update();
+            FacebookUnityPlugin.FacebookPluginLogout();
+            ((IDictionary)typeof(PlayerPrefsObf).GetField("s_values", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            int dropped;
+            Lod0DelayedDiffs.Instance.PopAll(out dropped);
+            GameManager.networkConnectionStatus = GameManager.serverReachabilityStatus = GameManager.NetworkStatus.Unknown;
+            string data = Path.Combine(Path.GetTempPath(), "cube-tests", "host-" + Guid.NewGuid().ToString("N"));
+            Scene.SetDevice(data, "127.0.0.1:" + Port, Path.Combine(AppContext.BaseDirectory, "Resources"));
+            Scene = Scene.Build();
+        }
+
+        // Game time runs at 30 frames a second; the short pause lets the network threads, which keep wall time, go on.
+        public void Run(string commands, Func<bool> done, string what, int frames = 4000)
+        {
+            foreach (string line in commands.Split(';'))
+                Commands.Execute(line);
+            for (int i = 0; i < frames; i++)
+            {
+                Commands.BeforeFrame();
+                EngineHost.Frame(1f / 30f);
+                Thread.Sleep(5);
+                if (Commands.Idle && done())
+                    return;
+            }
+            throw new TimeoutException("Timed out waiting for " + what + ". Server log:\n" + Log);
+        }
+
+        public void LaunchToPlayable()
+        {
+            Launch();
+            CubeManager cube = null;
+            Run("", () => (cube = CubeData).RegisteredPlayer() && cube.CubeMetaDownloader.Active && !Scene.Game.IgnoreInput
+                && Enumerable.Range(0, 6).All(f => cube.Cube.GetFace(f).LOD4.Data[0] == 0) && GameManager.WhiteoutAlpha() == 0f, "a playable cube");
+        }
+    }
+}
