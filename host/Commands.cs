@@ -1,6 +1,6 @@
 // Typed commands, one a line, turned into input for the coming frames (screen pixels, origin bottom left):
-//   tap x y | drag x1 y1 x2 y2 [frames] | pinch x y d1 d2 [frames] | rotate x y r a1 a2 [frames] | tilt ax ay az
-//   press <GUI label> | back | send <object> <method> [arg] | answer yes|no | close <view> | login <token> | wait N | quit
+//   tap x y | drag x1 y1 x2 y2 [frames] | pinch x y d1 d2 [frames] | rotate x y r a1 a2 [frames] | tilt ax ay az (the orientation follows)
+//   press <GUI label> | back | send <object> <method> [arg] | answer yes|no | close <view> | login [token] | wait N | quit
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -71,7 +71,7 @@ namespace Host
 					break;
 				case "tilt":
 					Vector3 g = new Vector3(F(w[1]), F(w[2]), F(w[3]));
-					m_frames.Enqueue(() => EngineHost.SetMotion(Input.deviceOrientation, g));
+					m_frames.Enqueue(() => EngineHost.SetMotion(Orientation(g), g));
 					break;
 				case "press":
 					string label = line.Substring(5).Trim().Trim('"');
@@ -81,7 +81,7 @@ namespace Host
 					m_frames.Enqueue(() => EngineHost.PressKey("escape"));
 					break;
 				case "send":
-					string arg = w.Length > 3 ? string.Join(" ", w.Skip(3)) : null;
+					string arg = w.Length > 3 ? string.Join(" ", w.Skip(3)) : string.Empty; // as the device's UnitySendMessage, always a string
 					m_frames.Enqueue(() =>
 					{
 						GameObject go = GameObject.Find(w[1]);
@@ -98,7 +98,7 @@ namespace Host
 					m_frames.Enqueue(() => { if (!UIBinding.CloseWebView(int.Parse(w[1]))) Console.WriteLine("? no web view " + w[1]); });
 					break;
 				case "login":
-					m_frames.Enqueue(() => FacebookUnityPlugin.HostLogin(w[1], 3600 * 24));
+					m_frames.Enqueue(() => FacebookUnityPlugin.HostLogin(w.Length > 1 ? w[1] : null, 3600 * 24));
 					break;
 				case "wait":
 					for (n = int.Parse(w[1]); n > 0; n--)
@@ -110,6 +110,17 @@ namespace Host
 				default:
 					throw new FormatException();
 			}
+		}
+
+		// The orientation the phone reports for that gravity (Unity's axes: x right, y up, z out of the screen).
+		static DeviceOrientation Orientation(Vector3 g)
+		{
+			float x = Mathf.Abs(g.x), y = Mathf.Abs(g.y), z = Mathf.Abs(g.z);
+			if (z > x && z > y)
+				return g.z < 0f ? DeviceOrientation.FaceUp : DeviceOrientation.FaceDown;
+			if (x > y)
+				return g.x < 0f ? DeviceOrientation.LandscapeLeft : DeviceOrientation.LandscapeRight;
+			return g.y > 0f ? DeviceOrientation.PortraitUpsideDown : DeviceOrientation.Portrait;
 		}
 
 		static Vector2[] Pair(Vector2 centre, float radius, float angle)

@@ -8,7 +8,8 @@ namespace Host
 {
 	public class Scene
 	{
-		public static readonly Vector3 CameraOrigin = new Vector3(0f, 0f, 12f);
+		// Also the farthest zoom-out: a move to another face (MoveToLocationRoutine) first backs off to 1.5 LOD4 distances.
+		public static readonly Vector3 CameraOrigin = new Vector3(0f, 0f, 17f);
 
 		public GameManager Game;
 		public CubeDataManager Cube;
@@ -226,7 +227,8 @@ namespace Host
 			return e;
 		}
 
-		// The touch gesture system and one prefab per gesture the game listens to.
+		// The touch gesture system and one prefab per gesture the game listens to. No PinchGesture: touch zoom is
+		// MultiGestureHandler's, and OnPinch (its handler, shared with the scroll wheel) would take its pixels as world units.
 		static GestureSystem TouchSystem()
 		{
 			GameObject go = Prefab("TouchGestureSystem", typeof(TouchGestureSystem), typeof(GSGestures));
@@ -238,7 +240,7 @@ namespace Host
 			list.Gestures = new Gesture[]
 			{
 				Gesture<TapGesture>("Tap"), Gesture<TapFingerDownGesture>("TapFingerDown"), uiDrag, Gesture<DragGesture>("Drag"),
-				Gesture<HoldGesture>("Hold"), Gesture<PinchGesture>("Pinch"), Gesture<MultiGestureHandler>("MultiGestureHandler"),
+				Gesture<HoldGesture>("Hold"), Gesture<MultiGestureHandler>("MultiGestureHandler"),
 				Gesture<RotationGesture>("Rotation"), Gesture<SwipeGesture>("Swipe"),
 			};
 			return system;

@@ -27,12 +27,14 @@ namespace Tests
         {
             // The server writes its certificate where SSL_CERT_FILE points (cube.runsettings).
             Server.Log = TextWriter.Synchronized(Log);
+            UIBinding.Output = Log;
             Port = Server.Start(0, Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? Server.DefaultCertPath);
         }
 
         public void Dispose()
         {
             EngineHost.Reset();
+            UIBinding.Output = null;
             Server.Stop();
         }
 
@@ -51,6 +53,7 @@ namespace Tests
             int dropped;
             Lod0DelayedDiffs.Instance.PopAll(out dropped);
             GameManager.networkConnectionStatus = GameManager.serverReachabilityStatus = GameManager.NetworkStatus.Unknown;
+            DebugManager.bShowDebugDisplay = false;
             string data = Path.Combine(Path.GetTempPath(), "cube-tests", "host-" + Guid.NewGuid().ToString("N"));
             Scene.SetDevice(data, "127.0.0.1:" + Port, Path.Combine(AppContext.BaseDirectory, "Resources"));
             Scene = Scene.Build();
@@ -70,6 +73,15 @@ namespace Tests
                     return;
             }
             throw new TimeoutException("Timed out waiting for " + what + ". Server log:\n" + Log);
+        }
+
+        // The typed tap on a HUD element's centre on screen.
+        public static string TapOn(HUDElementSuper e)
+        {
+            FieldInfo tl = typeof(HUDElementSuper).GetField("screenTL", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo br = typeof(HUDElementSuper).GetField("screenBR", BindingFlags.NonPublic | BindingFlags.Instance);
+            Vector2 c = ((Vector2)tl.GetValue(e) + (Vector2)br.GetValue(e)) * 0.5f;
+            return FormattableString.Invariant($"tap {c.x} {c.y}");
         }
 
         public void LaunchToPlayable()

@@ -411,7 +411,7 @@ public class HUDScript : MonoBehaviour
 		if(type == GameEventType.FINGERTAPPEDCUBEFACE) {
 			// A cube tap only closes the menu once the menu has fully slid in, so a tap made
 			// during the opening animation does not bounce it shut.
-			if(menuIsOn && menuButton.m_TransitionPhase == HUDElement.TransitionPhase.In) {
+			if(menuIsOn && menuButton.m_TransitionPhase == HUDElement.TransitionPhase.None) {
 				menuButton.OverrideState(false);
 				OnMenuButtonOnOffChanged(false);
 			}

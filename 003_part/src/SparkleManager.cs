@@ -22,6 +22,7 @@ public class SparkleManager : MonoBehaviour
 
 	public void Init(GameObject sparklePrefab)
 	{
+		networkAvailable = GameManager.IsNetworkReachable();
 		sparklePool = new Pool<Sparkle>(() =>
 		{
 			GameObject sparkleObject = (GameObject)Instantiate(sparklePrefab);

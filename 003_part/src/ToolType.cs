@@ -1,8 +1,8 @@
 /// <summary>
-/// Item types the server can hand out that the game handles by value; none of 6 (paint), 7 (badger)
-/// or -1 (default chisel).
+/// Item types the game handles by value. The paint tool (6) is its own eraser: a tap on paint wipes it
+/// (GameManager.ProcessClick → ToolManager.RemoveDoodle, which acts only while tool 6 is held).
 /// </summary>
 public enum ToolType
 {
-	Eraser = 8
+	Eraser = 6
 }

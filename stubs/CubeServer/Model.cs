@@ -19,7 +19,7 @@ namespace CubeServer
         class User
         {
             public uint Id;
-            public string ClientNonce, ServerNonce, DeviceId, RegToken;
+            public string ClientNonce, ServerNonce, DeviceId, RegToken, FacebookId;
             public bool Guest;
             public int LastSequence, LastPurchaseInstance;
             public long BaseShards = 100, ReportedShards;
@@ -60,8 +60,7 @@ namespace CubeServer
             }
             m_assets[FaceAsset] = BlankPvr(32, 32);
             m_assets[ShopAsset] = ShopTarball();
-            m_assets[ShopSpecAsset] = Encoding.UTF8.GetBytes("{\"ItemSpecs\":[{\"id\":1,\"ic\":\"AAAA\",\"te\":\"1F 0A\",\"du\":60,\"pl\":1,\"ch\":0}]," +
-                "\"PurchaseOptions\":[{\"id\":1,\"item_data_id\":1,\"price\":5,\"quantity\":3}]}");
+            m_assets[ShopSpecAsset] = Encoding.UTF8.GetBytes(ShopSpec());
         }
 
         public bool Cubelet(int face, int x, int y)
@@ -84,6 +83,23 @@ namespace CubeServer
         {
             lock (m_lock)
                 m_meta[key] = value;
+        }
+
+        // Test hook: a block of one face cleared by someone else; an emptied layer gives way to the next (dimen - 2).
+        public void Clear(int face, int x0, int y0, int w, int h)
+        {
+            lock (m_lock)
+            {
+                for (int y = y0; y < y0 + h; y++)
+                    for (int x = x0; x < x0 + w; x++)
+                        m_faces[face][y * Dimen + x] = false;
+                m_revision++;
+                if (m_faces.All(f => !f.Contains(true)) && Convert.ToInt32(m_meta["last_layer"]) == 0)
+                {
+                    Dimen -= 2;
+                    m_faces = m_faces.Select(f => Enumerable.Repeat(true, Dimen * Dimen).ToArray()).ToArray();
+                }
+            }
         }
 
         Dictionary<string, object> CubeMeta()
@@ -248,6 +264,21 @@ namespace CubeServer
                 w.Write(new byte[width * height / 2]);
             }
             return ms.ToArray();
+        }
+
+        // Tools: te = rows, cols, then each cell's delay in frames (hex); du = seconds per unit; pl = placed on the
+        // cube; ch = chisel. 1 a 5x5 chisel, 2 a timed 5x5 tool, 3 a placed 3x3 blast, 6 paint, 7 the badger.
+        // Purchase option n buys item n (options 8 and 9 are the client's tutorial log).
+        static string ShopSpec()
+        {
+            const string icon = "iVBORw0KGgoAAAANSUhEUgAAAEAAAABACAIAAAAlC+aJAAAAS0lEQVR42u3PMQ0AAAwDoPo33UrYvQQckD4XAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAYHLAMpT0sIcNbcEAAAAAElFTkSuQmCC";
+            string five = "05 05" + string.Concat(Enumerable.Repeat(" 01", 25)), nine = "03 03" + string.Concat(Enumerable.Repeat(" 01", 9)), one = "01 01 01";
+            var items = new[] { (1, five, 0, 0, 1, 3), (2, five, 2, 0, 0, 1), (3, nine, 0, 1, 0, 2), (6, one, 0, 1, 0, 40), (7, one, 0, 1, 0, 3) };
+            return System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, object>
+            {
+                { "ItemSpecs", items.Select(i => new { id = i.Item1, ic = icon, te = i.Item2, du = i.Item3, pl = i.Item4, ch = i.Item5 }) },
+                { "PurchaseOptions", items.Select(i => new { id = i.Item1, item_data_id = i.Item1, price = 5, quantity = i.Item6 }) },
+            }, s_json);
         }
 
         static byte[] ShopTarball()

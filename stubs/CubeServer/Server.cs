@@ -29,6 +29,9 @@ namespace CubeServer
         static readonly JsonSerializerOptions s_json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         public TextWriter Log = Console.Out;
+        // Test hooks: set, new registrations are told to update the client first (message and the update's page); new players' shards.
+        public string UpdateMessage, UpdateUrl;
+        public long StartShards = 100;
         WebApplication m_app;
         string m_url;
         readonly object m_lock = new object();
@@ -175,7 +178,12 @@ namespace CubeServer
                 case "new_registration":
                     {
                         Unregistered(f);
-                        User u = new User { Id = (uint)m_users.Count + 1, ClientNonce = f["cn"], DeviceId = f["di"], ServerNonce = Hex(RandomNumberGenerator.GetBytes(8)), RegToken = Hex(RandomNumberGenerator.GetBytes(8)) };
+                        if (UpdateMessage != null)
+                        {
+                            note = "update required";
+                            return new Dictionary<string, object> { { "update_required", 1 }, { "message", UpdateMessage }, { "url", UpdateUrl } };
+                        }
+                        User u = new User { Id = (uint)m_users.Count + 1, ClientNonce = f["cn"], DeviceId = f["di"], ServerNonce = Hex(RandomNumberGenerator.GetBytes(8)), RegToken = Hex(RandomNumberGenerator.GetBytes(8)), BaseShards = StartShards };
                         m_users[u.Id] = u;
                         note = "user " + u.Id + " " + f["dd"] + " " + f["ver"];
                         return new Dictionary<string, object> { { "fu", m_url + "/facebook/login.php" }, { "sn", u.ServerNonce }, { "id", u.Id }, { "regtoken", u.RegToken } };
@@ -184,10 +192,12 @@ namespace CubeServer
                     {
                         Unregistered(f);
                         User u = m_users.Values.FirstOrDefault(x => x.RegToken == f["regtoken"]);
-                        if (u == null || f["fbtoken"] != "guest")
+                        if (u == null || string.IsNullOrEmpty(f["fbtoken"]))
                             throw new ServerError(401, "unknown registration");
                         u.Guest = true;
-                        note = "user " + u.Id + " guest";
+                        // A Facebook token signs the player in as that Facebook user.
+                        u.FacebookId = f["fbtoken"] == "guest" ? null : "fb" + f["fbtoken"];
+                        note = "user " + u.Id + (u.FacebookId == null ? " guest" : " facebook " + f["fbtoken"]);
                         return new Dictionary<string, object>();
                     }
                 case "test":
@@ -195,7 +205,7 @@ namespace CubeServer
                         User u = Registered(f);
                         note = "user " + u.Id + " seq " + u.LastSequence;
                         string manifest = string.Join("&", s_apis.Select(a => a + ":https::registered:reg"));
-                        return new Dictionary<string, object> { { "fi", "guest" + u.Id }, { "api", manifest }, { "seq", u.LastSequence }, { "es", u.ReportedShards }, { "poi", u.LastPurchaseInstance } };
+                        return new Dictionary<string, object> { { "fi", u.FacebookId ?? "guest" + u.Id }, { "api", manifest }, { "seq", u.LastSequence }, { "es", u.ReportedShards }, { "poi", u.LastPurchaseInstance } };
                     }
                 case "get_player_count":
                     Unregistered(f);

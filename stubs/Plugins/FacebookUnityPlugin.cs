@@ -1,23 +1,23 @@
-// Stand-in for the native Facebook sign-in plugin: there is no sign-in service, so the session stays invalid and a
-// login attempt ends cancelled, unless the host has signed in with HostLogin; guest play is the normal path.
+// Stand-in for the native Facebook sign-in plugin: there is no sign-in service; the session is valid once the host has
+// signed in with HostLogin, and a login attempt waits for the host's sign-in or cancel; guest play is the normal path.
 public static class FacebookUnityPlugin
 {
     static string s_token;
     static int s_duration;
     static bool s_cancelled;
 
-    // Host: the user signs in; the session is valid until the game logs out.
+    // Host: the user signs in (the session is valid until the game logs out), or with no token cancels the login.
     public static void HostLogin(string token, int duration)
     {
-        s_token = token;
+        s_token = token ?? s_token;
         s_duration = duration;
-        s_cancelled = false;
+        s_cancelled = token == null;
     }
 
     public static void FacebookPluginLogin(string scope)
     {
-        s_cancelled = s_token == null;
-        UIBinding.Show("[sign-in] login (" + scope + "): " + (s_cancelled ? "no sign-in service, cancelled" : "session valid"));
+        s_cancelled = false;
+        UIBinding.Show("[sign-in] login (" + scope + "): " + (s_token == null ? "waiting for the player (login <token>, or login to cancel)" : "session valid"));
     }
 
     public static void FacebookPluginStartFacebook(string appId) { }

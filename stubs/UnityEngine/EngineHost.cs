@@ -28,7 +28,7 @@ namespace UnityEngine
 
 		public static void SetTouches(params Touch[] touches) { Input.s_Touches = touches ?? new Touch[0]; }
 		public static void PressKey(string name) { Input.s_KeysDown.Add(name); }
-		public static void PressButton(string label) { GUILayout.s_Pressed.Add(label); }
+		public static void PressButton(string label) { GUILayout.s_Pressed.Add(GUILayout.Key(label)); }
 		public static void SetAxis(string axisName, float value) { Input.s_Axes[axisName] = value; }
 
 		public static void SetMouse(Vector3 position, bool left, bool right = false, bool middle = false)

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): GUI and GUILayout draw nothing and hand back their inputs; a Button is pressed when the host presses its label.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -23,7 +24,11 @@ namespace UnityEngine
 	{
 		internal static readonly HashSet<string> s_Pressed = new HashSet<string>();
 
-		public static bool Button(string text, params GUILayoutOption[] options) { return s_Pressed.Contains(text); }
+		public static bool Button(string text, params GUILayoutOption[] options) { return s_Pressed.Contains(Key(text)); }
+
+		// A label is matched without its white space: "Options" presses "\nO  p  t  i  o  n  s\n".
+		internal static string Key(string label) { return string.Concat(label.Where(c => !char.IsWhiteSpace(c))); }
+
 		public static void Label(string text, params GUILayoutOption[] options) { }
 		public static string TextField(string text, params GUILayoutOption[] options) { return text; }
 		public static string TextArea(string text, params GUILayoutOption[] options) { return text; }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): WWWForm (Unity's urlencoded and multipart bodies) and WWW (a real HTTP GET, loopback only here).
+// Stand-in for the Unity engine (UnityEngine): WWWForm (Unity's urlencoded and multipart bodies) and WWW (a real HTTP GET).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -106,13 +106,11 @@ namespace UnityEngine
 		public byte[] bytes { get { return m_Done && m_Bytes != null ? m_Bytes : new byte[0]; } }
 		public string text { get { return Encoding.UTF8.GetString(bytes); } }
 
-		// This workplace reaches no host but this machine: others fail as if offline, without a request.
 		async Task Fetch(string address)
 		{
 			try
 			{
 				Uri uri = new Uri(address);
-				if (!uri.IsLoopback) throw new HttpRequestException("Cannot resolve destination host");
 				using (HttpResponseMessage r = await s_Http.GetAsync(uri, m_Cancel.Token))
 				{
 					m_Bytes = await r.Content.ReadAsByteArrayAsync();

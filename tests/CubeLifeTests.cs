@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using CubeData;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+	// The cube's life as others shape it: their clears and sparkles, the cube and wall texts, layer change,
+	// game over, and the debug menu.
+	[Collection("Engine")]
+	public sealed class CubeLifeTests : IDisposable
+	{
+		readonly GameSession m_game = new GameSession();
+
+		public void Dispose()
+		{
+			m_game.Dispose();
+		}
+
+		// Zoomed in on the front face (the face the scene starts on).
+		ViewData ZoomIn()
+		{
+			m_game.LaunchToPlayable();
+			ViewData view = m_game.Scene.View;
+			m_game.Run("tap 360 640;wait 30", () => m_game.Scene.Game.lodState == LodState.Lod0, "the zoom");
+			return view;
+		}
+
+		[Fact]
+		public void OtherPlayersClearsReachTheZoomedInFaceAsSmallShatters()
+		{
+			ViewData view = ZoomIn();
+			IFace face = m_game.CubeData.GetFace(view.iFaceIndex);
+			int x = view.localBLCol + view.cols / 2 - 2, y = view.localBLRow + view.rows / 2 - 2;
+			Assert.True(Enumerable.Range(0, 16).All(i => face.CubletExists(x + i % 4, y + i / 4)));
+			long shards = m_game.CubeData.NetShards;
+
+			m_game.Server.Clear(view.iFaceIndex, x, y, 4, 4);
+			m_game.Run("", () => Enumerable.Range(0, 16).All(i => !face.CubletExists(x + i % 4, y + i / 4)), "the other player's clears");
+			Assert.Equal(shards, m_game.CubeData.NetShards);
+			Assert.Contains(m_game.Scene.Cube.GetComponentsInChildren<CubletFX>(), fx => !fx.Ready && fx.transform.localScale.x <= 0.6f);
+		}
+
+		[Fact]
+		public void FromAfarOtherPlayersChisellingSparklesOnTheFaceInView()
+		{
+			m_game.LaunchToPlayable();
+			CubeFace face = m_game.Scene.View.cubeFace;
+			// Another player chisels a little in the LOD4 cell (3, 3), untouched until now.
+			Vector3 centre = Vector3.zero;
+			GridHelper.GetPosition(96, ref centre, 3 * 16 + 8, 3 * 16 + 8);
+			Func<bool> sparkling = () => face.GetComponentsInChildren<Sparkle>().Any(s => (s.transform.localPosition - centre).magnitude < 1e-4f);
+			Assert.False(sparkling());
+			m_game.Server.Clear((int)face.faceID, 50, 50, 2, 2);
+			m_game.Run("", sparkling, "a sparkle on the chiselled cell");
+			Assert.Equal(LodState.Lod4, m_game.Scene.Game.lodState);
+		}
+
+		// The text planes on the face in view, with the widths of their text textures.
+		int[] ShownTextWidths(CubeFace face)
+		{
+			return GameObject.FindGameObjectsWithTag("SurfaceText").Where(p => p.renderer.enabled && p.transform.parent == face.transform)
+				.Select(p => p.renderer.material.mainTexture.width).ToArray();
+		}
+
+		[Fact]
+		public void NewCubeTextFromTheServerIsWrittenOnTheFaceWhenZoomedIn()
+		{
+			m_game.LaunchToPlayable();
+			CubeFace face = m_game.Scene.View.cubeFace;
+			// A line of 30 letters at the cube text's font size needs a 1024-pixel texture; the first text, "INSIDE", 128.
+			m_game.Server.SetMeta("text", "THE CUBE HOLDS A SECRET INSIDE\nTHE CUBE HOLDS A SECRET INSIDE");
+			m_game.Run("tap 360 640;wait 30", () => ShownTextWidths(face).Length > 0 && ShownTextWidths(face).All(w => w == 1024),
+				"the new text on the zoomed-in face");
+			Assert.Equal(LodState.Lod0, m_game.Scene.Game.lodState);
+		}
+
+		// What the four wall timers show, as "dd hh mm ss": the digit-sheet cells (laid out for 1024 pixels in 128-pixel
+		// cells, digit n in cell n; the blank stand-in sheet is smaller) of the tens and ones quads of each unit.
+		string[] WallTimers()
+		{
+			return m_game.Scene.Cube.GetComponentsInChildren<WallTextObject>().Select(t => string.Join(" ",
+				new[] { 0, 3, 6, 9 }.Select(i => Cell(t.textMesh[i]) + "" + Cell(t.textMesh[i + 1])))).ToArray();
+		}
+
+		static int Cell(WallTextMesh quad)
+		{
+			Vector2 bottomLeft = quad.mesh.uv[2] * quad.renderer.material.mainTexture.width;
+			return (int)Math.Round(bottomLeft.x / 128f) + (7 - (int)Math.Round(bottomLeft.y / 128f)) * 8;
+		}
+
+		[Fact]
+		public void TheWallsCountDownToTheEndTimeTheServerProjects()
+		{
+			m_game.LaunchToPlayable();
+			long end = DateTimeOffset.UtcNow.AddDays(2).AddHours(3).AddMinutes(4).AddSeconds(50).ToUnixTimeSeconds();
+			m_game.Server.SetMeta("end_time", end);
+			m_game.Run("", () => WallTimers().Length == 4 && WallTimers().All(t => t.StartsWith("02 03 04")), "the new end time on the walls");
+			string shown = WallTimers()[0];
+			Assert.InRange(int.Parse(shown.Substring(9)), 30, 50);
+			// The timer runs on the clock: the next second comes.
+			m_game.Run("", () => WallTimers()[0] != shown, "the timer to tick");
+			Assert.All(WallTimers(), t => Assert.Equal(shown.Substring(0, 9) + (int.Parse(shown.Substring(9)) - 1).ToString("00"), t));
+		}
+
+		[Fact]
+		public void WhenTheOthersEmptyTheLayerTheCubeShrinksToTheNextAndTheWitnessEarnsTheLayerBonus()
+		{
+			m_game.Server.SetMeta("witness_layer_change_bonus_value", 50);
+			m_game.LaunchToPlayable();
+			long shards = m_game.CubeData.NetShards;
+			for (int f = 0; f < 6; f++)
+				m_game.Server.Clear(f, 0, 0, 96, 96);
+			Assert.Equal(94, m_game.Server.Dimen);
+
+			m_game.Run("", () => CubeDataManager.size == 94, "the next layer");
+			Assert.Equal(shards + 50, m_game.CubeData.NetShards);
+			// The new layer is whole: the cubelet in the old first cleared block is back, on faces 0.94 across.
+			Assert.True(m_game.CubeData.GetFace(0).CubletExists(5, 5));
+			Assert.Equal(0.94f, m_game.Scene.Cube.faces[0].GetComponent<BoxCollider>().size.x, 3);
+			// The packet carries the device's own shard total: the bonus, its only earnings.
+			m_game.Run("", () => m_game.Server.Packets.Contains("WLB1 layer 96 bonus 50 shards 50"), "the layer bonus at the server");
+		}
+
+		// The last layer emptied by the others while the player looks on, zoomed in: the game ends in a whiteout.
+		void GameOver()
+		{
+			m_game.Server.SetMeta("last_layer", 1);
+			ZoomIn();
+			for (int f = 0; f < 6; f++)
+				m_game.Server.Clear(f, 0, 0, 96, 96);
+			m_game.Run("", () => m_game.Scene.Game.GameOverProcessed, "the game to end");
+		}
+
+		[Fact]
+		public void WhenTheLastLayerIsEmptiedTheGameEndsAndTheCubeIsGone()
+		{
+			GameOver();
+			Assert.Equal(96, CubeDataManager.size);
+			Assert.All(m_game.Scene.Cube.faces, f => Assert.False(f.renderer.enabled));
+			Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
+			Assert.False(m_game.Scene.Cube.cubeTextManager.SurfaceTextEnabled);
+		}
+
+		[Fact]
+		public void ATapAfterTheGameIsOverIsIgnored()
+		{
+			GameOver();
+			int packets = m_game.Server.Packets.Length;
+			m_game.Run("tap 360 640;wait 60", () => true, "the tap");
+			Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
+			Assert.Equal(LodState.Lod4, m_game.Scene.Game.lodState);
+			Assert.Equal(packets, m_game.Server.Packets.Length);
+		}
+
+		[Fact]
+		public void TheDebugMenuOpensAndItsButtonsClearTheFaceCloseAndGrantTheGiantBonus()
+		{
+			m_game.LaunchToPlayable();
+			DebugManager debug = m_game.Scene.Game.debugManager;
+			IFace face = m_game.CubeData.GetFace(m_game.Scene.View.iFaceIndex);
+			// The debug icon (bottom left, third of the menu's items) shows the debug panel's buttons.
+			HUDToggleElement icon = ((List<HUDToggleElement>)typeof(HUDScript).GetField("menuItemButtons", BindingFlags.NonPublic | BindingFlags.Instance)
+				.GetValue(HUDScript.me))[2];
+			m_game.Run(GameSession.TapOn(HUDScript.menuButton), () => HUDScript.menuIsOn && icon.m_TransitionPhase == HUDElementSuper.TransitionPhase.None,
+				"the menu");
+			m_game.Run(GameSession.TapOn(icon), () => DebugManager.bShowDebugDisplay, "the debug panel");
+
+			m_game.Run("press Options", () => debug.open, "the options window");
+			Assert.Equal(0, m_game.Scene.Camera.cullingMask);
+			m_game.Run("press Clear Current Face", () => !face.CubletExists(40, 40), "the face cleared");
+			Assert.All(Enumerable.Range(0, 96 * 96), i => Assert.False(face.CubletExists(i % 96, i / 96)));
+			m_game.Run("press Close", () => !debug.open, "the window closed");
+			Assert.Equal(~0, m_game.Scene.Camera.cullingMask);
+
+			long shards = m_game.CubeData.NetShards;
+			m_game.Run("press Giant Bonus", () => m_game.CubeData.NetShards == shards + 8000000000L, "four giant bonuses");
+			m_game.Run("", () => m_game.Server.Packets.Count(p => p.StartsWith("WLB1 layer 4096 bonus 2000000000")) == 4,
+				"the bonuses at the server");
+		}
+	}
+}

@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using CubeData;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+	// The HUD menu and counters, notifications, the shop and info pages, sign-in and sound, as a player drives them.
+	[Collection("Engine")]
+	public sealed class MenuShopTests : IDisposable
+	{
+		readonly GameSession m_game = new GameSession();
+
+		public void Dispose()
+		{
+			m_game.Dispose();
+		}
+
+		static List<HUDToggleElement> MenuItems
+		{
+			get { return (List<HUDToggleElement>)typeof(HUDScript).GetField("menuItemButtons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HUDScript.me); }
+		}
+
+		// The banner showing and those waiting.
+		List<string> Notifications()
+		{
+			HUDNotificationManager n = m_game.Scene.Game.notificationManager;
+			Func<string, object> f = name => typeof(HUDNotificationManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(n);
+			List<string> all = new List<string>((Queue<string>)f("queue"));
+			if ((bool)f("showing"))
+				all.Insert(0, (string)f("currentText"));
+			return all;
+		}
+
+		static bool Settled(HUDElementSuper e)
+		{
+			return e.m_TransitionPhase == HUDElementSuper.TransitionPhase.None;
+		}
+
+		// The newest web view of that kind, as the stand-in shows it.
+		int View(string kind)
+		{
+			return int.Parse(Regex.Matches(m_game.Log.ToString(), "\\[web (\\d+)\\] " + kind + ":").Last().Groups[1].Value);
+		}
+
+		void OpenMenu()
+		{
+			m_game.Run("", () => m_game.CubeData.IsShopAvailable(), "the shop asset");
+			m_game.Run("", () => !TappingStateManager.Me.IsGuiDisabled, "the menu button to take taps");
+			m_game.Run(GameSession.TapOn(HUDScript.menuButton), () => HUDScript.menuIsOn && MenuItems.All(Settled) && Settled(HUDScript.menuButton), "the menu");
+		}
+
+		void OpenShop()
+		{
+			m_game.LaunchToPlayable();
+			OpenMenu();
+			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop");
+		}
+
+		[Fact]
+		public void ServerMessagesAndAWitnessedLayerChangeShowAsNotifications()
+		{
+			m_game.Server.SetMeta("witness_layer_change_bonus_value", 50);
+			m_game.LaunchToPlayable();
+			m_game.Server.SetMeta("message", "Hello players");
+			for (int f = 0; f < 6; f++)
+				m_game.Server.Clear(f, 0, 0, 96, 96);
+			m_game.Run("", () => Notifications().Contains("Hello players") && Notifications().Contains("A layer has been cleared! You receive 50 shards."), "the notifications");
+		}
+
+		[Fact]
+		public void AServerMessageAtRegistrationAsksForAnUpdateAndOpensItsPage()
+		{
+			m_game.Server.UpdateMessage = "Please update the game";
+			m_game.Server.UpdateUrl = "https://example.com/update";
+			m_game.Launch();
+			m_game.Run("", () => m_game.Log.ToString().Contains("[dialog] Server message: Please update the game [ok]"), "the message");
+			m_game.Run("answer yes;wait 1", () => true, "the answer");
+			Assert.Contains("[browser] https://example.com/update", m_game.Log.ToString());
+		}
+
+		[Fact]
+		public void ChisellingCountsTheChainAndTheMenuOpenedOverTheCubeShowsTheShardTotalTillACubeTap()
+		{
+			m_game.LaunchToPlayable();
+			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
+			m_game.Run("tap 360 640;tap 560 640;tap 160 640", () => ChainingManager.Me.shardsThisChain == 3, "a chain of three");
+			m_game.Run("wait 2", () => true, "the counters");
+			Assert.Equal(3, HUDScript.curShardsCount.Get());
+			Assert.Equal(3, HUDScript.maxShardsCount.Get());
+			OpenMenu();
+			Assert.True(m_game.CubeData.NetShards >= 103);
+			Assert.Equal(m_game.CubeData.NetShards, HUDScript.shardCount.Get());
+			m_game.Run("tap 360 640", () => !HUDScript.menuIsOn && MenuItems.All(Settled), "the menu to close");
+		}
+
+		[Fact]
+		public void ShopAndInfoButtonsOpenTheirPagesAndClosingReturnsToTheCube()
+		{
+			OpenShop();
+			Assert.Matches("\\[web \\d+\\] shop: file://.*/local_shop_data/shop.html", m_game.Log.ToString());
+			Assert.Contains("js: setUpShop(100,", m_game.Log.ToString());
+			int view = View("shop");
+			m_game.Run("close " + view, () => !m_game.Scene.Game.WebViewActive && GameManager.WhiteoutAlpha() == 0f, "the cube again");
+			m_game.Run(GameSession.TapOn(MenuItems[1]), () => m_game.Scene.Game.WebViewActive, "the info page");
+			Assert.Matches("\\[web \\d+\\] shop: file://.*/local_shop_data/info.html", m_game.Log.ToString());
+			m_game.Run("close " + View("shop"), () => !m_game.Scene.Game.WebViewActive, "the cube again");
+			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop again");
+			Assert.Equal(view + 2, View("shop"));
+		}
+
+		[Fact]
+		public void BuyingWithShardsSpendsThemAndTellsTheServer()
+		{
+			OpenShop();
+			m_game.Run("send GameManager BoughtSomething 1", () => m_game.CubeData.NetShards == 95, "the spend");
+			Assert.Contains("setUpShop(95, {\"1\":\"3\"}", m_game.Log.ToString());
+			m_game.Run("", () => m_game.Server.Packets.Contains("BPO1 option 1 instance 1 shards -5"), "the purchase at the server");
+		}
+
+		[Fact]
+		public void GoToFromTheShopClosesItAndMovesTheCameraToThatCubelet()
+		{
+			OpenShop();
+			int face = 2, x = 40, y = 50;
+			m_game.Run("send GameManager GoTo " + ((face * 4096 + y) * 4096 + x), () => m_game.Scene.View.iFaceIndex == face && m_game.Scene.Game.lodState == LodState.Lod0 && m_game.Scene.Game.CanProcessInput(), "the move");
+			Assert.False(m_game.Scene.Game.WebViewActive);
+			Ray ray = m_game.Scene.Camera.ScreenPointToRay(new Vector2(360, 640));
+			RaycastHit hit;
+			Assert.True(m_game.Scene.View.CurrentFaceCollider.Raycast(ray, out hit, 200f));
+			Vector3 local = m_game.Scene.View.CurrentFaceTransform.worldToLocalMatrix * hit.point;
+			int col = GridHelper.GetCol(96, local.x), row = GridHelper.GetRow(96, local.y);
+			Assert.InRange(col, x - 1, x + 1);
+			Assert.InRange(row, y - 1, y + 1);
+			// There the player chisels on.
+			m_game.Run("tap 360 640", () => !m_game.CubeData.GetFace(face).CubletExists(col, row), "the cubelet to go");
+		}
+
+		[Fact]
+		public void BuyingWithTooFewShardsSpendsNothing()
+		{
+			m_game.Server.StartShards = 3;
+			OpenShop();
+			Assert.Equal(3, m_game.CubeData.NetShards);
+			m_game.Run("send GameManager BoughtSomething 1", () => true, "the purchase");
+			int polls = Regex.Matches(m_game.Log.ToString(), "get_device_meta").Count;
+			m_game.Run("", () => Regex.Matches(m_game.Log.ToString(), "get_device_meta").Count > polls, "the next poll");
+			Assert.Equal(3, m_game.CubeData.NetShards);
+			Assert.Equal("{}", m_game.CubeData.Player.GetInventoryString());
+			Assert.DoesNotContain(m_game.Server.Packets, p => p.StartsWith("BPO1"));
+		}
+
+		[Fact]
+		public void FacebookSignInFromTheMenuThenLogOutBackToAGuest()
+		{
+			m_game.LaunchToPlayable();
+			OpenMenu();
+			m_game.Run(GameSession.TapOn(HUDScript.facebookLogin), () => m_game.Log.ToString().Contains("[sign-in] login"), "the sign-in");
+			m_game.Run("login tok123", () => m_game.CubeData.RegisteredPlayer() && !m_game.Scene.Game.IgnoreInput, "the Facebook player");
+			Assert.Contains("client_registration: user 2 facebook tok123", m_game.Log.ToString());
+			Assert.False(m_game.CubeData.Facebook.IsLoggedInAsGuest);
+			m_game.Run("wait 1", () => true, "the menu");
+			Assert.True(HUDScript.facebookLogin.Offset.x < 0f);
+
+			m_game.Run(GameSession.TapOn(MenuItems[3]), () => m_game.Log.ToString().Contains("[dialog] Log out:"), "the log-out question");
+			m_game.Run("answer yes", () => m_game.Log.ToString().Contains("client_registration: user 3 guest") && m_game.CubeData.RegisteredPlayer(), "a guest again");
+			Assert.True(m_game.CubeData.Facebook.IsLoggedInAsGuest);
+			Assert.False(FacebookUnityPlugin.FacebookPluginIsSessionValid());
+		}
+
+		[Fact]
+		public void InviteFriendsAsksToSignInThenSendsTheInvitation()
+		{
+			OpenShop();
+			m_game.Run("send GameManager GoToInviteFriends", () => m_game.Log.ToString().Contains("[sign-in] login"), "the sign-in");
+			m_game.Run("login tok123", () => m_game.Log.ToString().Contains("[sign-in] invite: "), "the invitation");
+		}
+
+		[Fact]
+		public void ShopPageMutesAndUnmutesSoundAndMusic()
+		{
+			m_game.LaunchToPlayable();
+			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
+			m_game.Run("tap 360 640", () => ChainingManager.Me.shardsThisChain == 1, "a chisel");
+			OpenMenu();
+			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop");
+			m_game.Run("send GameManager MuteSound 0;send GameManager MuteMusic 0", () => AudioManager.me.MusicMuted, "the mute");
+			Assert.Equal(1, PlayerPrefs.GetInt("IS_ALL_MUTED"));
+			Assert.Equal(1, PlayerPrefs.GetInt("IS_MUSIC_MUTED"));
+			Assert.NotEmpty(AudioManager.me.AudioSources.Items);
+			Assert.All(AudioManager.me.AudioSources.Items, a => Assert.True(a.mute));
+			m_game.Run("send GameManager MuteButtonPressed;send GameManager MuteMusicButtonPressed", () => !AudioManager.me.MusicMuted, "the sound back");
+			Assert.Equal(0, PlayerPrefs.GetInt("IS_ALL_MUTED"));
+			Assert.Equal(0, PlayerPrefs.GetInt("IS_MUSIC_MUTED"));
+			Assert.All(AudioManager.me.AudioSources.Items, a => Assert.False(a.mute));
+		}
+	}
+}

@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using CubeData;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+	// Moving about the cube (spin, pan, pinch, the LOD switch), turning the phone and the Back key, as a player does them.
+	[Collection("Engine")]
+	public sealed class NavigationTests : IDisposable
+	{
+		readonly GameSession m_game = new GameSession();
+
+		public void Dispose()
+		{
+			m_game.Dispose();
+		}
+
+		Scene S
+		{
+			get { return m_game.Scene; }
+		}
+
+		// The point of the current face under a screen position, in cubelets from the face centre (x is NaN off the face).
+		Vector3 Under(float x, float y)
+		{
+			RaycastHit hit;
+			if (!S.View.CurrentFaceCollider.Raycast(S.Camera.ScreenPointToRay(new Vector2(x, y)), out hit, 200f))
+				return new Vector3(float.NaN, 0f, 0f);
+			return (Vector3)(S.View.CurrentFaceTransform.worldToLocalMatrix * hit.point) * CubeDataManager.size;
+		}
+
+		bool Visible(string name)
+		{
+			return GameObject.Find(name).GetComponent<MeshRenderer>().enabled;
+		}
+
+		void ZoomIn()
+		{
+			m_game.Run("tap 360 640", () => S.Game.lodState == LodState.Lod0 && S.View.DistanceFromCube < 0.11f, "the zoom to the face");
+		}
+
+		// Further drags take the camera to the face's edge and no further.
+		void PanToTheRightEdge()
+		{
+			for (float x = float.NaN; x != S.Camera.transform.position.x; )
+			{
+				x = S.Camera.transform.position.x;
+				m_game.Run("drag 700 640 20 640;wait 2", () => true, "the drag");
+			}
+		}
+
+		[Fact]
+		public void DraggingFromAfarSpinsTheCubeTheWayTheFingerGoes()
+		{
+			m_game.LaunchToPlayable();
+			Func<float> front = () => S.Camera.WorldToScreenPoint(S.Cube.faces[(int)Face.Forward].transform.position).x;
+			float before = front();
+			m_game.Run("wait 10", () => true, "the idle spin");
+			Assert.True(front() < before, "idle, the cube turns its front face to the left");
+			m_game.Run("drag 160 640 560 640", () => front() > 380f, "the front face to turn to the right", 150);
+		}
+
+		[Fact]
+		public void DraggingCloseUpPansOverTheFaceAndStopsAtItsEdge()
+		{
+			m_game.LaunchToPlayable();
+			ZoomIn();
+			// The face follows the finger.
+			Vector3 start = Under(560, 640);
+			m_game.Run("drag 560 640 160 640", () => true, "the drag");
+			Assert.InRange(Under(160, 640).x, start.x - 0.3f, start.x + 0.3f);
+			PanToTheRightEdge();
+			Assert.Equal(LodState.Lod0, S.Game.lodState);
+			Assert.False(float.IsNaN(Under(360, 640).x));
+			Assert.True(float.IsNaN(Under(720, 640).x));
+			Assert.InRange(Under(0, 640).x, -48f, -40f);
+		}
+
+		[Fact]
+		public void ATapBesideTheFaceClearsNothing()
+		{
+			m_game.LaunchToPlayable();
+			ZoomIn();
+			Func<int> sent = () => m_game.Server.Packets.Where(p => p.StartsWith("REV8 taps ")).Sum(p => int.Parse(p.Split(' ')[2]));
+			m_game.Run("tap 360 640", () => sent() == 1, "the first tap at the server");
+			PanToTheRightEdge();
+			long shards = m_game.CubeData.NetShards;
+			int f = S.View.iFaceIndex;
+			Vector3 u = Under(360, 640);
+			int col = GridHelper.GetCol(96, u.x / 96f), row = GridHelper.GetRow(96, u.y / 96f);
+			Assert.True(m_game.CubeData.GetFace(f).CubletExists(col, row));
+
+			Assert.True(float.IsNaN(Under(680, 640).x));
+			m_game.Run("tap 680 640;wait 5", () => true, "the tap beside the face");
+			Assert.Equal(shards, m_game.CubeData.NetShards);
+
+			// Then a tap on the face: once it is at the server, the server has had the two taps on the face and nothing else.
+			m_game.Run("tap 360 640", () => !m_game.Server.Cubelet(f, col, row), "the tap at the server");
+			Assert.Equal(2, sent());
+			Assert.False(m_game.CubeData.GetFace(f).CubletExists(col, row));
+		}
+
+		[Fact]
+		public void ATapBesideTheCubeFromAfarZoomsToTheNearestFaceCentre()
+		{
+			m_game.LaunchToPlayable();
+			RaycastHit hit;
+			Ray ray = S.Camera.ScreenPointToRay(new Vector2(100, 300));
+			Assert.DoesNotContain(S.Cube.faces, face => face.bounds.Raycast(ray, out hit, 200f));
+			long shards = m_game.CubeData.NetShards;
+			m_game.Run("tap 100 300", () => S.Game.lodState == LodState.Lod0 && S.View.DistanceFromCube < 0.11f, "the zoom to a face");
+			Vector3 centre = Under(360, 640);
+			Assert.InRange(centre.x, -1f, 1f);
+			Assert.InRange(centre.y, -1f, 1f);
+			Assert.Equal(shards, m_game.CubeData.NetShards);
+		}
+
+		[Fact]
+		public void PinchingZoomsInAndOutAndTheZoomRunsOnTheSameWay()
+		{
+			m_game.LaunchToPlayable();
+			float far = S.View.DistanceFromCube;
+			// Fingers five times as far apart: a fifth of the distance; let go, the camera glides on a little closer.
+			m_game.Run("pinch 360 640 100 500", () => true, "the pinch");
+			float near = S.View.DistanceFromCube;
+			Assert.InRange(near, far / 6f, far / 4f);
+			m_game.Run("wait 30", () => true, "the glide");
+			Assert.InRange(S.View.DistanceFromCube, far / 8f, near - 0.2f);
+			near = S.View.DistanceFromCube;
+			m_game.Run("pinch 360 640 400 200", () => true, "the pinch out");
+			float back = S.View.DistanceFromCube;
+			Assert.InRange(back, near * 1.5f, near * 2.5f);
+			m_game.Run("wait 30", () => true, "the glide");
+			Assert.True(S.View.DistanceFromCube > back);
+		}
+
+		[Fact]
+		public void TheLevelOfDetailFollowsTheCameraDistance()
+		{
+			m_game.LaunchToPlayable();
+			// From afar neither the close-up texture nor the cubelets show.
+			Assert.Equal(LodState.Lod4, S.Game.lodState);
+			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
+			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
+			Assert.Equal(LodState.Lod1, S.Game.lodState);
+			Assert.True(Visible("ScrollTexture") && !Visible("CubletMeshManager"));
+			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
+			Assert.Equal(LodState.Lod0, S.Game.lodState);
+			Assert.True(Visible("ScrollTexture") && Visible("CubletMeshManager"));
+			m_game.Run("pinch 360 640 500 100;wait 30;pinch 360 640 500 100;wait 30;pinch 360 640 500 100;wait 30", () => true, "the pinch out");
+			Assert.Equal(LodState.Lod4, S.Game.lodState);
+			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
+		}
+
+		[Fact]
+		public void TurningThePhoneTurnsTheHud()
+		{
+			m_game.LaunchToPlayable();
+			Func<float> menuX = () => float.Parse(GameSession.TapOn(HUDScript.menuButton).Split(' ')[1], CultureInfo.InvariantCulture);
+			Assert.Equal(0, HUDManager.canvasOrientation);
+			Assert.True(menuX() > 360f);
+			// Landscape, home button on the right: the menu button goes to the screen's bottom left and still works.
+			m_game.Run("tilt -1 0 0;wait 30", () => HUDManager.canvasOrientation == 90, "the HUD to turn");
+			Assert.Equal(new[] { 1280, 720 }, new[] { HUDManager.canvasWidth, HUDManager.canvasHeight });
+			m_game.Run(GameSession.TapOn(HUDScript.menuButton), () => HUDScript.menuIsOn, "the menu");
+			Assert.True(menuX() < 360f);
+			// Laid flat the phone keeps the HUD as it was; upright again, the HUD turns back.
+			m_game.Run("tilt 0 0 -1;wait 45", () => true, "the phone laid flat");
+			Assert.Equal(90, HUDManager.canvasOrientation);
+			m_game.Run("tilt 0 -1 0", () => HUDManager.canvasOrientation == 0, "the HUD to turn back");
+		}
+
+		[Fact]
+		public void BackClosesTheShopThenAsksToQuit()
+		{
+			m_game.LaunchToPlayable();
+			m_game.Run("", () => m_game.CubeData.IsShopAvailable(), "the shop asset");
+			m_game.Run(GameSession.TapOn(HUDScript.menuButton) + ";wait 30", () => HUDScript.menuIsOn, "the menu");
+			List<HUDToggleElement> items = (List<HUDToggleElement>)typeof(HUDScript).GetField("menuItemButtons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HUDScript.me);
+			m_game.Run(GameSession.TapOn(items[0]), () => S.Game.WebViewActive, "the shop");
+
+			m_game.Run("back", () => !S.Game.WebViewActive, "the shop to close");
+			Assert.Matches("\\[web \\d+\\] closed", m_game.Log.ToString());
+			Assert.DoesNotContain("[app]", m_game.Log.ToString());
+			Assert.Equal(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
+
+			// With nothing on top, Back ends the session (saved for the next start) and asks the phone to quit.
+			m_game.Run("back", () => m_game.Log.ToString().Contains("[app] restart or quit requested"), "the quit");
+			Assert.NotEqual(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
+		}
+	}
+}
