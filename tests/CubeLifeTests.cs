@@ -158,7 +158,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TheDebugMenuOpensAndItsButtonsClearTheFaceCloseAndGrantTheGiantBonus()
+		public void TheDebugMenuOpensAndItsButtonsClearTheFaceMoveCloseAndGrantTheGiantBonus()
 		{
 			m_game.LaunchToPlayable();
 			DebugManager debug = m_game.Scene.Game.debugManager;
@@ -174,8 +174,11 @@ namespace Tests
 			Assert.Equal(0, m_game.Scene.Camera.cullingMask);
 			m_game.Run("press Clear Current Face", () => !face.CubletExists(40, 40), "the face cleared");
 			Assert.All(Enumerable.Range(0, 96 * 96), i => Assert.False(face.CubletExists(i % 96, i / 96)));
-			m_game.Run("press Close", () => !debug.open, "the window closed");
+			m_game.Run("type LOCATION 2,40,50;press Move To location ['face','x','y']", () => !debug.open, "the window closed by the move");
 			Assert.Equal(~0, m_game.Scene.Camera.cullingMask);
+			m_game.Run("", () => m_game.Scene.View.iFaceIndex == 2 && m_game.Scene.Game.CanProcessInput(), "the move to face 2");
+			m_game.Run("press Options", () => debug.open, "the options window again");
+			m_game.Run("press Close", () => !debug.open, "the window closed");
 
 			long shards = m_game.CubeData.NetShards;
 			m_game.Run("press Giant Bonus", () => m_game.CubeData.NetShards == shards + 8000000000L, "four giant bonuses");

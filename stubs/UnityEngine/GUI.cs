@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): GUI and GUILayout draw nothing and hand back their inputs; a Button is pressed when the host presses its label.
+// Stand-in for the Unity engine (UnityEngine): GUI and GUILayout draw nothing and hand back their inputs; a Button is pressed when the host presses its label, a TextField takes what the host types into it.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -23,6 +23,7 @@ namespace UnityEngine
 	public class GUILayout
 	{
 		internal static readonly HashSet<string> s_Pressed = new HashSet<string>();
+		internal static readonly Dictionary<string, string> s_Typed = new Dictionary<string, string>();
 
 		public static bool Button(string text, params GUILayoutOption[] options) { return s_Pressed.Contains(Key(text)); }
 
@@ -30,7 +31,7 @@ namespace UnityEngine
 		internal static string Key(string label) { return string.Concat(label.Where(c => !char.IsWhiteSpace(c))); }
 
 		public static void Label(string text, params GUILayoutOption[] options) { }
-		public static string TextField(string text, params GUILayoutOption[] options) { return text; }
+		public static string TextField(string text, params GUILayoutOption[] options) { string typed; return s_Typed.TryGetValue(Key(text), out typed) ? typed : text; }
 		public static string TextArea(string text, params GUILayoutOption[] options) { return text; }
 		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return value; }
 		public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) { return value; }

@@ -96,6 +96,7 @@ namespace UnityEngine
 			s_KeysDown.Clear();
 			s_Axes.Clear();
 			GUILayout.s_Pressed.Clear();
+			GUILayout.s_Typed.Clear();
 		}
 
 		internal static void Reset()
