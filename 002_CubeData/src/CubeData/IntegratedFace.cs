@@ -59,7 +59,7 @@ namespace CubeData
             {
                 return;
             }
-            m_raw.Clear(p);
+            m_raw.ClearRect(p.X, p.Y, p.X + 1, p.Y + 1);
             m_lod2.Update(m_raw, p.X, p.Y);
             m_lod4.Update(m_raw, p.X, p.Y);
         }

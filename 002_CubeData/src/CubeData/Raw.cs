@@ -47,14 +47,6 @@ namespace CubeData
             return (m_data[p.Y * m_stride + (p.X >> 3)] & (1 << (p.X & 7))) != 0;
         }
 
-        internal void Clear(Point p)
-        {
-            if (p.X >= 0 && p.Y >= 0 && p.X < m_dimen && p.Y < m_dimen)
-            {
-                m_data[p.Y * m_stride + (p.X >> 3)] &= (byte)~(1 << (p.X & 7));
-            }
-        }
-
         /// <summary>
         /// Clears the cubelets of [x0,x1) x [y0,y1) that lie on the face.
         /// </summary>
