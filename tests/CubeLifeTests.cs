@@ -107,14 +107,22 @@ namespace Tests
 			Assert.All(WallTimers(), t => Assert.Equal(shown.Substring(0, 9) + (int.Parse(shown.Substring(9)) - 1).ToString("00"), t));
 		}
 
+		// The others' clears as the server's admin types them; a line it cannot read changes nothing.
+		void ClearTheLayer()
+		{
+			m_game.Server.Admin("clear 6 0 0 96 96");
+			Assert.Contains("? clear 6 0 0 96 96", m_game.Log.ToString());
+			for (int f = 0; f < 6; f++)
+				m_game.Server.Admin("clear " + f + " 0 0 96 96");
+		}
+
 		[Fact]
 		public void WhenTheOthersEmptyTheLayerTheCubeShrinksToTheNextAndTheWitnessEarnsTheLayerBonus()
 		{
-			m_game.Server.SetMeta("witness_layer_change_bonus_value", 50);
+			m_game.Server.Admin("meta witness_layer_change_bonus_value 50");
 			m_game.LaunchToPlayable();
 			long shards = m_game.CubeData.NetShards;
-			for (int f = 0; f < 6; f++)
-				m_game.Server.Clear(f, 0, 0, 96, 96);
+			ClearTheLayer();
 			Assert.Equal(94, m_game.Server.Dimen);
 
 			m_game.Run("", () => CubeDataManager.size == 94, "the next layer");
@@ -129,10 +137,9 @@ namespace Tests
 		// The last layer emptied by the others while the player looks on, zoomed in: the game ends in a whiteout.
 		void GameOver()
 		{
-			m_game.Server.SetMeta("last_layer", 1);
+			m_game.Server.Admin("meta last_layer 1");
 			ZoomIn();
-			for (int f = 0; f < 6; f++)
-				m_game.Server.Clear(f, 0, 0, 96, 96);
+			ClearTheLayer();
 			m_game.Run("", () => m_game.Scene.Game.GameOverProcessed, "the game to end");
 		}
 

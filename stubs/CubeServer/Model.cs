@@ -85,7 +85,7 @@ namespace CubeServer
                 m_meta[key] = value;
         }
 
-        // Test hook: a block of one face cleared by someone else; an emptied layer gives way to the next (dimen - 2).
+        // Test hook and admin line: a block of one face cleared by someone else; an emptied layer gives way to the next (dimen - 2).
         public void Clear(int face, int x0, int y0, int w, int h)
         {
             lock (m_lock)
@@ -99,6 +99,29 @@ namespace CubeServer
                     Dimen -= 2;
                     m_faces = m_faces.Select(f => Enumerable.Repeat(true, Dimen * Dimen).ToArray()).ToArray();
                 }
+            }
+        }
+
+        // One admin line (the standalone server's standard input): clear <face> <x> <y> <w> <h> | meta <key> <value>.
+        public void Admin(string line)
+        {
+            string[] w = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            int[] n = w.Skip(1).Select(t => { int v; return int.TryParse(t, out v) ? v : -1; }).ToArray();
+            lock (m_lock)
+            {
+                if (w.Length == 6 && w[0] == "clear" && n.All(v => v >= 0) && n[0] < 6 && n[1] + n[3] <= Dimen && n[2] + n[4] <= Dimen)
+                {
+                    Clear(n[0], n[1], n[2], n[3], n[4]);
+                    Log.WriteLine("cleared face " + n[0] + " from " + n[1] + "," + n[2] + " " + n[3] + "x" + n[4] + "; cube at " + Dimen);
+                }
+                else if (w.Length >= 3 && w[0] == "meta")
+                {
+                    string value = line.Trim().Split((char[])null, 3, StringSplitOptions.RemoveEmptyEntries)[2];
+                    SetMeta(w[1], value);
+                    Log.WriteLine("meta " + w[1] + " = " + value);
+                }
+                else
+                    Log.WriteLine("? " + line.Trim() + " (clear <face 0-5> <x> <y> <w> <h> | meta <key> <value>)");
             }
         }
 

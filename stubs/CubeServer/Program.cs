@@ -1,5 +1,7 @@
 // Runs the game-server stand-in: dotnet run --project stubs/CubeServer -- [port, 0 = any free] [certificate path]
+// Stops on Ctrl+C or SIGTERM; takes admin lines on standard input (Server.Admin).
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace CubeServer
@@ -14,7 +16,17 @@ namespace CubeServer
             Console.WriteLine("https://127.0.0.1:" + port + " (certificate " + certPath + "; clients: SSL_CERT_FILE=" + certPath + ", CUBE_DATA_SERVER_DOMAIN=127.0.0.1:" + port + ")");
             ManualResetEventSlim stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-            stop.Wait();
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); }))
+            {
+                // Admin lines on standard input (Server.Admin).
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = Console.ReadLine()) != null)
+                        server.Admin(line);
+                }) { IsBackground = true }.Start();
+                stop.Wait();
+            }
             server.Stop();
         }
     }
