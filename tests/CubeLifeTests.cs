@@ -144,6 +144,24 @@ namespace Tests
 		}
 
 		[Fact]
+		public void WhenThePlayersTapTakesTheLayersLastCubeletTheCubeShrinksToTheNext()
+		{
+			ViewData view = ZoomIn();
+			int face = view.iFaceIndex;
+			(int x, int y) = m_game.Cell(360, 640);
+			// The others took all but the cubelet under the screen's centre.
+			for (int f = 0; f < 6; f++)
+				if (f != face)
+					m_game.Server.Clear(f, 0, 0, 96, 96);
+			m_game.Server.Clear(face, 0, 0, 96, y);
+			m_game.Server.Clear(face, 0, y + 1, 96, 95 - y);
+			m_game.Server.Clear(face, 0, y, x, 1);
+			m_game.Server.Clear(face, x + 1, y, 95 - x, 1);
+			Assert.Equal(96, m_game.Server.Dimen);
+			m_game.Run("tap 360 640", () => m_game.Server.Dimen == 94 && CubeDataManager.size == 94, "the next layer");
+		}
+
+		[Fact]
 		public void WhenTheLastLayerIsEmptiedTheGameEndsAndTheCubeIsGone()
 		{
 			GameOver();

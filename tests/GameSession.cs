@@ -84,6 +84,15 @@ namespace Tests
             return FormattableString.Invariant($"tap {c.x} {c.y}");
         }
 
+        // The cubelet under a screen point of the face in view.
+        public (int, int) Cell(float sx, float sy)
+        {
+            RaycastHit hit;
+            Xunit.Assert.True(Scene.View.CurrentFaceCollider.Raycast(Scene.Camera.ScreenPointToRay(new Vector2(sx, sy)), out hit, 200f));
+            Vector3 local = Scene.View.CurrentFaceTransform.worldToLocalMatrix * hit.point;
+            return (GridHelper.GetCol(CubeDataManager.size, local.x), GridHelper.GetRow(CubeDataManager.size, local.y));
+        }
+
         public void LaunchToPlayable()
         {
             Launch();

@@ -30,16 +30,6 @@ namespace Tests
             get { return m_game.Scene.View.cubeFace.iFace; }
         }
 
-        // The cubelet under a screen point of the face in view.
-        (int, int) Cell(float sx, float sy)
-        {
-            Scene s = m_game.Scene;
-            RaycastHit hit;
-            Assert.True(s.View.CurrentFaceCollider.Raycast(s.Camera.ScreenPointToRay(new Vector2(sx, sy)), out hit, 200f));
-            Vector3 local = s.View.CurrentFaceTransform.worldToLocalMatrix * hit.point;
-            return (GridHelper.GetCol(CubeDataManager.size, local.x), GridHelper.GetRow(CubeDataManager.size, local.y));
-        }
-
         HUDToolElement Button(int tool)
         {
             return HUDScript.toolElementHolder.ToolElements.First(e => e.MyTool.dataID == tool);
@@ -74,7 +64,7 @@ namespace Tests
             Choose(1);
             Assert.True(Button(1).IsOn);
             ZoomIn();
-            (int x, int y) = Cell(360, 640);
+            (int x, int y) = m_game.Cell(360, 640);
             long shards = m_game.CubeData.NetShards;
             m_game.Run("tap 360 640", () => !Face.CubletExists(x, y), "the tap");
             m_game.Run("wait 5", () => true, "the 3x3");
@@ -122,7 +112,7 @@ namespace Tests
             BuyAndOpenMenu(3);
             Choose(3);
             ZoomIn();
-            (int x, int y) = Cell(360, 640);
+            (int x, int y) = m_game.Cell(360, 640);
             m_game.Run("tap 360 640", () => Tools.PlacedToolAtLocation(x, y) != null, "the blast on the cube");
             Assert.True(Face.CubletExists(x, y));
             Assert.Equal(1, Button(3).MyTool.QuantityAvailable);
@@ -153,7 +143,7 @@ namespace Tests
             BuyAndOpenMenu(7);
             Choose(7);
             ZoomIn();
-            (int x, int y) = Cell(360, 640);
+            (int x, int y) = m_game.Cell(360, 640);
             long shards = m_game.CubeData.NetShards;
             m_game.Run("tilt 0 -1 0;tap 360 640", () => ClearedBeside(x, y, 1) >= 3, "the badger rolling one way");
             Assert.Equal(0, ClearedBeside(x, y, -1));
@@ -168,8 +158,8 @@ namespace Tests
             BuyAndOpenMenu(6);
             Choose(6);
             ZoomIn();
-            (int x, int y) = Cell(360, 640);
-            (int x2, int y2) = Cell(560, 640);
+            (int x, int y) = m_game.Cell(360, 640);
+            (int x2, int y2) = m_game.Cell(560, 640);
             m_game.Run("tap 360 640", () => Tools.PlacedToolAtLocation(x, y) != null, "paint on a tap");
             m_game.Run("drag 360 640 560 640", () => Tools.PlacedToolAtLocation(x2, y2) != null, "paint along a stroke");
             int painted = Tools.placeableToolPositions.Count;
@@ -193,7 +183,7 @@ namespace Tests
             for (float sy = 100; sy <= 1180; sy += 8)
                 for (float sx = 40; sx <= 680; sx += 8)
                 {
-                    (int x, int y) = Cell(sx, sy);
+                    (int x, int y) = m_game.Cell(sx, sy);
                     if (golden.Contains(x + y * 4096 + m_game.Scene.View.iFaceIndex * 4096 * 4096) && Face.CubletExists(x, y)
                         && !gm.hudManager.UIBlocksTap(new Vector2(sx, sy)) && !found.Any(f => f.Item2 == x && f.Item3 == y))
                         found.Add((FormattableString.Invariant($"tap {sx} {sy}"), x, y));

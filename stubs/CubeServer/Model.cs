@@ -85,7 +85,7 @@ namespace CubeServer
                 m_meta[key] = value;
         }
 
-        // Test hook and admin line: a block of one face cleared by someone else; an emptied layer gives way to the next (dimen - 2).
+        // Test hook and admin line: a block of one face cleared by someone else.
         public void Clear(int face, int x0, int y0, int w, int h)
         {
             lock (m_lock)
@@ -94,11 +94,17 @@ namespace CubeServer
                     for (int x = x0; x < x0 + w; x++)
                         m_faces[face][y * Dimen + x] = false;
                 m_revision++;
-                if (m_faces.All(f => !f.Contains(true)) && Convert.ToInt32(m_meta["last_layer"]) == 0)
-                {
-                    Dimen -= 2;
-                    m_faces = m_faces.Select(f => Enumerable.Repeat(true, Dimen * Dimen).ToArray()).ToArray();
-                }
+                NextLayerIfEmpty();
+            }
+        }
+
+        // An emptied layer gives way to the next (dimen - 2), unless it is the last.
+        void NextLayerIfEmpty()
+        {
+            if (m_faces.All(f => !f.Contains(true)) && Convert.ToInt32(m_meta["last_layer"]) == 0)
+            {
+                Dimen -= 2;
+                m_faces = m_faces.Select(f => Enumerable.Repeat(true, Dimen * Dimen).ToArray()).ToArray();
             }
         }
 
@@ -253,6 +259,7 @@ namespace CubeServer
                     }
                 at += len;
             }
+            NextLayerIfEmpty();
             return "REV8 taps " + taps + " face " + face + " shards " + u.ReportedShards;
         }
 
