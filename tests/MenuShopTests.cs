@@ -100,6 +100,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AChainLevelsUpAtTheServersTapsPerChain()
+		{
+			m_game.LaunchToPlayable();
+			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
+			// A chisel and a pause past the server's 1 s between taps end a chain; the next follows the server's settings.
+			m_game.Run("tap 360 640;wait 45", () => ChainingManager.Me.shardsThisChain == 0, "the chain's end");
+			// Five taps a chain: the fifth levels up and earns 2.
+			m_game.Run("tap 560 640;tap 160 640;tap 360 840;tap 360 440;tap 560 840;wait 2", () => true, "the chain");
+			Assert.Equal(2, ChainingManager.Me.CurrentLevel);
+			Assert.Equal(6, ChainingManager.Me.shardsThisChain);
+		}
+
+		[Fact]
 		public void ShopAndInfoButtonsOpenTheirPagesAndClosingReturnsToTheCube()
 		{
 			OpenShop();

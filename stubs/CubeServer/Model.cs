@@ -43,6 +43,9 @@ namespace CubeServer
             { "last_layer", 0 }, { "last_layer_int", 90 }, { "encoded_top_colour", "#336699" }, { "encoded_bottom_colour", "#CC9933" },
             { "text", "INSIDE" }, { "wall_text", "What is inside the cube?" }, { "shop_id", ShopAsset }, { "shop_spec_asset_id", ShopSpecAsset },
             { "end_time", DateTimeOffset.UtcNow.AddDays(3).ToUnixTimeSeconds() }, { "message", "Welcome to the cube" },
+            // The chain: taps to the first level-up, most seconds between taps, growth of the taps per level and of
+            // that growth, and the clear-screen bonus per shard.
+            { "initial_taps_per_chain", 5 }, { "max_tap_interval", 1 }, { "initial_tap_multiplier", 2 }, { "initial_v_multiplier", 1 }, { "clear_screen_bonus", 2 },
         };
 
         public Server(int dimen = 96)
