@@ -169,7 +169,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void FacebookSignInFromTheMenuThenLogOutBackToAGuest()
+		public void FacebookSignInFromTheMenuThenLogOutBackToAGuestAndInAgainBackToTheAccount()
 		{
 			m_game.LaunchToPlayable();
 			OpenMenu();
@@ -179,11 +179,23 @@ namespace Tests
 			Assert.False(m_game.CubeData.Facebook.IsLoggedInAsGuest);
 			m_game.Run("wait 1", () => true, "the menu");
 			Assert.True(HUDScript.facebookLogin.Offset.x < 0f);
+			// The Facebook player spends 5 of the account's shards.
+			m_game.Run("send GameManager BoughtSomething 1", () => m_game.Server.Packets.Contains("BPO1 option 1 instance 1 shards -5"), "the purchase at the server");
 
 			m_game.Run(GameSession.TapOn(MenuItems[3]), () => m_game.Log.ToString().Contains("[dialog] Log out:"), "the log-out question");
 			m_game.Run("answer yes", () => m_game.Log.ToString().Contains("client_registration: user 3 guest") && m_game.CubeData.RegisteredPlayer(), "a guest again");
 			Assert.True(m_game.CubeData.Facebook.IsLoggedInAsGuest);
 			Assert.False(FacebookUnityPlugin.FacebookPluginIsSessionValid());
+			m_game.Run("", () => m_game.CubeData.NetShards == 100 && m_game.CubeData.Player.GetInventoryString() == "{}", "a new player's shards");
+
+			// Signed in again, the player has the account back: its shards and its purchase.
+			m_game.Run("", () => !TappingStateManager.Me.IsGuiDisabled, "the menu button to take taps");
+			m_game.Run(GameSession.TapOn(HUDScript.menuButton), () => !HUDScript.menuIsOn && MenuItems.All(Settled) && Settled(HUDScript.menuButton), "the menu to close");
+			OpenMenu();
+			m_game.Run(GameSession.TapOn(HUDScript.facebookLogin), () => Regex.Matches(m_game.Log.ToString(), "\\[sign-in\\] login").Count == 2, "the sign-in again");
+			m_game.Run("login tok123", () => m_game.CubeData.RegisteredPlayer() && m_game.CubeData.NetShards == 95, "the account's shards");
+			Assert.Contains("client_registration: user 4 facebook tok123, account of user 2", m_game.Log.ToString());
+			Assert.Equal("{\"1\":\"3\"}", m_game.CubeData.Player.GetInventoryString());
 		}
 
 		[Fact]

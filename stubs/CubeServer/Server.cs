@@ -198,6 +198,18 @@ namespace CubeServer
                         // A Facebook token signs the player in as that Facebook user.
                         u.FacebookId = f["fbtoken"] == "guest" ? null : "fb" + f["fbtoken"];
                         note = "user " + u.Id + (u.FacebookId == null ? " guest" : " facebook " + f["fbtoken"]);
+                        // A Facebook user seen before gets that account back (its net shards, last upload and purchase), as on a
+                        // new phone. Uploads carry the phone's own shard count, for every user on it: this registration starts
+                        // from the highest count the phone has reported (es raises the phone's count to it).
+                        User earlier = m_users.Values.LastOrDefault(x => x != u && x.FacebookId != null && x.FacebookId == u.FacebookId);
+                        if (earlier != null)
+                        {
+                            u.ReportedShards = Math.Max(0, m_users.Values.Where(x => x != u && x.DeviceId == u.DeviceId).Select(x => x.ReportedShards).DefaultIfEmpty().Max());
+                            u.BaseShards = earlier.BaseShards + earlier.ReportedShards - u.ReportedShards;
+                            u.LastSequence = earlier.LastSequence;
+                            u.LastPurchaseInstance = earlier.LastPurchaseInstance;
+                            note += ", account of user " + earlier.Id;
+                        }
                         return new Dictionary<string, object>();
                     }
                 case "test":
