@@ -195,6 +195,7 @@ namespace Host
 			gm.fakePlayer = fake;
 			gm.sparklePrefab = SparklePrefab();
 			gm.surfaceTextPrefab = SurfaceTextPrefab();
+			EngineHost.RegisterResource("WallTextSysFont", WallTextPrefab());
 			gm.CameraOriginPos = CameraOrigin;
 			// With the scripts' defaults a zoom takes minutes and never ends; these reach the face in about a second.
 			gm.autoZoomSpeed = 40f;
@@ -268,6 +269,23 @@ namespace Host
 			text.transform.parent = go.transform;
 			text.AddComponent<MeshRenderer>();
 			text.AddComponent<SysFontText>();
+			return go;
+		}
+
+		// A message on the walls after game over (WallTwitterManager): its text and bird in one holder.
+		static GameObject WallTextPrefab()
+		{
+			GameObject go = Prefab("WallTextSysFont", typeof(TwitterMeshObject));
+			TwitterMeshObject message = go.GetComponent<TwitterMeshObject>();
+			message.twitterMsgAndBirdHolder = new GameObject("MsgAndBird").transform;
+			message.twitterMsgAndBirdHolder.parent = go.transform;
+			GameObject text = new GameObject("Text");
+			text.transform.parent = message.twitterMsgAndBirdHolder;
+			text.AddComponent<MeshRenderer>();
+			text.AddComponent<SysFontText>();
+			message.twitterBird = new GameObject("Bird").transform;
+			message.twitterBird.parent = message.twitterMsgAndBirdHolder;
+			message.twitterBird.gameObject.AddComponent<MeshRenderer>();
 			return go;
 		}
 	}

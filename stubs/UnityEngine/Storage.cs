@@ -152,7 +152,6 @@ namespace UnityEngine
 				return t;
 			}
 			if (path == "MAT_surfaceText") return new Material(Shader.Find("Custom/SurfaceTextMiddle")) { m_Name = name };
-			if (path == "WallTextSysFont") return EngineHost.MakePrefab(new GameObject(name));
 			Debug.LogWarning("Resources.Load: nothing at " + path);
 			return null;
 		}
