@@ -27,7 +27,9 @@ namespace Host
 			{
 				server = new CubeServer.Server();
 				server.Log = new ServerLog();
-				domain = "127.0.0.1:" + server.Start(0, cert);
+				domain = "127.0.0.1:" + server.Start(0, cert, 0);
+				// The message search the game polls after game over is the server's (HttpClient reads this at its first request).
+				Environment.SetEnvironmentVariable("HTTP_PROXY", "http://127.0.0.1:" + server.SearchPort);
 				if (args.Length < 2 && Directory.Exists(data))
 					Directory.Delete(data, true);
 			}

@@ -183,6 +183,30 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AfterTheGameTheMessagesTaggedForTheCubeShowOnTheWalls()
+		{
+			List<string> exceptions = new List<string>();
+			Action<string, string> log = EngineHost.LogHandler;
+			EngineHost.LogHandler = (kind, text) => { if (kind == "Exception") exceptions.Add(text); };
+			try
+			{
+				m_game.Server.Admin("message ann Ann What is inside? #whatsinsidethecube");
+				m_game.Server.Admin("message bob Bob Nothing but more cube #WhatsInsideTheCube");
+				m_game.Server.Admin("message cid Cid Another game");
+				GameOver();
+				Func<string[]> shown = () => m_game.Scene.Cube.GetComponentsInChildren<TwitterMeshObject>().Select(t => t.sysFontText.Text).ToArray();
+				m_game.Run("", () => shown().Contains("Ann\n@ann\nWhat is inside? #whatsinsidethecube")
+					&& shown().Contains("Bob\n@bob\nNothing but more cube #WhatsInsideTheCube"), "the messages on the walls");
+				Assert.DoesNotContain(shown(), t => t != null && t.Contains("Another game"));
+			}
+			finally
+			{
+				EngineHost.LogHandler = log;
+			}
+			Assert.Empty(exceptions);
+		}
+
+		[Fact]
 		public void TheDebugMenuOpensAndItsButtonsClearTheFaceMoveCloseAndGrantTheGiantBonus()
 		{
 			m_game.LaunchToPlayable();

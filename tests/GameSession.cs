@@ -28,7 +28,9 @@ namespace Tests
             // The server writes its certificate where SSL_CERT_FILE points (cube.runsettings).
             Server.Log = TextWriter.Synchronized(Log);
             UIBinding.Output = Log;
-            Port = Server.Start(0, Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? Server.DefaultCertPath);
+            // The message search listens where HTTP_PROXY (cube.runsettings) points the client.
+            Port = Server.Start(0, Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? Server.DefaultCertPath,
+                new Uri(Environment.GetEnvironmentVariable("HTTP_PROXY") ?? "http://127.0.0.1:0").Port);
         }
 
         public void Dispose()

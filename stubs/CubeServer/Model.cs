@@ -111,7 +111,8 @@ namespace CubeServer
             }
         }
 
-        // One admin line (the standalone server's standard input): clear <face> <x> <y> <w> <h> | meta <key> <value>.
+        // One admin line (the standalone server's standard input): clear <face> <x> <y> <w> <h> | meta <key> <value> |
+        // message <user> <name> <text> (a message for the search).
         public void Admin(string line)
         {
             string[] w = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
@@ -129,8 +130,13 @@ namespace CubeServer
                     SetMeta(w[1], value);
                     Log.WriteLine("meta " + w[1] + " = " + value);
                 }
+                else if (w.Length >= 4 && w[0] == "message")
+                {
+                    Post(w[1], w[2], line.Trim().Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries)[3]);
+                    Log.WriteLine("message " + m_messages.Count + " from @" + w[1]);
+                }
                 else
-                    Log.WriteLine("? " + line.Trim() + " (clear <face 0-5> <x> <y> <w> <h> | meta <key> <value>)");
+                    Log.WriteLine("? " + line.Trim() + " (clear <face 0-5> <x> <y> <w> <h> | meta <key> <value> | message <user> <name> <text>)");
             }
         }
 

@@ -42,18 +42,28 @@ namespace CubeServer
             public ServerError(int id, string message) : base(message) { Id = id; }
         }
 
-        public int Start(int port, string certPath)
+        // The message search (Search.cs) listens too when given a port (0 = any free): SearchPort.
+        public int Start(int port, string certPath, int searchPort = -1)
         {
             X509Certificate2 cert = LoadOrCreateCertificate(certPath);
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
+            builder.WebHost.ConfigureKestrel(k =>
+            {
+                k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert));
+                if (searchPort >= 0)
+                    k.Listen(IPAddress.Loopback, searchPort);
+            });
             m_app = builder.Build();
-            m_app.Run(Handle);
+            m_app.Run(c => c.Request.IsHttps ? Handle(c) : Search(c));
             m_app.StartAsync().GetAwaiter().GetResult();
-            m_url = m_app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            ICollection<string> addresses = m_app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses;
+            m_url = addresses.First(a => a.StartsWith("https:"));
+            SearchPort = addresses.Where(a => a.StartsWith("http:")).Select(a => new Uri(a).Port).FirstOrDefault();
             return new Uri(m_url).Port;
         }
+
+        public int SearchPort { get; private set; }
 
         public void Stop()
         {
