@@ -1,6 +1,6 @@
 // Typed commands, one a line, turned into input for the coming frames (screen pixels, origin bottom left):
 //   tap x y | drag x1 y1 x2 y2 [frames] | pinch x y d1 d2 [frames] | rotate x y r a1 a2 [frames] | tilt ax ay az (the orientation follows)
-//   press <GUI label> | type <field's text> <text> | back | send <object> <method> [arg] | answer yes|no | close <view> | login [token] | wait N | quit
+//   press <GUI label's beginning [choice]> | type <field's text or slider's label> <text> | back | send <object> <method> [arg] | answer yes|no | close <view> | login [token] | wait N | quit
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -75,11 +75,15 @@ namespace Host
 					break;
 				case "press":
 					string label = line.Substring(5).Trim().Trim('"');
+					if (label.Length == 0)
+						throw new FormatException();
 					m_frames.Enqueue(() => EngineHost.PressButton(label));
 					break;
 				case "type":
-					string typed = string.Join(" ", w.Skip(2));
-					m_frames.Enqueue(() => EngineHost.TypeText(w[1], typed));
+					string typed = string.Join(" ", w.Skip(1));
+					if (w.Length < 3)
+						throw new FormatException();
+					m_frames.Enqueue(() => EngineHost.TypeText(typed));
 					break;
 				case "back":
 					m_frames.Enqueue(() => EngineHost.PressKey("escape"));

@@ -172,9 +172,11 @@ namespace Tests
 
 			m_game.Run("press Options", () => debug.open, "the options window");
 			Assert.Equal(0, m_game.Scene.Camera.cullingMask);
+			m_game.Run("press Online Mode off", () => !m_game.CubeData.Lod0NetworkAccessEnabled, "offline");
+			m_game.Run("press Online Mode on", () => m_game.CubeData.Lod0NetworkAccessEnabled, "online again");
 			m_game.Run("press Clear Current Face", () => !face.CubletExists(40, 40), "the face cleared");
 			Assert.All(Enumerable.Range(0, 96 * 96), i => Assert.False(face.CubletExists(i % 96, i / 96)));
-			m_game.Run("type LOCATION 2,40,50;press Move To location ['face','x','y']", () => !debug.open, "the window closed by the move");
+			m_game.Run("type LOCATION 2,40,50;press Move To location", () => !debug.open, "the window closed by the move");
 			Assert.Equal(~0, m_game.Scene.Camera.cullingMask);
 			m_game.Run("", () => m_game.Scene.View.iFaceIndex == 2 && m_game.Scene.Game.CanProcessInput(), "the move to face 2");
 			m_game.Run("press Options", () => debug.open, "the options window again");

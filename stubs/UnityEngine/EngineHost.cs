@@ -4,8 +4,9 @@
 //   Scene set-up                  create a GameObject, SetActive(false), add components, set fields, SetActive(true): Awake and
 //                                 OnEnable run on activation. MakePrefab(go) turns a root into an asset that gets no messages;
 //                                 Instantiate of it gives live objects. Camera.main needs tag "MainCamera".
-//   Input (next frame only)       SetTouches, PressKey, PressButton (GUILayout.Button with that label), TypeText (into the
-//                                 GUILayout.TextField showing that text), SetAxis.
+//   Input (next frame only)       SetTouches, PressKey, PressButton (a GUILayout.Button or Toggle by the beginning of its label, or
+//                                 a SelectionGrid's choice after its label), TypeText (a TextField's text or a slider's label,
+//                                 then what goes in), SetAxis.
 //   Input (until changed)         SetMouse, SetMotion (device orientation, acceleration), SetSecondaryTouches.
 //   Device                        SetScreen, SetPlatform (Android by default), SetLanguage, SetPaths, SetDevice.
 //   Storage                       SetPlayerPrefsFile (loaded on first use, written by Save and Shutdown), SetResourcesFolder,
@@ -29,8 +30,8 @@ namespace UnityEngine
 
 		public static void SetTouches(params Touch[] touches) { Input.s_Touches = touches ?? new Touch[0]; }
 		public static void PressKey(string name) { Input.s_KeysDown.Add(name); }
-		public static void PressButton(string label) { GUILayout.s_Pressed.Add(GUILayout.Key(label)); }
-		public static void TypeText(string fieldText, string text) { GUILayout.s_Typed[GUILayout.Key(fieldText)] = text; }
+		public static void PressButton(string label) { GUILayout.s_Pressed.Add(label); }
+		public static void TypeText(string nameAndText) { GUILayout.s_Typed.Add(nameAndText); }
 		public static void SetAxis(string axisName, float value) { Input.s_Axes[axisName] = value; }
 
 		public static void SetMouse(Vector3 position, bool left, bool right = false, bool middle = false)
