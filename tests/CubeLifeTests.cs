@@ -179,6 +179,9 @@ namespace Tests
 			m_game.Run("type LOCATION 2,40,50;press Move To location", () => !debug.open, "the window closed by the move");
 			Assert.Equal(~0, m_game.Scene.Camera.cullingMask);
 			m_game.Run("", () => m_game.Scene.View.iFaceIndex == 2 && m_game.Scene.Game.CanProcessInput(), "the move to face 2");
+			// A move on the face in view gives input back too.
+			m_game.Run("press Options;type 2,40,50 2,80,20;press Move To location", () => !debug.open, "the window closed by the second move");
+			m_game.Run("", () => m_game.Scene.Game.CanProcessInput(), "the move on face 2");
 			m_game.Run("press Options", () => debug.open, "the options window again");
 			m_game.Run("press Close", () => !debug.open, "the window closed");
 

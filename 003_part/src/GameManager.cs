@@ -2205,6 +2205,7 @@ public partial class GameManager : MonoBehaviour
 		if (distance < autoZoomVelocity * Time.deltaTime)
 		{
 			newPosition = cameraTransform.position + toTarget;
+			unblockableZoomComplete = true;
 			autoZoomVelocity = 0f;
 			startDeaccelerationVelocity = 0f;
 			state = State.None;
