@@ -107,6 +107,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void CloseUpOverEmptiedCubeletsTheCameraGoesToTheNearestCubeletLeft()
+		{
+			m_game.LaunchToPlayable();
+			ZoomIn();
+			int f = S.View.iFaceIndex;
+			// Others empty the face but for the cubelet at (16, 8).
+			m_game.Server.Clear(f, 0, 0, 96, 8);
+			m_game.Server.Clear(f, 0, 9, 96, 87);
+			m_game.Server.Clear(f, 0, 8, 16, 1);
+			m_game.Server.Clear(f, 17, 8, 79, 1);
+			Func<Vector3> under = () => Under(360, 640) / 96f;
+			m_game.Run("", () => GridHelper.GetCol(96, under().x) == 16 && GridHelper.GetRow(96, under().y) == 8, "the camera over the cubelet left");
+			Assert.Equal(f, S.View.iFaceIndex);
+			Assert.True(m_game.CubeData.GetFace(f).CubletExists(16, 8));
+		}
+
+		[Fact]
 		public void ATapBesideTheCubeFromAfarZoomsToTheNearestFaceCentre()
 		{
 			m_game.LaunchToPlayable();

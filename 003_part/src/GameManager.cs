@@ -2042,7 +2042,7 @@ public partial class GameManager : MonoBehaviour
 		if (hit.Face.FaceIndex == viewData.cubeFace.iFace.FaceIndex)
 		{
 			Vector3 position = GridHelper.zero;
-			GridHelper.GetPosition(CubeDataManager.size, ref position, hit.Point.X, hit.Point.Y);
+			GridHelper.GetPosition(CubeDataManager.size, ref position, hit.Point.Y, hit.Point.X);
 			position.z = cameraTransform.position.z;
 			cameraTransform.position = position;
 		}
