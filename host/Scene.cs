@@ -90,11 +90,30 @@ namespace Host
 			source.GetComponent<FadingAudioSource>()._audioSource = source.GetComponent<AudioSource>();
 			audio.AudioSourcePrefab = source;
 			AudioClipGroup whiteout = new AudioClipGroup { audioClips = new[] { AudioClip.Create("whiteout_01", 44100, 1, 44100, false, false) } };
+			// The hum loops start with the game and change key as the combos go (KeyShift): one of each at a time, so a
+			// new key takes over from the old. Ambient Tapping and Drip follow the layer: their clips load once its meta
+			// is in, after GAMELOAD, and they start themselves (after loading, and on Drip's timer). Drip's clip count
+			// changes with the layer while its place in the clips stays, so it takes them in turn.
+			AmbienceAudioEvent hum = Sound<AmbienceAudioEvent>(audioGo, "Hum loops", GameEventType.GAMELOAD);
+			AmbienceAudioEvent support = Sound<AmbienceAudioEvent>(audioGo, "Hum support loops", GameEventType.GAMELOAD);
+			hum.isMusic = support.isMusic = true;
+			hum.MaxPlayingAtOnce = support.MaxPlayingAtOnce = 1;
+			AmbienceAudioEvent tapping = Sound<AmbienceAudioEvent>(audioGo, "Ambient Tapping", GameEventType.GAMELOAD);
+			tapping.independantFromKeyGroups = true;
+			AmbientPanningAudioEvent drip = Sound<AmbientPanningAudioEvent>(audioGo, "Drip", GameEventType.GAMELOAD);
+			drip.minTimeBetweenSoundChange = 3f;
+			drip.maxTimeBetweenSoundChange = 10f;
+			drip.MultipleClipPlayType = AudioEvent.MultiClipPlayType.SEQUENTIAL;
 			audio.AudioEvents = new AudioEvent[]
 			{
-				Sound(audioGo, "shatter cracks", GameEventType.CubeTap, true, null),
-				Sound(audioGo, "Echos", GameEventType.CubeTap, true, null),
-				Sound(audioGo, "Whiteout", GameEventType.WHITEOUT, false, whiteout),
+				hum, support, tapping, drip,
+				Sound<TapAudioEvent>(audioGo, "Combo Hit", GameEventType.LEVELUP),
+				Sound<TapAudioEvent>(audioGo, "shatter cracks", GameEventType.CubeTap),
+				Sound<TapAudioEvent>(audioGo, "Echos", GameEventType.CubeTap),
+				Sound<TapAudioEvent>(audioGo, "Big Chisel Shatters", GameEventType.CUBE_TAP_BIG_CHISEL),
+				Sound<TapAudioEvent>(audioGo, "Big Chisel Echos", GameEventType.CUBE_TAP_BIG_CHISEL),
+				Sound<TapAudioEvent>(audioGo, "Other player shatters", GameEventType.OTHER_PLAYER_SHATTER),
+				Sound<TapAudioEvent>(audioGo, "Whiteout", GameEventType.WHITEOUT, whiteout),
 			};
 
 			ShaderManager shader = Add<ShaderManager>(shaderGo);
@@ -216,12 +235,13 @@ namespace Host
 			return s;
 		}
 
-		static AudioEvent Sound(GameObject manager, string name, GameEventType type, bool loaded, AudioClipGroup clips)
+		// A sound the audio code loads by its name, or one with its own clips.
+		static T Sound<T>(GameObject manager, string name, GameEventType type, AudioClipGroup clips = null) where T : AudioEvent
 		{
-			TapAudioEvent e = Add<TapAudioEvent>(Make(name, manager.transform));
+			T e = Add<T>(Make(name, manager.transform));
 			e.SOUNDNAME = name;
 			e.TapEvent = type;
-			e.clipsLoadedByScript = loaded;
+			e.clipsLoadedByScript = clips == null;
 			e.independantFromKeyGroups = clips != null;
 			e.SoundClipKeyGroups = clips != null ? new[] { clips } : new AudioClipGroup[0];
 			return e;

@@ -186,18 +186,26 @@ namespace Tests
 		{
 			m_game.LaunchToPlayable();
 			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
-			m_game.Run("tap 360 640", () => ChainingManager.Me.shardsThisChain == 1, "a chisel");
+			List<FadingAudioSource> sources = AudioManager.me.AudioSources.Items;
+			Assert.Contains(sources, a => a.IsMusic && a.clip.name == "cube_hum_loop_1" && a._audioSource.isPlaying);
 			OpenMenu();
 			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop");
-			m_game.Run("send GameManager MuteSound 0;send GameManager MuteMusic 0", () => AudioManager.me.MusicMuted, "the mute");
-			Assert.Equal(1, PlayerPrefs.GetInt("IS_ALL_MUTED"));
+			// The music muted, the hum is silent while a chisel still sounds.
+			m_game.Run("send GameManager MuteMusic 0;close " + View("shop"), () => !m_game.Scene.Game.WebViewActive && GameManager.WhiteoutAlpha() == 0f, "the cube again");
 			Assert.Equal(1, PlayerPrefs.GetInt("IS_MUSIC_MUTED"));
-			Assert.NotEmpty(AudioManager.me.AudioSources.Items);
-			Assert.All(AudioManager.me.AudioSources.Items, a => Assert.True(a.mute));
+			m_game.Run("tap 360 640", () => ChainingManager.Me.shardsThisChain > 0 && !HUDScript.menuIsOn && MenuItems.All(Settled), "a chisel");
+			Assert.All(sources.Where(a => a.IsMusic), a => Assert.True(a.mute && !a._audioSource.isPlaying));
+			Assert.Contains(sources, a => !a.mute && a._audioSource.isPlaying && a.clip.name.StartsWith("cubelet_shatter"));
+			OpenMenu();
+			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop");
+			m_game.Run("send GameManager MuteSound 0", () => AudioManager.me.AllMuted, "the mute");
+			Assert.Equal(1, PlayerPrefs.GetInt("IS_ALL_MUTED"));
+			Assert.All(sources, a => Assert.True(a.mute));
 			m_game.Run("send GameManager MuteButtonPressed;send GameManager MuteMusicButtonPressed", () => !AudioManager.me.MusicMuted, "the sound back");
 			Assert.Equal(0, PlayerPrefs.GetInt("IS_ALL_MUTED"));
 			Assert.Equal(0, PlayerPrefs.GetInt("IS_MUSIC_MUTED"));
-			Assert.All(AudioManager.me.AudioSources.Items, a => Assert.False(a.mute));
+			Assert.All(sources, a => Assert.False(a.mute));
+			Assert.Contains(sources, a => a.IsMusic && a._audioSource.isPlaying);
 		}
 	}
 }
