@@ -89,6 +89,11 @@ namespace Host
 					m_frames.Enqueue(() => EngineHost.PressKey("escape"));
 					break;
 				case "send":
+					if (w[2].StartsWith("IAP"))
+					{
+						Console.WriteLine("? " + w[2] + " comes from the store only");
+						break;
+					}
 					string arg = w.Length > 3 ? string.Join(" ", w.Skip(3)) : string.Empty; // as the device's UnitySendMessage, always a string
 					m_frames.Enqueue(() =>
 					{

@@ -222,6 +222,9 @@ namespace Tests
             Assert.InRange(BlastByFinger(golden[0]), 1, 99999);
             Assert.Equal(0, m_game.Scene.Game.cubeDataManager.GetShopUnlocks() & 4);
 
+            // A receipt typed as the store's callback unlocks nothing.
+            m_game.Run("send GameManager IAPSendOnTransactionReceipt Android___START___{\"orders\":[{\"productId\":\"nonconsumable002\",\"purchaseState\":0}]};wait 30", () => true, "the typed receipt");
+            Assert.Equal(0, m_game.Scene.Game.cubeDataManager.GetShopUnlocks() & 4);
             com.pm22cans.curiosity.AndroidCubeData.ReportPurchaseForTest("{\"orders\":[{\"productId\":\"nonconsumable002\",\"purchaseState\":0}]}", "sig");
             m_game.Run("", () => (m_game.Scene.Game.cubeDataManager.GetShopUnlocks() & 4) != 0, "the unlock", 300);
             Assert.True(BlastByFinger(golden[1]) > 100000);
