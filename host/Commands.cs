@@ -86,7 +86,7 @@ namespace Host
 					m_frames.Enqueue(() => EngineHost.TypeText(typed));
 					break;
 				case "back":
-					m_frames.Enqueue(() => EngineHost.PressKey("escape"));
+					m_frames.Enqueue(() => { if (!UIBinding.BackKey()) EngineHost.PressKey("escape"); });
 					break;
 				case "send":
 					if (w[2].StartsWith("IAP"))
@@ -142,14 +142,14 @@ namespace Host
 			return new[] { centre - d, centre + d };
 		}
 
-		// Fingers down, moved over the given frames, then lifted; one frame without touches after.
+		// Fingers down, moved over the given frames, then lifted; one frame without touches after. A web view over the game takes them.
 		void Touches(int fingers, int frames, Func<float, Vector2[]> at)
 		{
 			for (int f = 0; f <= frames; f++)
 			{
 				TouchPhase phase = f == 0 ? TouchPhase.Began : f == frames ? TouchPhase.Ended : TouchPhase.Moved;
 				Vector2[] p = at((float)f / frames);
-				m_frames.Enqueue(() => EngineHost.SetTouches(Enumerable.Range(0, fingers)
+				m_frames.Enqueue(() => EngineHost.SetTouches(UIBinding.ScreenCovered() ? new Touch[0] : Enumerable.Range(0, fingers)
 					.Select(i => new Touch { fingerId = i, position = p[i], phase = phase }).ToArray()));
 			}
 			m_frames.Enqueue(() => { });

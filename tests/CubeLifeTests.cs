@@ -189,6 +189,12 @@ namespace Tests
 			m_game.Run("press Giant Bonus", () => m_game.CubeData.NetShards == shards + 8000000000L, "four giant bonuses");
 			m_game.Run("", () => m_game.Server.Packets.Count(p => p.StartsWith("WLB1 layer 4096 bonus 2000000000")) == 4,
 				"the bonuses at the server");
+			// The invitation page takes the touches, so the cube behind it is not chiselled, and the Back key: it closes, the game goes on.
+			m_game.Run("press Invite", () => m_game.Scene.Game.WebViewActive, "the invitation page");
+			m_game.Run("tap 360 640;wait 30", () => true, "a tap on the page");
+			Assert.Equal(shards + 8000000000L, m_game.CubeData.NetShards);
+			m_game.Run("back", () => !m_game.Scene.Game.WebViewActive, "the page closed");
+			Assert.DoesNotContain("[app]", m_game.Log.ToString());
 		}
 	}
 }

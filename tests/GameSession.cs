@@ -50,6 +50,7 @@ namespace Tests
             AndroidUIBinding.Update();
             FacebookUnityPlugin.FacebookPluginLogout();
             ((IDictionary)typeof(PlayerPrefsObf).GetField("s_values", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            ((IDictionary)typeof(UIBinding).GetField("s_views", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             int dropped;
             Lod0DelayedDiffs.Instance.PopAll(out dropped);
             GameManager.networkConnectionStatus = GameManager.serverReachabilityStatus = GameManager.NetworkStatus.Unknown;

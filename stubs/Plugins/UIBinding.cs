@@ -1,9 +1,11 @@
 // Stand-in for the device's native UI bridge (web views, dialogs, shop view, reachability, store, auto-rotate):
-// views and dialogs print what they show, the host answers them, and the callbacks go out through AndroidUIBinding.
+// views and dialogs print what they show, the host answers them, and the callbacks go out through AndroidUIBinding;
+// a page over the game takes the host's touches, and a closeable one other than the shop its Back key.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 
@@ -12,7 +14,7 @@ public static class UIBinding
     public static bool m_bIsTablet;
     public static TextWriter Output;
 
-    class View { public string kind; public Dictionary<string, string> vars = new Dictionary<string, string>(); }
+    class View { public string kind; public bool closeable = true; public Dictionary<string, string> vars = new Dictionary<string, string>(); }
     class Dialog { public string goName, method; public bool yesNo; }
 
     const string c_value = "\\s*=\\s*(?:\"([^\"]*)\"|'([^']*)'|([^;\\s]+))";
@@ -72,6 +74,19 @@ public static class UIBinding
         return true;
     }
 
+    // Host: a page over the game (shop, info, invite, sign-in) covers the screen and takes the touches.
+    public static bool ScreenCovered()
+    {
+        return s_views.Values.Any(v => v.kind != "html");
+    }
+
+    // Host: the Back key goes to the newest view when it is a closeable page other than the shop (the game closes that).
+    public static bool BackKey()
+    {
+        int top = s_views.Count == 0 ? 0 : s_views.Keys.Max();
+        return top != 0 && s_views[top].kind != "shop" && s_views[top].closeable && CloseWebView(top);
+    }
+
     // Host: the user answers the newest open dialog; a yes/no dialog calls back only on yes.
     public static bool AnswerDialog(bool yes)
     {
@@ -99,6 +114,7 @@ public static class UIBinding
         string text = WebUtility.HtmlDecode(Regex.Replace(html, "<(script|style)\\b.*?</\\1>|<[^>]*>", " ", RegexOptions.Singleline | RegexOptions.IgnoreCase));
         text = Regex.Replace(text, "\\s+", " ").Trim();
         int id = OpenView("html", text.Length > 100 ? text.Substring(0, 100) + "..." : text);
+        s_views[id].closeable = closeable;
         foreach (Match m in s_var.Matches(html))
         {
             s_views[id].vars[m.Groups[1].Value] = Value(m);
