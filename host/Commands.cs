@@ -1,6 +1,6 @@
 // Typed commands, one a line, turned into input for the coming frames (screen pixels, origin bottom left):
 //   tap x y | drag x1 y1 x2 y2 [frames] | pinch x y d1 d2 [frames] | rotate x y r a1 a2 [frames] | tilt ax ay az (the orientation follows)
-//   press <GUI label> | type <field's text> <text> | back | send <object> <method> [arg] | answer yes|no | close <view> | login [token] | wait N | quit
+//   press <GUI label's beginning [choice]> | type <field's text or slider's label> <text> | back | send <object> <method> [arg] | answer yes|no | close <view> | login [token] | wait N | quit
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -75,16 +75,25 @@ namespace Host
 					break;
 				case "press":
 					string label = line.Substring(5).Trim().Trim('"');
+					if (label.Length == 0)
+						throw new FormatException();
 					m_frames.Enqueue(() => EngineHost.PressButton(label));
 					break;
 				case "type":
-					string typed = string.Join(" ", w.Skip(2));
-					m_frames.Enqueue(() => EngineHost.TypeText(w[1], typed));
+					string typed = string.Join(" ", w.Skip(1));
+					if (w.Length < 3)
+						throw new FormatException();
+					m_frames.Enqueue(() => EngineHost.TypeText(typed));
 					break;
 				case "back":
-					m_frames.Enqueue(() => EngineHost.PressKey("escape"));
+					m_frames.Enqueue(() => { if (!UIBinding.BackKey()) EngineHost.PressKey("escape"); });
 					break;
 				case "send":
+					if (w[2].StartsWith("IAP"))
+					{
+						Console.WriteLine("? " + w[2] + " comes from the store only");
+						break;
+					}
 					string arg = w.Length > 3 ? string.Join(" ", w.Skip(3)) : string.Empty; // as the device's UnitySendMessage, always a string
 					m_frames.Enqueue(() =>
 					{
@@ -133,14 +142,14 @@ namespace Host
 			return new[] { centre - d, centre + d };
 		}
 
-		// Fingers down, moved over the given frames, then lifted; one frame without touches after.
+		// Fingers down, moved over the given frames, then lifted; one frame without touches after. A web view over the game takes them.
 		void Touches(int fingers, int frames, Func<float, Vector2[]> at)
 		{
 			for (int f = 0; f <= frames; f++)
 			{
 				TouchPhase phase = f == 0 ? TouchPhase.Began : f == frames ? TouchPhase.Ended : TouchPhase.Moved;
 				Vector2[] p = at((float)f / frames);
-				m_frames.Enqueue(() => EngineHost.SetTouches(Enumerable.Range(0, fingers)
+				m_frames.Enqueue(() => EngineHost.SetTouches(UIBinding.ScreenCovered() ? new Touch[0] : Enumerable.Range(0, fingers)
 					.Select(i => new Touch { fingerId = i, position = p[i], phase = phase }).ToArray()));
 			}
 			m_frames.Enqueue(() => { });

@@ -221,11 +221,16 @@ namespace Tests
 
 			m_game.Run("press Options", () => debug.open, "the options window");
 			Assert.Equal(0, m_game.Scene.Camera.cullingMask);
+			m_game.Run("press Online Mode off", () => !m_game.CubeData.Lod0NetworkAccessEnabled, "offline");
+			m_game.Run("press Online Mode on", () => m_game.CubeData.Lod0NetworkAccessEnabled, "online again");
 			m_game.Run("press Clear Current Face", () => !face.CubletExists(40, 40), "the face cleared");
 			Assert.All(Enumerable.Range(0, 96 * 96), i => Assert.False(face.CubletExists(i % 96, i / 96)));
-			m_game.Run("type LOCATION 2,40,50;press Move To location ['face','x','y']", () => !debug.open, "the window closed by the move");
+			m_game.Run("type LOCATION 2,40,50;press Move To location", () => !debug.open, "the window closed by the move");
 			Assert.Equal(~0, m_game.Scene.Camera.cullingMask);
 			m_game.Run("", () => m_game.Scene.View.iFaceIndex == 2 && m_game.Scene.Game.CanProcessInput(), "the move to face 2");
+			// A move on the face in view gives input back too.
+			m_game.Run("press Options;type 2,40,50 2,80,20;press Move To location", () => !debug.open, "the window closed by the second move");
+			m_game.Run("", () => m_game.Scene.Game.CanProcessInput(), "the move on face 2");
 			m_game.Run("press Options", () => debug.open, "the options window again");
 			m_game.Run("press Close", () => !debug.open, "the window closed");
 
@@ -233,6 +238,12 @@ namespace Tests
 			m_game.Run("press Giant Bonus", () => m_game.CubeData.NetShards == shards + 8000000000L, "four giant bonuses");
 			m_game.Run("", () => m_game.Server.Packets.Count(p => p.StartsWith("WLB1 layer 4096 bonus 2000000000")) == 4,
 				"the bonuses at the server");
+			// The invitation page takes the touches, so the cube behind it is not chiselled, and the Back key: it closes, the game goes on.
+			m_game.Run("press Invite", () => m_game.Scene.Game.WebViewActive, "the invitation page");
+			m_game.Run("tap 360 640;wait 30", () => true, "a tap on the page");
+			Assert.Equal(shards + 8000000000L, m_game.CubeData.NetShards);
+			m_game.Run("back", () => !m_game.Scene.Game.WebViewActive, "the page closed");
+			Assert.DoesNotContain("[app]", m_game.Log.ToString());
 		}
 	}
 }
