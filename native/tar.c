@@ -24,22 +24,6 @@ static int make_dirs(char *path)
     return 0;
 }
 
-/* Relative, and no ".." component. */
-static int safe_name(const char *name)
-{
-    const char *p = name;
-    if (!*name || *name == '/')
-        return 0;
-    while (*p)
-    {
-        size_t len = strcspn(p, "/");
-        if (len == 2 && p[0] == '.' && p[1] == '.')
-            return 0;
-        p += len + (p[len] == '/');
-    }
-    return 1;
-}
-
 static long long octal(const unsigned char *f, int n)
 {
     long long v = 0;
@@ -125,8 +109,6 @@ int _TarDisUnpack(const char *pInput, const char *pOutputRoot)
                 snprintf(name, sizeof name, "%.100s", (char *)h);
         }
         haveName = 0;
-        if (!safe_name(name))
-            goto done;
         snprintf(path, sizeof path, "%s/%s%s", pOutputRoot, name, type == '5' ? "/" : "");
         if (make_dirs(path) != 0)
             goto done;

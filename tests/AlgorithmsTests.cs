@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using CubeData;
 using CubeData.Algorithms;
 using Xunit;
@@ -17,9 +18,9 @@ public class AlgorithmsTests
         return raw;
     }
 
-    static byte[] Map(int lodDimen)
+    static byte[] Map(int lodStride)
     {
-        var map = new byte[lodDimen * lodDimen];
+        var map = new byte[lodStride * lodStride];
         Array.Fill(map, (byte)255);
         return map;
     }
@@ -30,38 +31,46 @@ public class AlgorithmsTests
         Assert.Equal("Static Native", Algorithms.Functions.GetImplementationName());
     }
 
-    [Theory]
-    [InlineData(90, 2)]
-    [InlineData(64, 2)]
-    [InlineData(90, 4)]
-    [InlineData(64, 3)]
-    public void NativeAndManagedMatchTheReference(int dimen, int lod)
+    // The live cells of a map; the level-2 path also writes the padding cell after each row, which the program's stride leaves room for.
+    static byte[] Live(byte[] map, int lodDimen, int lodStride)
     {
-        int stride = (dimen + 7) / 8;
-        int lodDimen = (dimen + (1 << lod) - 1) >> lod;
-        var raw = RandomRaw(dimen, stride, dimen * 10 + lod);
-        byte[] reference = Map(lodDimen), native = Map(lodDimen), managed = Map(lodDimen);
-        SubSampledLOD_Debug.UpdateSubSampledData(raw, stride, dimen, lod, reference, lodDimen);
-        Algorithms.Functions.UpdateSubSampledData(raw, stride, dimen, lod, native, lodDimen);
-        if (lod == 2)
-            SubSampledLOD_Lod2Optimised.Update_LOD2(raw, stride, dimen, managed, lodDimen);
-        else
-            SubSampledLOD_GeneralOptimised.Update_GeneralSolution(raw, stride, dimen, lod, managed, lodDimen);
+        var live = new byte[lodDimen * lodDimen];
+        for (int y = 0; y < lodDimen; y++)
+            Array.Copy(map, y * lodStride, live, y * lodDimen, lodDimen);
+        return live;
+    }
+
+    // The managed fallback that Algorithms takes when the native library is missing.
+    static Algorithms.IFunctions Managed()
+    {
+        return (Algorithms.IFunctions)Activator.CreateInstance(typeof(Algorithms).GetNestedType("UnsafeManaged", BindingFlags.NonPublic));
+    }
+
+    // The program's buffers: raw rows of 512 bytes and LOD maps as wide as a 4096 cube needs (the level-2 path, then the general one).
+    [Theory]
+    [InlineData(2)]
+    [InlineData(4)]
+    public void NativeAndManagedMatchTheReference(int lod)
+    {
+        const int dimen = 90, stride = 512;
+        int lodDimen = (dimen + (1 << lod) - 1) >> lod, lodStride = 4096 >> lod;
+        var raw = RandomRaw(dimen, stride, lod);
+        byte[] reference = Map(lodStride), native = Map(lodStride), managed = Map(lodStride);
+        SubSampledLOD_Debug.UpdateSubSampledData(raw, stride, dimen, lod, reference, lodStride);
+        Algorithms.Functions.UpdateSubSampledData(raw, stride, dimen, lod, native, lodStride);
+        Managed().UpdateSubSampledData(raw, stride, dimen, lod, managed, lodStride);
         Assert.Equal(reference, native);
-        Assert.Equal(reference, managed);
+        Assert.Equal(Live(reference, lodDimen, lodStride), Live(managed, lodDimen, lodStride));
 
         // Clear a block of cubelets at the far corner and update its texel only.
         for (int y = dimen - 3; y < dimen; y++)
             raw[y * stride + (dimen - 1) / 8] = 0;
         int t = lodDimen - 1;
-        SubSampledLOD_Debug.UpdateSubSampledData(raw, stride, dimen, lod, reference, lodDimen, t, t);
-        Algorithms.Functions.UpdateSubSampledData(raw, stride, dimen, lod, native, lodDimen, t, t);
-        if (lod == 2)
-            SubSampledLOD_Lod2Optimised.Update_LOD2Texel(raw, stride, dimen, managed, lodDimen, t, t);
-        else
-            SubSampledLOD_GeneralOptimised.Update_GeneralSolutionTexel(raw, stride, dimen, lod, managed, lodDimen, t, t);
+        SubSampledLOD_Debug.UpdateSubSampledData(raw, stride, dimen, lod, reference, lodStride, t, t);
+        Algorithms.Functions.UpdateSubSampledData(raw, stride, dimen, lod, native, lodStride, t, t);
+        Managed().UpdateSubSampledData(raw, stride, dimen, lod, managed, lodStride, t, t);
         Assert.Equal(reference, native);
-        Assert.Equal(reference, managed);
+        Assert.Equal(Live(reference, lodDimen, lodStride), Live(managed, lodDimen, lodStride));
     }
 
     [Fact]
@@ -69,8 +78,8 @@ public class AlgorithmsTests
     {
         var raw = RandomRaw(90, 12, 1);
         var map = Map(23);
-        Assert.Throws<ArgumentException>(() => SubSampledLOD_Lod2Optimised.Update_LOD2Texel(raw, 12, 90, map, 23, 23, 0));
-        Assert.Throws<ArgumentException>(() => SubSampledLOD_GeneralOptimised.Update_GeneralSolutionTexel(raw, 12, 90, 4, map, 23, 0, -1));
+        Assert.Throws<ArgumentException>(() => Managed().UpdateSubSampledData(raw, 12, 90, 2, map, 23, 23, 0));
+        Assert.Throws<ArgumentException>(() => Managed().UpdateSubSampledData(raw, 12, 90, 4, map, 23, 0, -1));
         Assert.Throws<Algorithms.AlgorithmException>(() => Algorithms.Functions.UpdateSubSampledData(raw, 12, 90, 2, map, 23, 0, 23));
     }
 

@@ -125,7 +125,7 @@ namespace CubeData
                         *currentDstP0 = (byte)blockCountA;
                     }
                     currentDstP0++;
-                    if (2 * x + 1 < lodDimen && *currentDstP0 > (byte)blockCountB)
+                    if (*currentDstP0 > (byte)blockCountB)
                     {
                         *currentDstP0 = (byte)blockCountB;
                     }
