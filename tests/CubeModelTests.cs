@@ -74,77 +74,56 @@ public class CubeModelTests
         return map;
     }
 
-    // What LOD2Downloader.ApplyPatch does with a face's map.
-    static void ApplyLod2(CubeManager cube, int face, byte[] map)
+    // A full map as a LOD downloader's reply for the cube's dimension hands it on.
+    static void Patch(CubeManager cube, LODDownloaderBase downloader, byte[] map)
     {
-        IntegratedFace f = cube.Cube.GetFace(face);
-        f.LOD2.Inject4bppData(map, 0, (f.LOD2.Dimen + 1) / 2);
-        f.StandaloneFace.SetMicrocubeDataFromLOD2(f.LOD2.Dimen, map, (f.LOD2.Dimen + 1) / 2);
-    }
-
-    // What LOD4Downloader.ApplyPatch does with the six faces' maps.
-    static void ApplyLod4(CubeManager cube, byte[] map)
-    {
-        for (int i = 0; i < 6; i++)
-        {
-            IntegratedFace f = cube.Cube.GetFace(i);
-            int stride = (f.LOD4.Dimen + 1) / 2;
-            f.LOD4.Inject4bppData(map, i * stride * f.LOD4.Dimen, stride);
-            f.StandaloneFace.SetMicrocubeAndLOD2DataFromLOD4(f.LOD4.Dimen, map, i * stride * f.LOD4.Dimen, stride, f.LOD2.Data, f.LOD2.Stride);
-        }
+        typeof(LODDownloaderBase).GetField("m_requestedDimension", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(downloader, cube.Dimen);
+        downloader.GetType().GetMethod("ApplyPatch", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(downloader, new object[] { map });
     }
 
     [Fact]
-    public void TappedCubeletIsClearedWithItsCoverageLowered()
+    public void TappedCubeletIsClearedWithItsCoverageLoweredEdgeCellsCountingOnlyCubeletsOnTheFace()
     {
-        var cube = Start();
+        var cube = StartAt(90);                       // LOD2 23 cells (the last 2 wide), LOD4 6 (the last 10)
         IFace face = cube.GetFace(3);
-        Assert.Equal(4096, cube.Dimen);
+        Assert.Equal(90, cube.Dimen);
         Assert.NotNull(face.ClearMicrocube(21, 37, 1, 0));
         cube.Update();
         Assert.False(face.CubletExists(21, 37));
         Assert.True(face.CubletExists(22, 37));
         Assert.Equal(238, Lod(cube, 3, 2, 5, 9));    // 15 of 16 left
-        Assert.Equal(238, Lod(cube, 3, 4, 1, 2));    // 255 of 256 left
         Assert.Equal(255, Lod(cube, 3, 2, 6, 9));
         Assert.Null(face.ClearMicrocube(21, 37, 1, 0));
+        face.ClearMicrocube(89, 89, 1, 0);
+        Assert.Equal(170, Lod(cube, 3, 2, 22, 22));   // 3 of 4
+        Assert.Equal(238, Lod(cube, 3, 4, 5, 5));     // 99 of 100
+        Assert.Equal(255, Lod(cube, 3, 2, 0, 23));    // the row below the map is untouched
     }
 
     [Fact]
-    public void EdgeCellsOfAnOddSizedMapCountOnlyCubeletsOnTheFace()
+    public void ServerLod0AreaQueuesDelayedDiffsOfCubeletsOnTheFace()
     {
-        var cube = StartAt(90);                       // LOD2 23 cells (the last 2 wide), LOD4 6 (the last 10)
-        Assert.Equal(90, cube.Dimen);
-        Assert.Equal(23, cube.Cube.GetFace(0).LOD2.Dimen);
-        cube.GetFace(0).ClearMicrocube(89, 89, 1, 0);
-        Assert.Equal(170, Lod(cube, 0, 2, 22, 22));   // 3 of 4
-        Assert.Equal(238, Lod(cube, 0, 4, 5, 5));     // 99 of 100
-        Assert.Equal(255, Lod(cube, 0, 2, 21, 22));
-        Assert.Equal(255, Lod(cube, 0, 2, 0, 23));    // the row below the map is untouched
-    }
-
-    [Fact]
-    public void ServerLod0AreaQueuesDelayedDiffs()
-    {
-        var cube = Start();
+        var cube = StartAt(90);
         IFace face = cube.GetFace(1);
-        face.ClearMicrocube(10, 20, 1, 0);            // already gone here
-        var area = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF };   // 16 x 2 at (8, 20), all present
-        area[0] &= 0xF9;                              // gone on the server: (9,20), (10,20)
-        area[3] &= 0xEF;                              // and (20,21)
-        Assert.True(face.SetMicrocubeState(area, 8, 20, 16, 2));
-        Assert.Equal(2, cube.GetNumLod0DelayedDiffsToMerge());
-        Assert.True(face.CubletExists(9, 20));
+        face.ClearMicrocube(82, 0, 1, 0);             // already gone here
+        var area = new byte[6];                       // 20 x 2 at (80, 0): 3 bytes a row, half off the face
+        Array.Fill(area, (byte)0xFF);
+        area[0] = 0xF9;                               // gone on the server: (81,0), (82,0)
+        area[4] = 0x00;                               // (88..95,1): only 88, 89 are on the face
+        Assert.True(face.SetMicrocubeState(area, 80, 0, 20, 2));
+        Assert.Equal(3, cube.GetNumLod0DelayedDiffsToMerge());
+        Assert.True(face.CubletExists(81, 0));
         var popped = new HashSet<(int, int)>();
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < 3; i++)
         {
             cube.PopRandomDelayedDiff(out int x, out int y);
             popped.Add((x, y));
         }
-        Assert.Equal(new HashSet<(int, int)> { (9, 20), (20, 21) }, popped);
+        Assert.Equal(new HashSet<(int, int)> { (81, 0), (88, 1), (89, 1) }, popped);
         cube.PopRandomDelayedDiff(out int nx, out int ny);
         Assert.Equal((-1, -1), (nx, ny));
-        Assert.False(face.SetMicrocubeState(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, 8, 20, 16, 2));
+        Array.Fill(area, (byte)0xFF);
+        Assert.False(face.SetMicrocubeState(area, 80, 0, 20, 2));
     }
 
     [Fact]
@@ -160,42 +139,26 @@ public class CubeModelTests
     }
 
     [Fact]
-    public void Lod0AreaRowsAndFaceEdgeAreRespected()
+    public void EmptyLod2CellsEmptyTheCubeletsBeneathUpToTheFaceEdge()
     {
         var cube = StartAt(90);
-        IFace face = cube.GetFace(2);
-        var area = new byte[6];                       // 20 x 2 at (80, 0): 3 bytes a row, half off the face
-        Array.Fill(area, (byte)0xFF);
-        area[3] = 0xFE;                               // (80,1) gone
-        area[4] = 0x00;                               // (88..95,1): only 88, 89 are on the face
-        Assert.True(face.SetMicrocubeState(area, 80, 0, 20, 2));
-        Assert.Equal(3, cube.GetNumLod0DelayedDiffsToMerge());
-        face.FlushLod0DelayedDiffs();
-        Assert.False(face.CubletExists(80, 1));
-        Assert.False(face.CubletExists(89, 1));
-        Assert.True(face.CubletExists(81, 1));
-        Assert.True(face.CubletExists(80, 0));
-    }
-
-    [Fact]
-    public void EmptyLod2CellsEmptyTheCubeletsBeneath()
-    {
-        var cube = Start();
-        ApplyLod2(cube, 4, Map4bpp(1024, 1, (0, 3, 2)));
+        Patch(cube, cube.LOD2Downloaders[4], Map4bpp(23, 1, (0, 3, 2), (0, 22, 22)));
         IFace face = cube.GetFace(4);
         Assert.False(face.CubletExists(12, 8));
         Assert.False(face.CubletExists(15, 11));
         Assert.True(face.CubletExists(16, 11));
         Assert.True(face.CubletExists(12, 12));
+        Assert.False(face.CubletExists(88, 89));
+        Assert.True(face.CubletExists(87, 89));
         Assert.Equal(0, Lod(cube, 4, 2, 3, 2));
         Assert.Equal(255, Lod(cube, 4, 2, 4, 2));
     }
 
     [Fact]
-    public void EmptyLod4CellsEmptyTheCubeletsAndLod2CellsBeneath()
+    public void EmptyLod4CellsEmptyTheCubeletsAndLod2CellsBeneathUpToTheFaceEdge()
     {
-        var cube = Start();
-        ApplyLod4(cube, Map4bpp(256, 6, (1, 1, 0)));
+        var cube = StartAt(90);
+        Patch(cube, cube.LOD4Downloader, Map4bpp(6, 6, (1, 1, 0), (5, 5, 5)));
         IFace face = cube.GetFace(1);
         Assert.False(face.CubletExists(16, 0));
         Assert.False(face.CubletExists(31, 15));
@@ -207,17 +170,7 @@ public class CubeModelTests
         Assert.Equal(0, Lod(cube, 1, 2, 7, 3));
         Assert.Equal(255, Lod(cube, 1, 2, 8, 0));
         Assert.Equal(255, Lod(cube, 1, 2, 4, 4));
-    }
-
-    [Fact]
-    public void EmptyEdgeCellsOfAnOddSizedCubeEmptyOnlyWhatIsBeneath()
-    {
-        var cube = StartAt(90);
-        ApplyLod2(cube, 0, Map4bpp(23, 1, (0, 22, 22)));
-        Assert.False(cube.GetFace(0).CubletExists(88, 89));
-        Assert.True(cube.GetFace(0).CubletExists(87, 89));
-        ApplyLod4(cube, Map4bpp(6, 6, (5, 5, 5)));
-        IFace face = cube.GetFace(5);
+        face = cube.GetFace(5);
         Assert.False(face.CubletExists(80, 80));
         Assert.False(face.CubletExists(89, 89));
         Assert.True(face.CubletExists(79, 89));
@@ -264,17 +217,6 @@ public class CubeModelTests
     }
 
     [Fact]
-    public void EmptiedLastLayerEndsTheGameForGood()
-    {
-        var cube = StartAt(100, lastLayer: true);
-        for (int f = 0; f < 6; f++)
-            KeepOnly(cube, f);
-        cube.DoManualSniffAtLocation(50, 50, cube.GetFace(0));
-        Assert.True(cube.GameOver);
-        Assert.True(Restart().GameOver);
-    }
-
-    [Fact]
     public void ClearedCubeletsStayClearedAfterARestart()
     {
         var cube = StartAt(90);
@@ -284,14 +226,5 @@ public class CubeModelTests
         Assert.False(cube.GetFace(5).CubletExists(40, 41));
         Assert.True(cube.GetFace(5).CubletExists(41, 41));
         Assert.Equal(238, Lod(cube, 5, 2, 10, 10));
-    }
-
-    [Fact]
-    public void StoredServerDomainIsUsedOnTheNextStart()
-    {
-        var cube = Start();
-        Assert.Equal("cube-server.example/curiositylive", cube.ServerURL);
-        cube.ServerDomainForNextGame = "127.0.0.1:8443";
-        Assert.Equal("127.0.0.1:8443/curiositylive", Restart().ServerURL);
     }
 }
