@@ -6,7 +6,6 @@ namespace com.pm22cans.curiosity
 {
     public static class AndroidCubeData
     {
-        public static readonly List<string> Requested = new List<string>();
         static string s_data, s_signature;
 
         public static string GetSignedData()
@@ -19,10 +18,9 @@ namespace com.pm22cans.curiosity
             return data != null && data == s_data ? s_signature : null;
         }
 
-        // The store cannot take payment here: the request is recorded and fails.
+        // The store cannot take payment here: the request fails.
         public static int IAP_Request(string product)
         {
-            Requested.Add(product);
             UIBinding.Show("[store] " + product + ": no store, not purchased");
             return -1;
         }

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	public class AndroidJavaObject : IDisposable
+	public class AndroidJavaObject
 	{
 		internal readonly Type m_Type;
 		internal readonly object m_Instance;
@@ -66,7 +66,6 @@ namespace UnityEngine
 		public void Call(string methodName, params object[] args) { Invoke(methodName, false, args); }
 		public T CallStatic<T>(string methodName, params object[] args) { return As<T>(Invoke(methodName, true, args)); }
 		public void CallStatic(string methodName, params object[] args) { Invoke(methodName, true, args); }
-		public void Dispose() { (m_Instance as IDisposable)?.Dispose(); }
 	}
 
 	public class AndroidJavaClass : AndroidJavaObject

@@ -8,8 +8,6 @@ namespace UnityEngine
 		internal int m_Samples, m_Frequency = 44100;
 
 		public int samples { get { return m_Samples; } }
-		public int frequency { get { return m_Frequency; } }
-		public float length { get { return m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f; } }
 
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool _3D, bool stream)
 		{

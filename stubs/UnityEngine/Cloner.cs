@@ -66,7 +66,7 @@ namespace UnityEngine
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
 					if (f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
-					if (f.DeclaringType.Assembly != typeof(Object).Assembly && !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
+					if (f.DeclaringType.Assembly != typeof(Object).Assembly && !f.IsPublic) continue;
 					object v = Convert(f.GetValue(src), map, depth);
 					if (v != Skip) f.SetValue(dst, v);
 				}
@@ -110,7 +110,4 @@ namespace UnityEngine
 			return Skip;
 		}
 	}
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class SerializeField : Attribute { }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 
 namespace UnityEngine
 {
@@ -15,7 +14,6 @@ namespace UnityEngine
 		static readonly List<Object> s_DestroyQueue = new List<Object>();
 		static readonly Dictionary<(Type, string, bool), MethodInfo> s_Methods = new Dictionary<(Type, string, bool), MethodInfo>();
 		static double s_FixedTime;
-		internal static bool RethrowExceptions;
 
 		internal static bool Live(GameObject go)
 		{
@@ -129,7 +127,6 @@ namespace UnityEngine
 		internal static void Report(Exception e)
 		{
 			if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
-			if (RethrowExceptions) ExceptionDispatchInfo.Capture(e).Throw();
 			Debug.Write("Exception", e.ToString());
 		}
 

@@ -6,16 +6,15 @@
 //                                 Instantiate of it gives live objects. Camera.main needs tag "MainCamera".
 //   Input (next frame only)       SetTouches, PressKey, PressButton (a GUILayout.Button or Toggle by the beginning of its label, or
 //                                 a SelectionGrid's choice after its label), TypeText (a TextField's text or a slider's label,
-//                                 then what goes in), SetAxis.
-//   Input (until changed)         SetMouse, SetMotion (device orientation, acceleration), SetSecondaryTouches.
-//   Device                        SetScreen, SetPlatform (Android by default), SetLanguage, SetPaths, SetDevice.
+//                                 then what goes in).
+//   Input (until changed)         SetMotion (device orientation, acceleration).
+//   Device                        SetScreen, SetPlatform (Android by default), SetPaths, SetDevice.
 //   Storage                       SetPlayerPrefsFile (loaded on first use, written by Save and Shutdown), SetResourcesFolder,
 //                                 RegisterResource(path, asset) for Resources.Load.
 //   Lifecycle                     SendToAll("OnApplicationPause", true) etc., Shutdown (OnApplicationQuit, PlayerPrefs saved),
 //                                 Reset (destroys every object, clears engine state) for a fresh scene in the same process.
 //   Output                        LogHandler(kind, text) gets Debug.Log ("Log", "Warning", "Error"), exceptions thrown by
-//                                 messages and coroutines ("Exception"; RethrowExceptions makes them propagate instead) and
-//                                 Application.OpenURL ("OpenURL"). TextureFromNativeID finds a texture by GetNativeTextureID.
+//                                 messages and coroutines ("Exception") and Application.OpenURL ("OpenURL").
 using System;
 
 namespace UnityEngine
@@ -24,21 +23,12 @@ namespace UnityEngine
 	{
 		public static Action<string, string> LogHandler = (kind, text) => Console.WriteLine(kind == "Log" ? text : kind + ": " + text);
 
-		public static bool RethrowExceptions { get { return Engine.RethrowExceptions; } set { Engine.RethrowExceptions = value; } }
-
 		public static void Frame(float deltaTime) { Engine.Frame(deltaTime); }
 
 		public static void SetTouches(params Touch[] touches) { Input.s_Touches = touches ?? new Touch[0]; }
 		public static void PressKey(string name) { Input.s_KeysDown.Add(name); }
 		public static void PressButton(string label) { GUILayout.s_Pressed.Add(label); }
 		public static void TypeText(string nameAndText) { GUILayout.s_Typed.Add(nameAndText); }
-		public static void SetAxis(string axisName, float value) { Input.s_Axes[axisName] = value; }
-
-		public static void SetMouse(Vector3 position, bool left, bool right = false, bool middle = false)
-		{
-			Input.s_MousePosition = position;
-			Input.s_Mouse[0] = left; Input.s_Mouse[1] = right; Input.s_Mouse[2] = middle;
-		}
 
 		public static void SetMotion(DeviceOrientation orientation, Vector3 acceleration)
 		{
@@ -46,15 +36,12 @@ namespace UnityEngine
 			Input.s_Acceleration = acceleration;
 		}
 
-		public static void SetSecondaryTouches(Touch[] touches) { AndroidInput.s_Secondary = touches; }
-
 		public static void SetScreen(int width, int height, float dpi, ScreenOrientation orientation)
 		{
 			Screen.s_Width = width; Screen.s_Height = height; Screen.s_Dpi = dpi; Screen.s_Orientation = orientation;
 		}
 
 		public static void SetPlatform(RuntimePlatform platform) { Application.s_Platform = platform; }
-		public static void SetLanguage(SystemLanguage language) { Application.s_Language = language; }
 		public static void SetPaths(string persistentDataPath, string temporaryCachePath) { Application.s_Persistent = persistentDataPath; Application.s_Cache = temporaryCachePath; }
 
 		public static void SetDevice(string uniqueIdentifier, string model, string operatingSystem, int memoryMB, DeviceType type, string iosVersion)
@@ -72,8 +59,6 @@ namespace UnityEngine
 			Engine.ChangeTree(root, () => root.m_Prefab = true);
 			return root;
 		}
-
-		public static Texture TextureFromNativeID(int id) { return Texture.FromId(id); }
 
 		public static void SendToAll(string message, object value = null) { Engine.SendToAll(message, value); }
 
@@ -95,7 +80,6 @@ namespace UnityEngine
 			SystemInfo.Reset();
 			Resources.ResetAll();
 			Shader.ResetAll();
-			Texture.ResetAll();
 			Camera.ResetAll();
 			Rigidbody.ResetAll();
 			Random.seed = 0;

@@ -115,8 +115,6 @@ namespace UnityEngine
 		public Transform transform { get { return m_Transform; } }
 		public Renderer renderer { get { return GetComponent<Renderer>(); } }
 		public string tag { get { return m_Tag; } set { m_Tag = value ?? "Untagged"; } }
-		public bool activeSelf { get { return m_ActiveSelf; } }
-		public bool activeInHierarchy { get { return ActiveChain(); } }
 
 		internal bool ActiveChain()
 		{
@@ -207,7 +205,6 @@ namespace UnityEngine
 			Engine.ChangeTree(this, () => { foreach (GameObject g in Engine.Tree(this)) g.m_ActiveSelf = state; });
 		}
 
-		public void SendMessage(string methodName) { SendMessage(methodName, null); }
 
 		public void SendMessage(string methodName, object value)
 		{

@@ -104,9 +104,7 @@ namespace UnityEngine
 	{
 		static readonly List<Rigidbody> s_All = new List<Rigidbody>();
 
-		public float mass = 1f;
-		public float angularDrag = 0.05f;
-		public float maxAngularVelocity = 7f;
+		const float mass = 1f, angularDrag = 0.05f, maxAngularVelocity = 7f;
 		bool m_Kinematic;
 		[NonSerialized] Vector3 m_AngularVelocity;
 		[NonSerialized] Vector3 m_Torque;
@@ -120,8 +118,6 @@ namespace UnityEngine
 			get { return m_Kinematic; }
 			set { m_Kinematic = value; if (value) { m_AngularVelocity = Vector3.zero; m_Torque = Vector3.zero; } }
 		}
-
-		public Vector3 angularVelocity { get { return m_AngularVelocity; } set { m_AngularVelocity = value; } }
 
 		public void AddTorque(Vector3 torque) { if (!m_Kinematic) m_Torque += torque; }
 

@@ -7,17 +7,11 @@ namespace UnityEngine
 {
 	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, OSXWebPlayer = 3, WindowsWebPlayer = 5, WindowsEditor = 7, IPhonePlayer = 8, Android = 11 }
 	public enum DeviceOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, FaceUp = 5, FaceDown = 6 }
-	public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, Landscape = 3 }
-	public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
-	public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
+	public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, Landscape = 3 }
+	public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3 }
+	public enum DeviceType { Handheld = 1 }
 
-	// Unity 4's list, spelling included.
-	public enum SystemLanguage
-	{
-		Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish,
-		French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish,
-		Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, Unknown
-	}
+	public enum SystemLanguage { Danish, Dutch, English, French, German, Italian, Portuguese, Spanish }
 
 	public static class Time
 	{
@@ -30,7 +24,7 @@ namespace UnityEngine
 		public static float realtimeSinceStartup { get { return (float)s_Real; } }
 		public static int frameCount { get { return s_Frame; } }
 		public static float timeScale { get; set; } = 1f;
-		public static float fixedDeltaTime { get; set; } = 0.02f;
+		internal const float fixedDeltaTime = 0.02f;
 
 		internal static void Advance(float dt)
 		{
@@ -40,7 +34,7 @@ namespace UnityEngine
 			s_Real += dt;
 		}
 
-		internal static void Reset() { s_Time = s_Real = 0; s_Delta = 0f; s_Frame = 0; timeScale = 1f; fixedDeltaTime = 0.02f; }
+		internal static void Reset() { s_Time = s_Real = 0; s_Delta = 0f; s_Frame = 0; timeScale = 1f; }
 	}
 
 	public static class Screen
@@ -69,32 +63,27 @@ namespace UnityEngine
 	public static class Input
 	{
 		internal static Touch[] s_Touches = new Touch[0];
-		internal static Vector3 s_MousePosition;
-		internal static readonly bool[] s_Mouse = new bool[3];
-		static readonly bool[] s_MousePrev = new bool[3];
 		internal static readonly HashSet<string> s_KeysDown = new HashSet<string>();
-		internal static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
 		internal static DeviceOrientation s_Orientation = DeviceOrientation.LandscapeLeft;
 		internal static Vector3 s_Acceleration = new Vector3(0f, 0f, -1f);
 
 		public static int touchCount { get { return s_Touches.Length; } }
 		public static Touch GetTouch(int index) { return s_Touches[index]; }
-		public static Vector3 mousePosition { get { return s_MousePosition; } }
-		public static bool GetMouseButton(int button) { return s_Mouse[button]; }
-		public static bool GetMouseButtonDown(int button) { return s_Mouse[button] && !s_MousePrev[button]; }
-		public static bool GetMouseButtonUp(int button) { return !s_Mouse[button] && s_MousePrev[button]; }
-		public static float GetAxis(string axisName) { return s_Axes.TryGetValue(axisName, out float v) ? v : 0f; }
+		// A phone has no mouse and no axes.
+		public static Vector3 mousePosition { get { return Vector3.zero; } }
+		public static bool GetMouseButton(int button) { return false; }
+		public static bool GetMouseButtonDown(int button) { return false; }
+		public static bool GetMouseButtonUp(int button) { return false; }
+		public static float GetAxis(string axisName) { return 0f; }
 		public static bool GetKeyDown(string name) { return s_KeysDown.Contains(name); }
 		public static DeviceOrientation deviceOrientation { get { return s_Orientation; } }
 		public static Vector3 acceleration { get { return s_Acceleration; } }
 
-		// Touches, keys, axes and GUI presses last one frame; mouse buttons and the rest stay until changed.
+		// Touches, keys and GUI presses last one frame; the rest stays until changed.
 		internal static void EndFrame()
 		{
 			s_Touches = new Touch[0];
-			Array.Copy(s_Mouse, s_MousePrev, 3);
 			s_KeysDown.Clear();
-			s_Axes.Clear();
 			GUILayout.s_Pressed.Clear();
 			GUILayout.s_Typed.Clear();
 		}
@@ -102,34 +91,28 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			EndFrame();
-			Array.Clear(s_Mouse, 0, 3);
-			Array.Clear(s_MousePrev, 0, 3);
-			s_MousePosition = Vector3.zero;
 			s_Orientation = DeviceOrientation.LandscapeLeft;
 			s_Acceleration = new Vector3(0f, 0f, -1f);
-			AndroidInput.s_Secondary = null;
 		}
 	}
 
 	public static class AndroidInput
 	{
-		internal static Touch[] s_Secondary;
-
-		public static bool secondaryTouchEnabled { get { return s_Secondary != null; } }
-		public static int touchCountSecondary { get { return s_Secondary == null ? 0 : s_Secondary.Length; } }
-		public static Touch GetSecondaryTouch(int index) { return s_Secondary[index]; }
+		// The phone has no secondary touch surface.
+		public static bool secondaryTouchEnabled { get { return false; } }
+		public static int touchCountSecondary { get { return 0; } }
+		public static Touch GetSecondaryTouch(int index) { throw new ArgumentOutOfRangeException("index"); }
 	}
 
 	public static class Application
 	{
 		internal static RuntimePlatform s_Platform;
 		internal static string s_Persistent, s_Cache;
-		internal static SystemLanguage s_Language;
 
 		static Application() { Reset(); }
 
 		public static RuntimePlatform platform { get { return s_Platform; } }
-		public static SystemLanguage systemLanguage { get { return s_Language; } }
+		public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
 		public static bool isPlaying { get { return true; } }
 		public static int targetFrameRate { get; set; } = -1;
 		public static string persistentDataPath { get { Directory.CreateDirectory(s_Persistent); return s_Persistent; } }
@@ -140,7 +123,6 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			s_Platform = RuntimePlatform.Android;
-			s_Language = SystemLanguage.English;
 			string root = Path.Combine(Path.GetTempPath(), "unity-standin-" + Environment.ProcessId);
 			s_Persistent = Path.Combine(root, "files");
 			s_Cache = Path.Combine(root, "cache");
@@ -186,8 +168,8 @@ namespace UnityEngine
 	public static class Debug
 	{
 		public static void Log(object message) { Write("Log", message); }
-		public static void LogWarning(object message) { Write("Warning", message); }
-		public static void LogError(object message) { Write("Error", message); }
+		internal static void LogWarning(object message) { Write("Warning", message); }
+		internal static void LogError(object message) { Write("Error", message); }
 
 		static readonly object s_Lock = new object();
 

@@ -129,10 +129,7 @@ namespace UnityEngine
 
 	public sealed class LineRenderer : Renderer
 	{
-		public Color startColor = Color.white;
-		public Color endColor = Color.white;
-
-		public void SetColors(Color start, Color end) { startColor = start; endColor = end; }
+		public void SetColors(Color start, Color end) { }
 	}
 
 	public class Material : Object
@@ -144,7 +141,7 @@ namespace UnityEngine
 
 		public Material(Shader shader) { m_Shader = shader; }
 
-		public Material(Material source)
+		internal Material(Material source)
 		{
 			m_Name = source.m_Name;
 			m_Shader = source.m_Shader;
@@ -156,18 +153,14 @@ namespace UnityEngine
 
 		public Shader shader { get { return m_Shader; } set { m_Shader = value; } }
 		public int renderQueue { get { return m_Queue >= 0 ? m_Queue : 2000; } set { m_Queue = value; } }
-		public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-		public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
+		public Color color { get { return Get("_Color", Color.white); } set { m_Props["_Color"] = value; } }
+		public Texture mainTexture { get { return Get<Texture>("_MainTex", null); } set { SetTexture("_MainTex", value); } }
 		public Vector2 mainTextureScale { get { return Get("_MainTex_Scale", Vector2.one); } set { SetTextureScale("_MainTex", value); } }
 
 		T Get<T>(string key, T fallback) { return m_Props.TryGetValue(key, out object v) && v is T t ? t : fallback; }
 
 		public bool HasProperty(string propertyName) { return true; }
-		public Color GetColor(string propertyName) { return Get(propertyName, Color.white); }
-		public void SetColor(string propertyName, Color color) { m_Props[propertyName] = color; }
-		public Texture GetTexture(string propertyName) { return Get<Texture>(propertyName, null); }
 		public void SetTexture(string propertyName, Texture texture) { m_Props[propertyName] = texture; }
-		public float GetFloat(string propertyName) { return Get(propertyName, 0f); }
 		public void SetFloat(string propertyName, float value) { m_Props[propertyName] = value; }
 		public void SetVector(string propertyName, Vector4 vector) { m_Props[propertyName] = vector; }
 		public void SetTextureOffset(string propertyName, Vector2 offset) { m_Props[propertyName + "_Offset"] = offset; }
@@ -192,7 +185,6 @@ namespace UnityEngine
 
 	public class Texture : Object
 	{
-		static readonly Dictionary<int, Texture> s_Ids = new Dictionary<int, Texture>();
 		static int s_NextId;
 		[NonSerialized] int m_Id;
 		internal int m_Width, m_Height;
@@ -204,16 +196,9 @@ namespace UnityEngine
 
 		public int GetNativeTextureID()
 		{
-			lock (s_Ids)
-			{
-				if (m_Id == 0) { m_Id = ++s_NextId; s_Ids[m_Id] = this; }
-				return m_Id;
-			}
+			if (m_Id == 0) m_Id = System.Threading.Interlocked.Increment(ref s_NextId);
+			return m_Id;
 		}
-
-		internal static Texture FromId(int id) { lock (s_Ids) return s_Ids.TryGetValue(id, out Texture t) ? t : null; }
-		internal static void ResetAll() { lock (s_Ids) s_Ids.Clear(); }
-		internal override void OnKilled() { lock (s_Ids) if (m_Id != 0) s_Ids.Remove(m_Id); }
 
 		internal override Object CloneAsset()
 		{
@@ -291,11 +276,9 @@ namespace UnityEngine
 	{
 		readonly byte[] m_Bytes;
 
-		public TextAsset(string text) { m_Bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
 		internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
 
 		public string text { get { return System.Text.Encoding.UTF8.GetString(m_Bytes); } }
-		public byte[] bytes { get { return m_Bytes; } }
 		public override string ToString() { return text; }
 	}
 }

@@ -78,8 +78,6 @@ namespace UnityEngine
 
 		static float Div(float a, float b) { return b == 0f ? a : a / b; }
 
-		public int childCount { get { return m_Children.Count; } }
-
 		public Transform GetChild(int index) { return m_Children[index]; }
 
 		public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -87,8 +85,6 @@ namespace UnityEngine
 			Vector3 dir = worldPosition - position;
 			if (dir.sqrMagnitude > 1E-12f) rotation = Quaternion.LookRotation(dir, worldUp);
 		}
-
-		public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
 
 		// The obsolete two-argument overload: rotates about a world axis through the object's own position.
 		public void RotateAround(Vector3 axis, float angle) { rotation = Quaternion.AngleAxis(angle, axis) * rotation; }
@@ -100,12 +96,7 @@ namespace UnityEngine
 
 		public float fieldOfView = 60f;
 		public float nearClipPlane = 0.3f;
-		public float farClipPlane = 1000f;
-		public bool orthographic;
-		public float orthographicSize = 5f;
-		public Rect rect = new Rect(0f, 0f, 1f, 1f);
 		public int cullingMask = -1;
-		float m_Aspect = -1f;
 
 		internal override void OnAttached() { lock (s_All) s_All.Add(this); }
 		internal override void OnKilled() { lock (s_All) s_All.Remove(this); }
@@ -122,28 +113,19 @@ namespace UnityEngine
 			}
 		}
 
-		public float aspect
-		{
-			get { return m_Aspect > 0f ? m_Aspect : pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; }
-			set { m_Aspect = value; }
-		}
+		// A perspective camera over the whole screen.
+		public float aspect { get { return pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; } }
+		public int pixelWidth { get { return Screen.width; } }
+		public int pixelHeight { get { return Screen.height; } }
 
-		public Rect pixelRect { get { return new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height); } }
-		public int pixelWidth { get { return (int)pixelRect.width; } }
-		public int pixelHeight { get { return (int)pixelRect.height; } }
-
-		// Half extents of the view at one unit of depth (perspective) or absolute (orthographic).
+		// Half extents of the view at one unit of depth.
 		Vector2 Extent()
 		{
-			float h = orthographic ? orthographicSize : (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+			float h = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 			return new Vector2(h * aspect, h);
 		}
 
-		Vector2 Ndc(Vector3 screen)
-		{
-			Rect r = pixelRect;
-			return new Vector2((screen.x - r.x) / r.width * 2f - 1f, (screen.y - r.y) / r.height * 2f - 1f);
-		}
+		Vector2 Ndc(Vector3 screen) { return new Vector2(screen.x / pixelWidth * 2f - 1f, screen.y / pixelHeight * 2f - 1f); }
 
 		Vector3 ViewToWorld(Vector3 v) { Transform t = transform; return t.position + t.rotation * v; }
 
@@ -151,8 +133,6 @@ namespace UnityEngine
 		{
 			Vector2 n = Ndc(position), e = Extent();
 			Transform t = transform;
-			if (orthographic)
-				return new Ray(ViewToWorld(new Vector3(n.x * e.x, n.y * e.y, nearClipPlane)), t.forward);
 			Vector3 d = new Vector3(n.x * e.x, n.y * e.y, 1f);
 			return new Ray(ViewToWorld(d * nearClipPlane), t.rotation * d);
 		}
@@ -160,8 +140,7 @@ namespace UnityEngine
 		public Vector3 ScreenToWorldPoint(Vector3 position)
 		{
 			Vector2 n = Ndc(position), e = Extent();
-			float k = orthographic ? 1f : position.z;
-			return ViewToWorld(new Vector3(n.x * e.x * k, n.y * e.y * k, position.z));
+			return ViewToWorld(new Vector3(n.x * e.x * position.z, n.y * e.y * position.z, position.z));
 		}
 
 		public Vector3 WorldToScreenPoint(Vector3 position)
@@ -169,9 +148,7 @@ namespace UnityEngine
 			Transform t = transform;
 			Vector3 v = Quaternion.Inverse(t.rotation) * (position - t.position);
 			Vector2 e = Extent();
-			float k = orthographic ? 1f : v.z;
-			Rect r = pixelRect;
-			return new Vector3(r.x + (v.x / (e.x * k) + 1f) * 0.5f * r.width, r.y + (v.y / (e.y * k) + 1f) * 0.5f * r.height, v.z);
+			return new Vector3((v.x / (e.x * v.z) + 1f) * 0.5f * pixelWidth, (v.y / (e.y * v.z) + 1f) * 0.5f * pixelHeight, v.z);
 		}
 	}
 }
