@@ -12,8 +12,8 @@ using UnityEngine;
 namespace Tests
 {
     /// <summary>
-    /// The game as the host starts it, on a fresh phone, against the game-server stand-in: Run feeds
-    /// typed commands and steps frames until a condition holds.
+    /// The game as the host starts it, on a fresh phone (its data folder), against the game-server stand-in:
+    /// Run feeds typed commands and steps frames until a condition holds.
     /// </summary>
     public sealed class GameSession : IDisposable
     {
@@ -21,6 +21,7 @@ namespace Tests
         public readonly StringWriter Log = new StringWriter();
         public readonly Commands Commands = new Commands();
         public readonly int Port;
+        public readonly string Data = Path.Combine(Path.GetTempPath(), "cube-tests", "host-" + Guid.NewGuid().ToString("N"));
         public Scene Scene;
 
         public GameSession()
@@ -45,7 +46,7 @@ namespace Tests
             get { return Scene.Cube.cubeData; }
         }
 
-        // A fresh phone: engine and the statics a new process starts without, then the host's scene.
+        // The game starts on the phone: engine and the statics a new process starts without, then the host's scene.
         public void Launch()
         {
             EngineHost.Reset();
@@ -57,9 +58,23 @@ namespace Tests
             Lod0DelayedDiffs.Instance.PopAll(out dropped);
             GameManager.networkConnectionStatus = GameManager.serverReachabilityStatus = GameManager.NetworkStatus.Unknown;
             DebugManager.bShowDebugDisplay = false;
-            string data = Path.Combine(Path.GetTempPath(), "cube-tests", "host-" + Guid.NewGuid().ToString("N"));
-            Scene.SetDevice(data, "127.0.0.1:" + Port, Path.Combine(AppContext.BaseDirectory, "Resources"));
+            Scene.SetDevice(Data, "127.0.0.1:" + Port, Path.Combine(AppContext.BaseDirectory, "Resources"));
             Scene = Scene.Build();
+        }
+
+        // The host's quit: the phone pauses the game, and the process ends once the LOD save the pause starts is in
+        // (the persister moves its files in place face by face, f5.lod4 last).
+        public void Quit()
+        {
+            string last = Path.Combine(Application.temporaryCachePath, "cubedata", "f5.lod4");
+            DateTime saved = File.GetLastWriteTimeUtc(last);
+            EngineHost.SendToAll("OnApplicationPause", true);
+            for (int i = 0; File.GetLastWriteTimeUtc(last) == saved; i++)
+            {
+                if (i > 200)
+                    throw new TimeoutException("Timed out waiting for the save on pause");
+                Thread.Sleep(50);
+            }
         }
 
         // Game time runs at 30 frames a second; the short pause lets the network threads, which keep wall time, go on.
@@ -96,12 +111,18 @@ namespace Tests
             return (GridHelper.GetCol(CubeDataManager.size, local.x), GridHelper.GetRow(CubeDataManager.size, local.y));
         }
 
+        // Registered, the cube meta active, input taken, every face's LOD4 in and the whiteout gone.
+        public bool Playable()
+        {
+            CubeManager cube = CubeData;
+            return cube.RegisteredPlayer() && cube.CubeMetaDownloader.Active && !Scene.Game.IgnoreInput
+                && Enumerable.Range(0, 6).All(f => cube.Cube.GetFace(f).LOD4.Data[0] == 0) && GameManager.WhiteoutAlpha() == 0f;
+        }
+
         public void LaunchToPlayable()
         {
             Launch();
-            CubeManager cube = null;
-            Run("", () => (cube = CubeData).RegisteredPlayer() && cube.CubeMetaDownloader.Active && !Scene.Game.IgnoreInput
-                && Enumerable.Range(0, 6).All(f => cube.Cube.GetFace(f).LOD4.Data[0] == 0) && GameManager.WhiteoutAlpha() == 0f, "a playable cube");
+            Run("", Playable, "a playable cube");
         }
     }
 }
