@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	// The cube's life as others shape it: their clears and sparkles, the cube and wall texts, layer change,
+	// The cube's life as others shape it: their clears and sparkles, the cube and wall texts, the server's news, layer change,
 	// game over, and the debug menu.
 	[Collection("Engine")]
 	public sealed class CubeLifeTests : IDisposable
@@ -116,17 +116,31 @@ namespace Tests
 				m_game.Server.Admin("clear " + f + " 0 0 96 96");
 		}
 
+		// The HUD's banner showing and those waiting.
+		List<string> Notifications()
+		{
+			HUDNotificationManager n = m_game.Scene.Game.notificationManager;
+			Func<string, object> f = name => typeof(HUDNotificationManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(n);
+			List<string> all = new List<string>((Queue<string>)f("queue"));
+			if ((bool)f("showing"))
+				all.Insert(0, (string)f("currentText"));
+			return all;
+		}
+
 		[Fact]
 		public void WhenTheOthersEmptyTheLayerTheCubeShrinksToTheNextAndTheWitnessEarnsTheLayerBonus()
 		{
 			m_game.Server.Admin("meta witness_layer_change_bonus_value 50");
 			m_game.LaunchToPlayable();
 			long shards = m_game.CubeData.NetShards;
+			// A message from the server, then the layer emptied: both show as notifications.
+			m_game.Server.SetMeta("message", "Hello players");
 			ClearTheLayer();
 			Assert.Equal(94, m_game.Server.Dimen);
 
 			m_game.Run("", () => CubeDataManager.size == 94, "the next layer");
 			Assert.Equal(shards + 50, m_game.CubeData.NetShards);
+			m_game.Run("", () => Notifications().Contains("Hello players") && Notifications().Contains("A layer has been cleared! You receive 50 shards."), "the notifications");
 			// The new layer is whole: the cubelet in the old first cleared block is back, on faces 0.94 across.
 			Assert.True(m_game.CubeData.GetFace(0).CubletExists(5, 5));
 			Assert.Equal(0.94f, m_game.Scene.Cube.faces[0].GetComponent<BoxCollider>().size.x, 3);

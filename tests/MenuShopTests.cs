@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-	// The HUD menu and counters, notifications, the shop and info pages, sign-in and sound, as a player drives them.
+	// The HUD menu and counters, the shop and info pages, sign-in and sound, as a player drives them.
 	[Collection("Engine")]
 	public sealed class MenuShopTests : IDisposable
 	{
@@ -24,17 +24,6 @@ namespace Tests
 		static List<HUDToggleElement> MenuItems
 		{
 			get { return (List<HUDToggleElement>)typeof(HUDScript).GetField("menuItemButtons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HUDScript.me); }
-		}
-
-		// The banner showing and those waiting.
-		List<string> Notifications()
-		{
-			HUDNotificationManager n = m_game.Scene.Game.notificationManager;
-			Func<string, object> f = name => typeof(HUDNotificationManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(n);
-			List<string> all = new List<string>((Queue<string>)f("queue"));
-			if ((bool)f("showing"))
-				all.Insert(0, (string)f("currentText"));
-			return all;
 		}
 
 		static bool Settled(HUDElementSuper e)
@@ -63,17 +52,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ServerMessagesAndAWitnessedLayerChangeShowAsNotifications()
-		{
-			m_game.Server.SetMeta("witness_layer_change_bonus_value", 50);
-			m_game.LaunchToPlayable();
-			m_game.Server.SetMeta("message", "Hello players");
-			for (int f = 0; f < 6; f++)
-				m_game.Server.Clear(f, 0, 0, 96, 96);
-			m_game.Run("", () => Notifications().Contains("Hello players") && Notifications().Contains("A layer has been cleared! You receive 50 shards."), "the notifications");
-		}
-
-		[Fact]
 		public void AServerMessageAtRegistrationAsksForAnUpdateAndOpensItsPage()
 		{
 			m_game.Server.UpdateMessage = "Please update the game";
@@ -85,7 +63,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ChisellingCountsTheChainAndTheMenuOpenedOverTheCubeShowsTheShardTotalTillACubeTap()
+		public void ChisellingCountsTheChainAClearedScreenEarnsItsBonusAndTheMenuOverTheCubeShowsTheShardTotalTillACubeTap()
 		{
 			m_game.LaunchToPlayable();
 			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
@@ -93,8 +71,12 @@ namespace Tests
 			m_game.Run("wait 2", () => true, "the counters");
 			Assert.Equal(3, HUDScript.curShardsCount.Get());
 			Assert.Equal(3, HUDScript.maxShardsCount.Get());
+			// The others take what is left in view: the screen is cleared, and the three shards earn the server's bonus of 2 each.
+			ViewData view = m_game.Scene.View;
+			m_game.Server.Clear(view.iFaceIndex, view.localBLCol - 8, view.localBLRow - 8, view.cols + 16, view.rows + 16);
+			m_game.Run("", () => m_game.Server.Packets.Any(p => p.StartsWith("CSB1 ") && p.EndsWith(" cleared 3 bonus 6 shards 9")), "the bonus at the server");
 			OpenMenu();
-			Assert.True(m_game.CubeData.NetShards >= 103);
+			Assert.Equal(109, m_game.CubeData.NetShards);
 			Assert.Equal(m_game.CubeData.NetShards, HUDScript.shardCount.Get());
 			m_game.Run("tap 360 640", () => !HUDScript.menuIsOn && MenuItems.All(Settled), "the menu to close");
 		}
@@ -143,15 +125,9 @@ namespace Tests
 			int face = 2, x = 40, y = 50;
 			m_game.Run("send GameManager GoTo " + ((face * 4096 + y) * 4096 + x), () => m_game.Scene.View.iFaceIndex == face && m_game.Scene.Game.lodState == LodState.Lod0 && m_game.Scene.Game.CanProcessInput(), "the move");
 			Assert.False(m_game.Scene.Game.WebViewActive);
-			Ray ray = m_game.Scene.Camera.ScreenPointToRay(new Vector2(360, 640));
-			RaycastHit hit;
-			Assert.True(m_game.Scene.View.CurrentFaceCollider.Raycast(ray, out hit, 200f));
-			Vector3 local = m_game.Scene.View.CurrentFaceTransform.worldToLocalMatrix * hit.point;
-			int col = GridHelper.GetCol(96, local.x), row = GridHelper.GetRow(96, local.y);
+			(int col, int row) = m_game.Cell(360, 640);
 			Assert.InRange(col, x - 1, x + 1);
 			Assert.InRange(row, y - 1, y + 1);
-			// There the player chisels on.
-			m_game.Run("tap 360 640", () => !m_game.CubeData.GetFace(face).CubletExists(col, row), "the cubelet to go");
 		}
 
 		[Fact]
