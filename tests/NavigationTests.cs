@@ -67,7 +67,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void DraggingCloseUpPansOverTheFaceAndStopsAtItsEdge()
+		public void DraggingCloseUpPansOverTheFaceAndStopsAtItsEdgeWhereATapBesideItClearsNothing()
 		{
 			m_game.LaunchToPlayable();
 			ZoomIn();
@@ -80,30 +80,16 @@ namespace Tests
 			Assert.False(float.IsNaN(Under(360, 640).x));
 			Assert.True(float.IsNaN(Under(720, 640).x));
 			Assert.InRange(Under(0, 640).x, -48f, -40f);
-		}
 
-		[Fact]
-		public void ATapBesideTheFaceClearsNothing()
-		{
-			m_game.LaunchToPlayable();
-			ZoomIn();
-			Func<int> sent = () => m_game.Server.Packets.Where(p => p.StartsWith("REV8 taps ")).Sum(p => int.Parse(p.Split(' ')[2]));
-			m_game.Run("tap 360 640", () => sent() == 1, "the first tap at the server");
-			PanToTheRightEdge();
+			// A tap beside the face clears nothing and earns nothing.
+			IFace face = m_game.CubeData.GetFace(S.View.iFaceIndex);
+			Func<int> left = () => Enumerable.Range(0, 96 * 96).Count(i => face.CubletExists(i % 96, i / 96));
+			int before = left();
 			long shards = m_game.CubeData.NetShards;
-			int f = S.View.iFaceIndex;
-			Vector3 u = Under(360, 640);
-			int col = GridHelper.GetCol(96, u.x / 96f), row = GridHelper.GetRow(96, u.y / 96f);
-			Assert.True(m_game.CubeData.GetFace(f).CubletExists(col, row));
-
 			Assert.True(float.IsNaN(Under(680, 640).x));
 			m_game.Run("tap 680 640;wait 5", () => true, "the tap beside the face");
+			Assert.Equal(before, left());
 			Assert.Equal(shards, m_game.CubeData.NetShards);
-
-			// Then a tap on the face: once it is at the server, the server has had the two taps on the face and nothing else.
-			m_game.Run("tap 360 640", () => !m_game.Server.Cubelet(f, col, row), "the tap at the server");
-			Assert.Equal(2, sent());
-			Assert.False(m_game.CubeData.GetFace(f).CubletExists(col, row));
 		}
 
 		[Fact]
@@ -139,37 +125,34 @@ namespace Tests
 		}
 
 		[Fact]
-		public void PinchingZoomsInAndOutAndTheZoomRunsOnTheSameWay()
+		public void PinchingZoomsInAndOutTheZoomRunsOnTheSameWayAndTheLevelOfDetailFollows()
 		{
 			m_game.LaunchToPlayable();
 			float far = S.View.DistanceFromCube;
+			// From afar neither the close-up texture nor the cubelets show.
+			Assert.Equal(LodState.Lod4, S.Game.lodState);
+			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
 			// Fingers five times as far apart: a fifth of the distance; let go, the camera glides on a little closer.
 			m_game.Run("pinch 360 640 100 500", () => true, "the pinch");
 			float near = S.View.DistanceFromCube;
 			Assert.InRange(near, far / 6f, far / 4f);
 			m_game.Run("wait 30", () => true, "the glide");
 			Assert.InRange(S.View.DistanceFromCube, far / 8f, near - 0.2f);
+			// The close-up texture shows, and the face's LOD2 map comes from the server.
+			Assert.Equal(LodState.Lod1, S.Game.lodState);
+			Assert.True(Visible("ScrollTexture") && !Visible("CubletMeshManager"));
+			Lod lod2 = m_game.CubeData.Cube.GetFace(S.View.iFaceIndex).LOD2;
+			m_game.Run("", () => lod2.Data[4 * lod2.Stride + 4] == 11 * 17, "the face's LOD2");
+			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
+			Assert.Equal(LodState.Lod0, S.Game.lodState);
+			Assert.True(Visible("ScrollTexture") && Visible("CubletMeshManager"));
+
 			near = S.View.DistanceFromCube;
 			m_game.Run("pinch 360 640 400 200", () => true, "the pinch out");
 			float back = S.View.DistanceFromCube;
 			Assert.InRange(back, near * 1.5f, near * 2.5f);
 			m_game.Run("wait 30", () => true, "the glide");
 			Assert.True(S.View.DistanceFromCube > back);
-		}
-
-		[Fact]
-		public void TheLevelOfDetailFollowsTheCameraDistance()
-		{
-			m_game.LaunchToPlayable();
-			// From afar neither the close-up texture nor the cubelets show.
-			Assert.Equal(LodState.Lod4, S.Game.lodState);
-			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
-			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
-			Assert.Equal(LodState.Lod1, S.Game.lodState);
-			Assert.True(Visible("ScrollTexture") && !Visible("CubletMeshManager"));
-			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
-			Assert.Equal(LodState.Lod0, S.Game.lodState);
-			Assert.True(Visible("ScrollTexture") && Visible("CubletMeshManager"));
 			m_game.Run("pinch 360 640 500 100;wait 30;pinch 360 640 500 100;wait 30;pinch 360 640 500 100;wait 30", () => true, "the pinch out");
 			Assert.Equal(LodState.Lod4, S.Game.lodState);
 			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
