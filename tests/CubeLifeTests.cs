@@ -148,15 +148,6 @@ namespace Tests
 			m_game.Run("", () => m_game.Server.Packets.Contains("WLB1 layer 96 bonus 50 shards 50"), "the layer bonus at the server");
 		}
 
-		// The last layer emptied by the others while the player looks on, zoomed in: the game ends in a whiteout.
-		void GameOver()
-		{
-			m_game.Server.Admin("meta last_layer 1");
-			ZoomIn();
-			ClearTheLayer();
-			m_game.Run("", () => m_game.Scene.Game.GameOverProcessed, "the game to end");
-		}
-
 		[Fact]
 		public void WhenThePlayersTapTakesTheLayersLastCubeletTheCubeShrinksToTheNext()
 		{
@@ -176,28 +167,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void WhenTheLastLayerIsEmptiedTheGameEndsAndTheCubeIsGone()
-		{
-			GameOver();
-			Assert.Equal(96, CubeDataManager.size);
-			Assert.All(m_game.Scene.Cube.faces, f => Assert.False(f.renderer.enabled));
-			Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
-			Assert.False(m_game.Scene.Cube.cubeTextManager.SurfaceTextEnabled);
-		}
-
-		[Fact]
-		public void ATapAfterTheGameIsOverIsIgnored()
-		{
-			GameOver();
-			int packets = m_game.Server.Packets.Length;
-			m_game.Run("tap 360 640;wait 60", () => true, "the tap");
-			Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
-			Assert.Equal(LodState.Lod4, m_game.Scene.Game.lodState);
-			Assert.Equal(packets, m_game.Server.Packets.Length);
-		}
-
-		[Fact]
-		public void AfterTheGameTheMessagesTaggedForTheCubeShowOnTheWalls()
+		public void WhenTheLastLayerIsEmptiedTheGameEndsTheCubeGoesTapsAreIgnoredAndTheWallsShowTheMessagesTaggedForTheCube()
 		{
 			List<string> exceptions = new List<string>();
 			Action<string, string> log = EngineHost.LogHandler;
@@ -207,7 +177,23 @@ namespace Tests
 				m_game.Server.Admin("message ann Ann What is inside? #whatsinsidethecube");
 				m_game.Server.Admin("message bob Bob Nothing but more cube #WhatsInsideTheCube");
 				m_game.Server.Admin("message cid Cid Another game");
-				GameOver();
+				// The last layer emptied by the others while the player looks on, zoomed in: the game ends in a whiteout.
+				m_game.Server.Admin("meta last_layer 1");
+				ZoomIn();
+				ClearTheLayer();
+				m_game.Run("", () => m_game.Scene.Game.GameOverProcessed, "the game to end");
+				Assert.Equal(96, CubeDataManager.size);
+				Assert.All(m_game.Scene.Cube.faces, f => Assert.False(f.renderer.enabled));
+				Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
+				Assert.False(m_game.Scene.Cube.cubeTextManager.SurfaceTextEnabled);
+
+				// A tap then moves nothing and sends nothing.
+				int packets = m_game.Server.Packets.Length;
+				m_game.Run("tap 360 640;wait 60", () => true, "the tap");
+				Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
+				Assert.Equal(LodState.Lod4, m_game.Scene.Game.lodState);
+				Assert.Equal(packets, m_game.Server.Packets.Length);
+
 				Func<string[]> shown = () => m_game.Scene.Cube.GetComponentsInChildren<TwitterMeshObject>().Select(t => t.sysFontText.Text).ToArray();
 				m_game.Run("", () => shown().Contains("Ann\n@ann\nWhat is inside? #whatsinsidethecube")
 					&& shown().Contains("Bob\n@bob\nNothing but more cube #WhatsInsideTheCube"), "the messages on the walls");
