@@ -77,9 +77,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ATimedToolCountsDownOnTheHudAndThenGivesWayToTheDefaultTool()
+        public void ATimedToolCountsDownOnTheHudHoldsOffAnotherToolAndThenGivesWayToTheDefaultTool()
         {
-            BuyAndOpenMenu(2);
+            BuyAndOpenMenu(1, 2);
             Choose(2);
             ZoomIn();
             m_game.Run("wait 15", () => true, "the tool held without use");
@@ -87,23 +87,15 @@ namespace Tests
             m_game.Run("tap 360 640", () => HUDScript.timeCounter.FloatNumber < 1.5f, "the counter running");
             Assert.True(HUDScript.timeCounter.FloatNumber > 0f);
             Assert.Equal(2, Tools.CurrentToolID());
-            m_game.Run("", () => Tools.IsDefaultTool(), "the tool's end", 90);
-            Assert.Equal(0f, HUDScript.timeCounter.FloatNumber);
-            Assert.False(Button(2).IsOn);
-            Assert.True(Button(2).Hidden);
-        }
-
-        [Fact]
-        public void AnotherToolCannotBeTakenWhileATimedToolRuns()
-        {
-            BuyAndOpenMenu(1, 2);
-            Choose(2);
-            ZoomIn();
-            m_game.Run("tap 360 640", () => Button(2).MyTool.TimeToolStarted, "the timed tool's first use");
+            // While it runs, another tool cannot be taken.
             m_game.Run(GameSession.TapOn(Button(1)) + ";wait 2", () => true, "the other tool's button");
             Assert.Equal(2, Tools.CurrentToolID());
             Assert.False(Button(1).IsOn);
             Assert.True(Button(2).IsOn);
+            m_game.Run("", () => Tools.IsDefaultTool(), "the tool's end", 90);
+            Assert.Equal(0f, HUDScript.timeCounter.FloatNumber);
+            Assert.False(Button(2).IsOn);
+            Assert.True(Button(2).Hidden);
         }
 
         [Fact]
