@@ -63,7 +63,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ChisellingCountsTheChainAClearedScreenEarnsItsBonusAndTheMenuOverTheCubeShowsTheShardTotalTillACubeTap()
+		public void ChainsCountOnTheHudAndLevelUpAtTheServersTapsPerChainAClearedScreenEarnsItsBonusAndTheMenuShowsTheTotal()
 		{
 			m_game.LaunchToPlayable();
 			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
@@ -71,27 +71,20 @@ namespace Tests
 			m_game.Run("wait 2", () => true, "the counters");
 			Assert.Equal(3, HUDScript.curShardsCount.Get());
 			Assert.Equal(3, HUDScript.maxShardsCount.Get());
-			// The others take what is left in view: the screen is cleared, and the three shards earn the server's bonus of 2 each.
-			ViewData view = m_game.Scene.View;
-			m_game.Server.Clear(view.iFaceIndex, view.localBLCol - 8, view.localBLRow - 8, view.cols + 16, view.rows + 16);
-			m_game.Run("", () => m_game.Server.Packets.Any(p => p.StartsWith("CSB1 ") && p.EndsWith(" cleared 3 bonus 6 shards 9")), "the bonus at the server");
-			OpenMenu();
-			Assert.Equal(109, m_game.CubeData.NetShards);
-			Assert.Equal(m_game.CubeData.NetShards, HUDScript.shardCount.Get());
-			m_game.Run("tap 360 640", () => !HUDScript.menuIsOn && MenuItems.All(Settled), "the menu to close");
-		}
-
-		[Fact]
-		public void AChainLevelsUpAtTheServersTapsPerChain()
-		{
-			m_game.LaunchToPlayable();
-			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
-			// A chisel and a pause past the server's 1 s between taps end a chain; the next follows the server's settings.
-			m_game.Run("tap 360 640;wait 45", () => ChainingManager.Me.shardsThisChain == 0, "the chain's end");
-			// Five taps a chain: the fifth levels up and earns 2.
-			m_game.Run("tap 560 640;tap 160 640;tap 360 840;tap 360 440;tap 560 840;wait 2", () => true, "the chain");
+			// A pause past the server's 1 s between taps ends the chain; five taps a chain: the fifth levels up and earns 2.
+			m_game.Run("wait 45", () => ChainingManager.Me.shardsThisChain == 0, "the chain's end");
+			m_game.Run("tap 360 840;tap 360 440;tap 560 840;tap 160 840;tap 560 440;wait 2", () => true, "the chain");
 			Assert.Equal(2, ChainingManager.Me.CurrentLevel);
 			Assert.Equal(6, ChainingManager.Me.shardsThisChain);
+			// The others take what is left in view: the screen is cleared, and the nine shards earn the server's bonus of 2 each.
+			ViewData view = m_game.Scene.View;
+			m_game.Server.Clear(view.iFaceIndex, view.localBLCol - 8, view.localBLRow - 8, view.cols + 16, view.rows + 16);
+			m_game.Run("", () => m_game.Server.Packets.Any(p => p.StartsWith("CSB1 ") && p.EndsWith(" cleared 8 bonus 18 shards 27")), "the bonus at the server");
+			// The menu opened over the cube shows the shard total till a cube tap.
+			OpenMenu();
+			Assert.Equal(127, m_game.CubeData.NetShards);
+			Assert.Equal(m_game.CubeData.NetShards, HUDScript.shardCount.Get());
+			m_game.Run("tap 360 640", () => !HUDScript.menuIsOn && MenuItems.All(Settled), "the menu to close");
 		}
 
 		[Fact]
