@@ -88,18 +88,26 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ShopAndInfoButtonsOpenTheirPagesAndClosingReturnsToTheCube()
+		public void ShopAndInfoButtonsOpenTheirPagesBackOrClosingReturnsToTheCubeAndThenBackAsksToQuit()
 		{
 			OpenShop();
 			Assert.Matches("\\[web \\d+\\] shop: file://.*/local_shop_data/shop.html", m_game.Log.ToString());
 			Assert.Contains("js: setUpShop(100,", m_game.Log.ToString());
 			int view = View("shop");
-			m_game.Run("close " + view, () => !m_game.Scene.Game.WebViewActive && GameManager.WhiteoutAlpha() == 0f, "the cube again");
+			m_game.Run("back", () => !m_game.Scene.Game.WebViewActive && GameManager.WhiteoutAlpha() == 0f, "the cube again");
+			Assert.Contains("[web " + view + "] closed", m_game.Log.ToString());
 			m_game.Run(GameSession.TapOn(MenuItems[1]), () => m_game.Scene.Game.WebViewActive, "the info page");
 			Assert.Matches("\\[web \\d+\\] shop: file://.*/local_shop_data/info.html", m_game.Log.ToString());
 			m_game.Run("close " + View("shop"), () => !m_game.Scene.Game.WebViewActive, "the cube again");
 			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop again");
 			Assert.Equal(view + 2, View("shop"));
+			Assert.DoesNotContain("[app]", m_game.Log.ToString());
+			Assert.Equal(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
+
+			// With nothing on top, Back ends the session (saved for the next start) and asks the phone to quit.
+			m_game.Run("back", () => !m_game.Scene.Game.WebViewActive, "the shop closed again");
+			m_game.Run("back", () => m_game.Log.ToString().Contains("[app] restart or quit requested"), "the quit");
+			Assert.NotEqual(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
 		}
 
 		[Fact]

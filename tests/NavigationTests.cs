@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using CubeData;
 using Host;
 using UnityEngine;
@@ -10,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	// Moving about the cube (spin, pan, pinch, the LOD switch), turning the phone and the Back key, as a player does them.
+	// Moving about the cube (spin, pan, pinch, the LOD switch) and turning the phone, as a player does them.
 	[Collection("Engine")]
 	public sealed class NavigationTests : IDisposable
 	{
@@ -174,25 +172,6 @@ namespace Tests
 			m_game.Run("tilt 0 0 -1;wait 45", () => true, "the phone laid flat");
 			Assert.Equal(90, HUDManager.canvasOrientation);
 			m_game.Run("tilt 0 -1 0", () => HUDManager.canvasOrientation == 0, "the HUD to turn back");
-		}
-
-		[Fact]
-		public void BackClosesTheShopThenAsksToQuit()
-		{
-			m_game.LaunchToPlayable();
-			m_game.Run("", () => m_game.CubeData.IsShopAvailable(), "the shop asset");
-			m_game.Run(GameSession.TapOn(HUDScript.menuButton) + ";wait 30", () => HUDScript.menuIsOn, "the menu");
-			List<HUDToggleElement> items = (List<HUDToggleElement>)typeof(HUDScript).GetField("menuItemButtons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HUDScript.me);
-			m_game.Run(GameSession.TapOn(items[0]), () => S.Game.WebViewActive, "the shop");
-
-			m_game.Run("back", () => !S.Game.WebViewActive, "the shop to close");
-			Assert.Matches("\\[web \\d+\\] closed", m_game.Log.ToString());
-			Assert.DoesNotContain("[app]", m_game.Log.ToString());
-			Assert.Equal(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
-
-			// With nothing on top, Back ends the session (saved for the next start) and asks the phone to quit.
-			m_game.Run("back", () => m_game.Log.ToString().Contains("[app] restart or quit requested"), "the quit");
-			Assert.NotEqual(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
 		}
 	}
 }
