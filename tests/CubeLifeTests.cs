@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Tests
 {
-	// The cube's life as others shape it: their clears and sparkles, the cube and wall texts, the server's news, layer change,
-	// game over, and the debug menu.
+	// The cube's life as others shape it: their chiselling seen from afar, the cube and wall texts, the server's news, layer
+	// change, game over, and the debug menu.
 	[Collection("Engine")]
 	public sealed class CubeLifeTests : IDisposable
 	{
@@ -28,21 +28,6 @@ namespace Tests
 			ViewData view = m_game.Scene.View;
 			m_game.Run("tap 360 640;wait 30", () => m_game.Scene.Game.lodState == LodState.Lod0, "the zoom");
 			return view;
-		}
-
-		[Fact]
-		public void OtherPlayersClearsReachTheZoomedInFaceAsSmallShatters()
-		{
-			ViewData view = ZoomIn();
-			IFace face = m_game.CubeData.GetFace(view.iFaceIndex);
-			int x = view.localBLCol + view.cols / 2 - 2, y = view.localBLRow + view.rows / 2 - 2;
-			Assert.True(Enumerable.Range(0, 16).All(i => face.CubletExists(x + i % 4, y + i / 4)));
-			long shards = m_game.CubeData.NetShards;
-
-			m_game.Server.Clear(view.iFaceIndex, x, y, 4, 4);
-			m_game.Run("", () => Enumerable.Range(0, 16).All(i => !face.CubletExists(x + i % 4, y + i / 4)), "the other player's clears");
-			Assert.Equal(shards, m_game.CubeData.NetShards);
-			Assert.Contains(m_game.Scene.Cube.GetComponentsInChildren<CubletFX>(), fx => !fx.Ready && fx.transform.localScale.x <= 0.6f);
 		}
 
 		[Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	// Moving about the cube (spin, pan, pinch, the LOD switch) and turning the phone, as a player does them.
+	// Moving about the cube (spin, pan, pinch, the LOD switch, close up over what the others clear) and turning the phone.
 	[Collection("Engine")]
 	public sealed class NavigationTests : IDisposable
 	{
@@ -91,20 +91,23 @@ namespace Tests
 		}
 
 		[Fact]
-		public void CloseUpOverEmptiedCubeletsTheCameraGoesToTheNearestCubeletLeft()
+		public void CloseUpOthersClearsShatterSmallAndOverEmptiedCubeletsTheCameraGoesToTheNearestCubeletLeft()
 		{
 			m_game.LaunchToPlayable();
 			ZoomIn();
 			int f = S.View.iFaceIndex;
-			// Others empty the face but for the cubelet at (16, 8).
+			long shards = m_game.CubeData.NetShards;
+			// Others empty the face but for the cubelet at (16, 8): the cubelets in view go in small shatters, and earn the player nothing.
 			m_game.Server.Clear(f, 0, 0, 96, 8);
 			m_game.Server.Clear(f, 0, 9, 96, 87);
 			m_game.Server.Clear(f, 0, 8, 16, 1);
 			m_game.Server.Clear(f, 17, 8, 79, 1);
+			m_game.Run("", () => S.Cube.GetComponentsInChildren<CubletFX>().Any(fx => !fx.Ready && fx.transform.localScale.x <= 0.6f), "small shatters");
 			Func<Vector3> under = () => Under(360, 640) / 96f;
 			m_game.Run("", () => GridHelper.GetCol(96, under().x) == 16 && GridHelper.GetRow(96, under().y) == 8, "the camera over the cubelet left");
 			Assert.Equal(f, S.View.iFaceIndex);
 			Assert.True(m_game.CubeData.GetFace(f).CubletExists(16, 8));
+			Assert.Equal(shards, m_game.CubeData.NetShards);
 		}
 
 		[Fact]
