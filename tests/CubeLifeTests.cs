@@ -79,12 +79,15 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TheWallsCountDownToTheEndTimeTheServerProjects()
+		public void TheWallsShowTheServersTextAndCountDownToTheEndTimeItProjects()
 		{
 			m_game.LaunchToPlayable();
+			// A new end time, and a new wall text: the first, "What is inside the cube?", needs a 512-pixel texture, this one 1024.
 			long end = DateTimeOffset.UtcNow.AddDays(2).AddHours(3).AddMinutes(4).AddSeconds(50).ToUnixTimeSeconds();
 			m_game.Server.SetMeta("end_time", end);
-			m_game.Run("", () => WallTimers().Length == 4 && WallTimers().All(t => t.StartsWith("02 03 04")), "the new end time on the walls");
+			m_game.Server.SetMeta("wall_text", "THE CUBE HOLDS A SECRET INSIDE ITS LAYERS");
+			m_game.Run("", () => WallTimers().Length == 4 && WallTimers().All(t => t.StartsWith("02 03 04")) && m_game.Scene.Cube.GetComponentsInChildren<WallTextStringObject>()
+				.Count(w => w.textMesh.renderer.material.mainTexture.width == 1024) == 4, "the new end time and wall text on the walls");
 			string shown = WallTimers()[0];
 			Assert.InRange(int.Parse(shown.Substring(9)), 30, 50);
 			// The timer runs on the clock: the next second comes.
