@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Tests
 {
-	// The cube's life as others shape it: their clears and sparkles, the cube and wall texts, layer change,
-	// game over, and the debug menu.
+	// The cube's life as others shape it: their chiselling seen from afar, the cube and wall texts, the server's news, layer
+	// change, game over, and the debug menu.
 	[Collection("Engine")]
 	public sealed class CubeLifeTests : IDisposable
 	{
@@ -28,21 +28,6 @@ namespace Tests
 			ViewData view = m_game.Scene.View;
 			m_game.Run("tap 360 640;wait 30", () => m_game.Scene.Game.lodState == LodState.Lod0, "the zoom");
 			return view;
-		}
-
-		[Fact]
-		public void OtherPlayersClearsReachTheZoomedInFaceAsSmallShatters()
-		{
-			ViewData view = ZoomIn();
-			IFace face = m_game.CubeData.GetFace(view.iFaceIndex);
-			int x = view.localBLCol + view.cols / 2 - 2, y = view.localBLRow + view.rows / 2 - 2;
-			Assert.True(Enumerable.Range(0, 16).All(i => face.CubletExists(x + i % 4, y + i / 4)));
-			long shards = m_game.CubeData.NetShards;
-
-			m_game.Server.Clear(view.iFaceIndex, x, y, 4, 4);
-			m_game.Run("", () => Enumerable.Range(0, 16).All(i => !face.CubletExists(x + i % 4, y + i / 4)), "the other player's clears");
-			Assert.Equal(shards, m_game.CubeData.NetShards);
-			Assert.Contains(m_game.Scene.Cube.GetComponentsInChildren<CubletFX>(), fx => !fx.Ready && fx.transform.localScale.x <= 0.6f);
 		}
 
 		[Fact]
@@ -94,12 +79,15 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TheWallsCountDownToTheEndTimeTheServerProjects()
+		public void TheWallsShowTheServersTextAndCountDownToTheEndTimeItProjects()
 		{
 			m_game.LaunchToPlayable();
+			// A new end time, and a new wall text: the first, "What is inside the cube?", needs a 512-pixel texture, this one 1024.
 			long end = DateTimeOffset.UtcNow.AddDays(2).AddHours(3).AddMinutes(4).AddSeconds(50).ToUnixTimeSeconds();
 			m_game.Server.SetMeta("end_time", end);
-			m_game.Run("", () => WallTimers().Length == 4 && WallTimers().All(t => t.StartsWith("02 03 04")), "the new end time on the walls");
+			m_game.Server.SetMeta("wall_text", "THE CUBE HOLDS A SECRET INSIDE ITS LAYERS");
+			m_game.Run("", () => WallTimers().Length == 4 && WallTimers().All(t => t.StartsWith("02 03 04")) && m_game.Scene.Cube.GetComponentsInChildren<WallTextStringObject>()
+				.Count(w => w.textMesh.renderer.material.mainTexture.width == 1024) == 4, "the new end time and wall text on the walls");
 			string shown = WallTimers()[0];
 			Assert.InRange(int.Parse(shown.Substring(9)), 30, 50);
 			// The timer runs on the clock: the next second comes.
@@ -116,31 +104,36 @@ namespace Tests
 				m_game.Server.Admin("clear " + f + " 0 0 96 96");
 		}
 
+		// The HUD's banner showing and those waiting.
+		List<string> Notifications()
+		{
+			HUDNotificationManager n = m_game.Scene.Game.notificationManager;
+			Func<string, object> f = name => typeof(HUDNotificationManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(n);
+			List<string> all = new List<string>((Queue<string>)f("queue"));
+			if ((bool)f("showing"))
+				all.Insert(0, (string)f("currentText"));
+			return all;
+		}
+
 		[Fact]
 		public void WhenTheOthersEmptyTheLayerTheCubeShrinksToTheNextAndTheWitnessEarnsTheLayerBonus()
 		{
 			m_game.Server.Admin("meta witness_layer_change_bonus_value 50");
 			m_game.LaunchToPlayable();
 			long shards = m_game.CubeData.NetShards;
+			// A message from the server, then the layer emptied: both show as notifications.
+			m_game.Server.SetMeta("message", "Hello players");
 			ClearTheLayer();
 			Assert.Equal(94, m_game.Server.Dimen);
 
 			m_game.Run("", () => CubeDataManager.size == 94, "the next layer");
 			Assert.Equal(shards + 50, m_game.CubeData.NetShards);
+			m_game.Run("", () => Notifications().Contains("Hello players") && Notifications().Contains("A layer has been cleared! You receive 50 shards."), "the notifications");
 			// The new layer is whole: the cubelet in the old first cleared block is back, on faces 0.94 across.
 			Assert.True(m_game.CubeData.GetFace(0).CubletExists(5, 5));
 			Assert.Equal(0.94f, m_game.Scene.Cube.faces[0].GetComponent<BoxCollider>().size.x, 3);
 			// The packet carries the device's own shard total: the bonus, its only earnings.
 			m_game.Run("", () => m_game.Server.Packets.Contains("WLB1 layer 96 bonus 50 shards 50"), "the layer bonus at the server");
-		}
-
-		// The last layer emptied by the others while the player looks on, zoomed in: the game ends in a whiteout.
-		void GameOver()
-		{
-			m_game.Server.Admin("meta last_layer 1");
-			ZoomIn();
-			ClearTheLayer();
-			m_game.Run("", () => m_game.Scene.Game.GameOverProcessed, "the game to end");
 		}
 
 		[Fact]
@@ -162,28 +155,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void WhenTheLastLayerIsEmptiedTheGameEndsAndTheCubeIsGone()
-		{
-			GameOver();
-			Assert.Equal(96, CubeDataManager.size);
-			Assert.All(m_game.Scene.Cube.faces, f => Assert.False(f.renderer.enabled));
-			Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
-			Assert.False(m_game.Scene.Cube.cubeTextManager.SurfaceTextEnabled);
-		}
-
-		[Fact]
-		public void ATapAfterTheGameIsOverIsIgnored()
-		{
-			GameOver();
-			int packets = m_game.Server.Packets.Length;
-			m_game.Run("tap 360 640;wait 60", () => true, "the tap");
-			Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
-			Assert.Equal(LodState.Lod4, m_game.Scene.Game.lodState);
-			Assert.Equal(packets, m_game.Server.Packets.Length);
-		}
-
-		[Fact]
-		public void AfterTheGameTheMessagesTaggedForTheCubeShowOnTheWalls()
+		public void WhenTheLastLayerIsEmptiedTheGameEndsTheCubeGoesTapsAreIgnoredAndTheWallsShowTheMessagesTaggedForTheCube()
 		{
 			List<string> exceptions = new List<string>();
 			Action<string, string> log = EngineHost.LogHandler;
@@ -193,7 +165,23 @@ namespace Tests
 				m_game.Server.Admin("message ann Ann What is inside? #whatsinsidethecube");
 				m_game.Server.Admin("message bob Bob Nothing but more cube #WhatsInsideTheCube");
 				m_game.Server.Admin("message cid Cid Another game");
-				GameOver();
+				// The last layer emptied by the others while the player looks on, zoomed in: the game ends in a whiteout.
+				m_game.Server.Admin("meta last_layer 1");
+				ZoomIn();
+				ClearTheLayer();
+				m_game.Run("", () => m_game.Scene.Game.GameOverProcessed, "the game to end");
+				Assert.Equal(96, CubeDataManager.size);
+				Assert.All(m_game.Scene.Cube.faces, f => Assert.False(f.renderer.enabled));
+				Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
+				Assert.False(m_game.Scene.Cube.cubeTextManager.SurfaceTextEnabled);
+
+				// A tap then moves nothing and sends nothing.
+				int packets = m_game.Server.Packets.Length;
+				m_game.Run("tap 360 640;wait 60", () => true, "the tap");
+				Assert.Equal(Scene.CameraOrigin, m_game.Scene.Camera.transform.position);
+				Assert.Equal(LodState.Lod4, m_game.Scene.Game.lodState);
+				Assert.Equal(packets, m_game.Server.Packets.Length);
+
 				Func<string[]> shown = () => m_game.Scene.Cube.GetComponentsInChildren<TwitterMeshObject>().Select(t => t.sysFontText.Text).ToArray();
 				m_game.Run("", () => shown().Contains("Ann\n@ann\nWhat is inside? #whatsinsidethecube")
 					&& shown().Contains("Bob\n@bob\nNothing but more cube #WhatsInsideTheCube"), "the messages on the walls");

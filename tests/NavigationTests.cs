@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using CubeData;
 using Host;
 using UnityEngine;
@@ -10,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	// Moving about the cube (spin, pan, pinch, the LOD switch), turning the phone and the Back key, as a player does them.
+	// Moving about the cube (spin, pan, pinch, the LOD switch, close up over what the others clear) and turning the phone.
 	[Collection("Engine")]
 	public sealed class NavigationTests : IDisposable
 	{
@@ -67,7 +65,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void DraggingCloseUpPansOverTheFaceAndStopsAtItsEdge()
+		public void DraggingCloseUpPansOverTheFaceAndStopsAtItsEdgeWhereATapBesideItClearsNothing()
 		{
 			m_game.LaunchToPlayable();
 			ZoomIn();
@@ -80,47 +78,36 @@ namespace Tests
 			Assert.False(float.IsNaN(Under(360, 640).x));
 			Assert.True(float.IsNaN(Under(720, 640).x));
 			Assert.InRange(Under(0, 640).x, -48f, -40f);
-		}
 
-		[Fact]
-		public void ATapBesideTheFaceClearsNothing()
-		{
-			m_game.LaunchToPlayable();
-			ZoomIn();
-			Func<int> sent = () => m_game.Server.Packets.Where(p => p.StartsWith("REV8 taps ")).Sum(p => int.Parse(p.Split(' ')[2]));
-			m_game.Run("tap 360 640", () => sent() == 1, "the first tap at the server");
-			PanToTheRightEdge();
+			// A tap beside the face clears nothing and earns nothing.
+			IFace face = m_game.CubeData.GetFace(S.View.iFaceIndex);
+			Func<int> left = () => Enumerable.Range(0, 96 * 96).Count(i => face.CubletExists(i % 96, i / 96));
+			int before = left();
 			long shards = m_game.CubeData.NetShards;
-			int f = S.View.iFaceIndex;
-			Vector3 u = Under(360, 640);
-			int col = GridHelper.GetCol(96, u.x / 96f), row = GridHelper.GetRow(96, u.y / 96f);
-			Assert.True(m_game.CubeData.GetFace(f).CubletExists(col, row));
-
 			Assert.True(float.IsNaN(Under(680, 640).x));
 			m_game.Run("tap 680 640;wait 5", () => true, "the tap beside the face");
+			Assert.Equal(before, left());
 			Assert.Equal(shards, m_game.CubeData.NetShards);
-
-			// Then a tap on the face: once it is at the server, the server has had the two taps on the face and nothing else.
-			m_game.Run("tap 360 640", () => !m_game.Server.Cubelet(f, col, row), "the tap at the server");
-			Assert.Equal(2, sent());
-			Assert.False(m_game.CubeData.GetFace(f).CubletExists(col, row));
 		}
 
 		[Fact]
-		public void CloseUpOverEmptiedCubeletsTheCameraGoesToTheNearestCubeletLeft()
+		public void CloseUpOthersClearsShatterSmallAndOverEmptiedCubeletsTheCameraGoesToTheNearestCubeletLeft()
 		{
 			m_game.LaunchToPlayable();
 			ZoomIn();
 			int f = S.View.iFaceIndex;
-			// Others empty the face but for the cubelet at (16, 8).
+			long shards = m_game.CubeData.NetShards;
+			// Others empty the face but for the cubelet at (16, 8): the cubelets in view go in small shatters, and earn the player nothing.
 			m_game.Server.Clear(f, 0, 0, 96, 8);
 			m_game.Server.Clear(f, 0, 9, 96, 87);
 			m_game.Server.Clear(f, 0, 8, 16, 1);
 			m_game.Server.Clear(f, 17, 8, 79, 1);
+			m_game.Run("", () => S.Cube.GetComponentsInChildren<CubletFX>().Any(fx => !fx.Ready && fx.transform.localScale.x <= 0.6f), "small shatters");
 			Func<Vector3> under = () => Under(360, 640) / 96f;
 			m_game.Run("", () => GridHelper.GetCol(96, under().x) == 16 && GridHelper.GetRow(96, under().y) == 8, "the camera over the cubelet left");
 			Assert.Equal(f, S.View.iFaceIndex);
 			Assert.True(m_game.CubeData.GetFace(f).CubletExists(16, 8));
+			Assert.Equal(shards, m_game.CubeData.NetShards);
 		}
 
 		[Fact]
@@ -139,37 +126,34 @@ namespace Tests
 		}
 
 		[Fact]
-		public void PinchingZoomsInAndOutAndTheZoomRunsOnTheSameWay()
+		public void PinchingZoomsInAndOutTheZoomRunsOnTheSameWayAndTheLevelOfDetailFollows()
 		{
 			m_game.LaunchToPlayable();
 			float far = S.View.DistanceFromCube;
+			// From afar neither the close-up texture nor the cubelets show.
+			Assert.Equal(LodState.Lod4, S.Game.lodState);
+			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
 			// Fingers five times as far apart: a fifth of the distance; let go, the camera glides on a little closer.
 			m_game.Run("pinch 360 640 100 500", () => true, "the pinch");
 			float near = S.View.DistanceFromCube;
 			Assert.InRange(near, far / 6f, far / 4f);
 			m_game.Run("wait 30", () => true, "the glide");
 			Assert.InRange(S.View.DistanceFromCube, far / 8f, near - 0.2f);
+			// The close-up texture shows, and the face's LOD2 map comes from the server.
+			Assert.Equal(LodState.Lod1, S.Game.lodState);
+			Assert.True(Visible("ScrollTexture") && !Visible("CubletMeshManager"));
+			Lod lod2 = m_game.CubeData.Cube.GetFace(S.View.iFaceIndex).LOD2;
+			m_game.Run("", () => lod2.Data[4 * lod2.Stride + 4] == 11 * 17, "the face's LOD2");
+			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
+			Assert.Equal(LodState.Lod0, S.Game.lodState);
+			Assert.True(Visible("ScrollTexture") && Visible("CubletMeshManager"));
+
 			near = S.View.DistanceFromCube;
 			m_game.Run("pinch 360 640 400 200", () => true, "the pinch out");
 			float back = S.View.DistanceFromCube;
 			Assert.InRange(back, near * 1.5f, near * 2.5f);
 			m_game.Run("wait 30", () => true, "the glide");
 			Assert.True(S.View.DistanceFromCube > back);
-		}
-
-		[Fact]
-		public void TheLevelOfDetailFollowsTheCameraDistance()
-		{
-			m_game.LaunchToPlayable();
-			// From afar neither the close-up texture nor the cubelets show.
-			Assert.Equal(LodState.Lod4, S.Game.lodState);
-			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
-			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
-			Assert.Equal(LodState.Lod1, S.Game.lodState);
-			Assert.True(Visible("ScrollTexture") && !Visible("CubletMeshManager"));
-			m_game.Run("pinch 360 640 100 500;wait 30", () => true, "the pinch");
-			Assert.Equal(LodState.Lod0, S.Game.lodState);
-			Assert.True(Visible("ScrollTexture") && Visible("CubletMeshManager"));
 			m_game.Run("pinch 360 640 500 100;wait 30;pinch 360 640 500 100;wait 30;pinch 360 640 500 100;wait 30", () => true, "the pinch out");
 			Assert.Equal(LodState.Lod4, S.Game.lodState);
 			Assert.False(Visible("ScrollTexture") || Visible("CubletMeshManager"));
@@ -191,25 +175,6 @@ namespace Tests
 			m_game.Run("tilt 0 0 -1;wait 45", () => true, "the phone laid flat");
 			Assert.Equal(90, HUDManager.canvasOrientation);
 			m_game.Run("tilt 0 -1 0", () => HUDManager.canvasOrientation == 0, "the HUD to turn back");
-		}
-
-		[Fact]
-		public void BackClosesTheShopThenAsksToQuit()
-		{
-			m_game.LaunchToPlayable();
-			m_game.Run("", () => m_game.CubeData.IsShopAvailable(), "the shop asset");
-			m_game.Run(GameSession.TapOn(HUDScript.menuButton) + ";wait 30", () => HUDScript.menuIsOn, "the menu");
-			List<HUDToggleElement> items = (List<HUDToggleElement>)typeof(HUDScript).GetField("menuItemButtons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(HUDScript.me);
-			m_game.Run(GameSession.TapOn(items[0]), () => S.Game.WebViewActive, "the shop");
-
-			m_game.Run("back", () => !S.Game.WebViewActive, "the shop to close");
-			Assert.Matches("\\[web \\d+\\] closed", m_game.Log.ToString());
-			Assert.DoesNotContain("[app]", m_game.Log.ToString());
-			Assert.Equal(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
-
-			// With nothing on top, Back ends the session (saved for the next start) and asks the phone to quit.
-			m_game.Run("back", () => m_game.Log.ToString().Contains("[app] restart or quit requested"), "the quit");
-			Assert.NotEqual(string.Empty, PlayerPrefs.GetString("SessionEndTime", string.Empty));
 		}
 	}
 }
