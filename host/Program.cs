@@ -3,10 +3,8 @@
 // trusts its certificate through SSL_CERT_FILE, read when the process starts. Commands come on standard input (Commands.cs).
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using UnityEngine;
 
@@ -71,27 +69,13 @@ namespace Host
 				if (sleep > 0)
 					Thread.Sleep(sleep);
 			}
-			// The phone leaves the game; the process ends (the data library's threads with it) once the save of the cube's
-			// LODs that the pause starts is in: the persister writes each file as .tmp, then moves them all in place.
-			string lods = Path.Combine(Application.temporaryCachePath, "cubedata");
-			Dictionary<string, DateTime> before = Files(lods).Where(f => !f.Key.EndsWith(".tmp")).ToDictionary(f => f.Key, f => f.Value);
-			EngineHost.SendToAll("OnApplicationPause", true);
-			for (Stopwatch wait = Stopwatch.StartNew(); wait.Elapsed.TotalSeconds < 10; Thread.Sleep(50))
-			{
-				Dictionary<string, DateTime> now = Files(lods);
-				if (now.Count > 0 && !now.Keys.Any(f => f.EndsWith(".tmp")) && before.All(f => now.ContainsKey(f.Key) && now[f.Key] != f.Value))
-					break;
-			}
+			// The phone leaves the game; the process ends (the data library's threads with it) once its save is in.
+			Scene.Leave();
 			EngineHost.Shutdown();
 			if (server != null)
 				server.Stop();
 			Environment.Exit(0);
 			return 0;
-		}
-
-		static Dictionary<string, DateTime> Files(string folder)
-		{
-			return Directory.Exists(folder) ? Directory.GetFiles(folder).ToDictionary(f => f, File.GetLastWriteTimeUtc) : new Dictionary<string, DateTime>();
 		}
 
 		// The server's log, less the client's routine polling unless it failed.

@@ -1,7 +1,11 @@
 // The scene Unity would load: device settings, camera, objects, components, references, inspector values and prefabs,
 // activated in the start-up order the scripts need.
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using UnityEngine;
 
 namespace Host
@@ -29,6 +33,26 @@ namespace Host
 			EngineHost.SetPlayerPrefsFile(Path.Combine(dataFolder, "prefs.txt"));
 			EngineHost.SetResourcesFolder(resourcesFolder);
 			PlayerPrefs.SetString("CUBE_DATA_SERVER_DOMAIN", serverDomain);
+		}
+
+		// The phone leaves the game: it pauses it, and the process may end once the save of the cube's LODs that the
+		// pause starts is in (the persister writes each file as .tmp, then moves them all in place).
+		public static void Leave()
+		{
+			string lods = Path.Combine(Application.temporaryCachePath, "cubedata");
+			Dictionary<string, DateTime> before = Files(lods).Where(f => !f.Key.EndsWith(".tmp")).ToDictionary(f => f.Key, f => f.Value);
+			EngineHost.SendToAll("OnApplicationPause", true);
+			for (Stopwatch wait = Stopwatch.StartNew(); wait.Elapsed.TotalSeconds < 10; Thread.Sleep(50))
+			{
+				Dictionary<string, DateTime> now = Files(lods);
+				if (now.Count > 0 && !now.Keys.Any(f => f.EndsWith(".tmp")) && before.All(f => now.ContainsKey(f.Key) && now[f.Key] != f.Value))
+					break;
+			}
+		}
+
+		static Dictionary<string, DateTime> Files(string folder)
+		{
+			return Directory.Exists(folder) ? Directory.GetFiles(folder).ToDictionary(f => f, File.GetLastWriteTimeUtc) : new Dictionary<string, DateTime>();
 		}
 
 		static GameObject Make(string name, Transform parent = null)

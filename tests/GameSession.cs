@@ -39,6 +39,13 @@ namespace Tests
             EngineHost.Reset();
             UIBinding.Output = null;
             Server.Stop();
+            try
+            {
+                Directory.Delete(Data, true);
+            }
+            catch (IOException)
+            {
+            }
         }
 
         public CubeManager CubeData
@@ -60,21 +67,6 @@ namespace Tests
             DebugManager.bShowDebugDisplay = false;
             Scene.SetDevice(Data, "127.0.0.1:" + Port, Path.Combine(AppContext.BaseDirectory, "Resources"));
             Scene = Scene.Build();
-        }
-
-        // The host's quit: the phone pauses the game, and the process ends once the LOD save the pause starts is in
-        // (the persister moves its files in place face by face, f5.lod4 last).
-        public void Quit()
-        {
-            string last = Path.Combine(Application.temporaryCachePath, "cubedata", "f5.lod4");
-            DateTime saved = File.GetLastWriteTimeUtc(last);
-            EngineHost.SendToAll("OnApplicationPause", true);
-            for (int i = 0; File.GetLastWriteTimeUtc(last) == saved; i++)
-            {
-                if (i > 200)
-                    throw new TimeoutException("Timed out waiting for the save on pause");
-                Thread.Sleep(50);
-            }
         }
 
         // Game time runs at 30 frames a second; the short pause lets the network threads, which keep wall time, go on.

@@ -53,7 +53,7 @@ namespace Tests
         public void TheCubeAndTheTapsQueuedOfflineSurviveARestart()
         {
             (int face, int x, int y) = ChiselOffline();
-            m_game.Quit();
+            Scene.Leave();
             m_game.Launch();
             // Still offline, as the phone was left: the cube and the chiselled cubelet come from its storage.
             m_game.Run("", () => Enumerable.Range(0, 6).All(f => m_game.CubeData.Cube.GetFace(f).LOD4.Data[0] == 0) && !m_game.CubeData.GetFace(face).CubletExists(x, y), "the saved cube");
@@ -72,7 +72,7 @@ namespace Tests
             m_game.Run("press Options;press Online Mode on;press Close", () => !m_game.Server.Cubelet(face, x, y), "the tap at the server");
 
             // The phone comes back with the queue as it was before that upload.
-            m_game.Quit();
+            Scene.Leave();
             foreach (string f in Directory.GetFiles(queue, "*", SearchOption.AllDirectories))
                 File.Delete(f);
             foreach (var f in saved)

@@ -14,7 +14,7 @@ namespace CubeServer
 {
     public partial class Server
     {
-        public const int FaceAsset = 10, ShopAsset = 20, ShopSpecAsset = 21;
+        const int FaceAsset = 10, ShopAsset = 20, ShopSpecAsset = 21;
 
         class User
         {

@@ -14,7 +14,7 @@ namespace CubeServer
         // Posted messages (user, name, text); a message's id is its place in the list, from 1.
         readonly List<string[]> m_messages = new List<string[]>();
 
-        public void Post(string user, string name, string text)
+        void Post(string user, string name, string text)
         {
             lock (m_lock)
                 m_messages.Add(new[] { user, name, text });
