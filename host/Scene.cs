@@ -109,7 +109,9 @@ namespace Host
 			chaining.cubeletTextManager = cubeletText;
 			Add<TappingStateManager>(tapStateGo);
 
+			// Enabled once its events have loaded their clips, so it sees their key groups (GetMaxGroupKey).
 			AudioManager audio = Add<AudioManager>(audioGo);
+			audio.enabled = false;
 			GameObject source = Prefab("AudioSource", typeof(AudioSource), typeof(FadingAudioSource));
 			source.GetComponent<FadingAudioSource>()._audioSource = source.GetComponent<AudioSource>();
 			audio.AudioSourcePrefab = source;
@@ -128,6 +130,13 @@ namespace Host
 			drip.minTimeBetweenSoundChange = 3f;
 			drip.maxTimeBetweenSoundChange = 10f;
 			drip.MultipleClipPlayType = AudioEvent.MultiClipPlayType.SEQUENTIAL;
+			// The ambience plays at its combo state's fraction of a volume that follows the camera's distance to the cube
+			// (MinVolume to MaxVolume); below 0.05 it stops.
+			foreach (AmbienceAudioEvent ambience in new[] { hum, support, tapping, drip })
+			{
+				ambience.FractionVolumeComboAcheived = ambience.FractionVolumePostCombo = ambience.FractionVolumeResovedToRoot = 1f;
+				ambience.FractionVolumeNoCombo = ambience.MinVolume = 0.5f;
+			}
 			audio.AudioEvents = new AudioEvent[]
 			{
 				hum, support, tapping, drip,
@@ -250,7 +259,11 @@ namespace Host
 			// in the first frame in this order, GameManager.Start after the ones before it.
 			foreach (GameObject go in new[] { hudGo, chainGo, tapStateGo, audioGo, shaderGo, viewGo, gmGo, cubeGo, hudScriptGo,
 				meshGo, scrollGo, notifyGo, gestureGo, whiteGo, fxGo, nearGo, placedGo, fakeGo, splashGo })
+			{
 				go.SetActive(true);
+				if (go == audioGo)
+					audio.enabled = true;
+			}
 
 			// The face the scene was saved looking at: the front face, with its plane where CubeFace.SetSize puts it.
 			for (int i = 0; i < 6; i++)

@@ -189,7 +189,7 @@ namespace Tests
 			m_game.LaunchToPlayable();
 			m_game.Run("tap 360 640", () => m_game.Scene.Game.lodState == LodState.Lod0 && !m_game.Scene.Game.IgnoreInput, "the zoom");
 			List<FadingAudioSource> sources = AudioManager.me.AudioSources.Items;
-			Assert.Contains(sources, a => a.IsMusic && a.clip.name == "cube_hum_loop_1" && a._audioSource.isPlaying);
+			Assert.Contains(sources, a => a.IsMusic && a.clip.name == "cube_hum_loop_1" && a._audioSource.isPlaying && a._audioSource.volume > 0f);
 			OpenMenu();
 			m_game.Run(GameSession.TapOn(MenuItems[0]), () => m_game.Scene.Game.WebViewActive, "the shop");
 			// The music muted, the hum is silent while a chisel still sounds.
