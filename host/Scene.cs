@@ -334,15 +334,12 @@ namespace Host
 		{
 			GameObject go = Prefab("WallTextSysFont", typeof(TwitterMeshObject));
 			TwitterMeshObject message = go.GetComponent<TwitterMeshObject>();
-			message.twitterMsgAndBirdHolder = new GameObject("MsgAndBird").transform;
-			message.twitterMsgAndBirdHolder.parent = go.transform;
-			GameObject text = new GameObject("Text");
-			text.transform.parent = message.twitterMsgAndBirdHolder;
-			text.AddComponent<MeshRenderer>();
-			text.AddComponent<SysFontText>();
-			message.twitterBird = new GameObject("Bird").transform;
-			message.twitterBird.parent = message.twitterMsgAndBirdHolder;
-			message.twitterBird.gameObject.AddComponent<MeshRenderer>();
+			message.twitterMsgAndBirdHolder = Make("MsgAndBird", go.transform).transform;
+			GameObject text = Make("Text", message.twitterMsgAndBirdHolder);
+			Add<MeshRenderer>(text);
+			Add<SysFontText>(text);
+			message.twitterBird = Make("Bird", message.twitterMsgAndBirdHolder).transform;
+			Add<MeshRenderer>(message.twitterBird.gameObject);
 			return go;
 		}
 	}
