@@ -66,7 +66,7 @@ namespace CubeData.Algorithms
 
             /// <summary>
             /// Probes the library by calling one export with null buffers and zero sizes; only a
-            /// missing entry point counts as absent.
+            /// missing library or entry point counts as absent.
             /// </summary>
             public unsafe bool IsImplemented()
             {
@@ -79,6 +79,10 @@ namespace CubeData.Algorithms
                     rval = true;
                 }
                 catch (System.EntryPointNotFoundException)
+                {
+                    rval = false;
+                }
+                catch (System.DllNotFoundException)
                 {
                     rval = false;
                 }
@@ -165,6 +169,10 @@ namespace CubeData.Algorithms
                     rval = true;
                 }
                 catch (System.EntryPointNotFoundException)
+                {
+                    rval = false;
+                }
+                catch (System.DllNotFoundException)
                 {
                     rval = false;
                 }
