@@ -183,13 +183,16 @@ namespace CubeData
             {
                 while (true)
                 {
+                    int UIBackgroundtask = 0;
+                    bool backgroundTaskOpen = false;
                     try
                     {
                         m_executeSaveSemaphore.WaitOne();
 
                         // On iPhone this asks the OS for time to finish the save if the app is
                         // backgrounded; elsewhere it returns 0.
-                        int UIBackgroundtask = UIStartBackgroundTask();
+                        UIBackgroundtask = UIStartBackgroundTask();
+                        backgroundTaskOpen = true;
 
                         // Flush memory mapped files
                         MMapData.SyncAll();
@@ -239,6 +242,7 @@ namespace CubeData
                         }
 
                         UIEndBackgroundTask(UIBackgroundtask);
+                        backgroundTaskOpen = false;
 
                         // Throttles saves to at most one per second even when many are queued.
                         Thread.Sleep(1000);
@@ -246,6 +250,9 @@ namespace CubeData
                     catch (DimenMismatchException) {
                         dimen = m_manager.Dimen;
                         ExecuteSave();
+                    }
+                    finally {
+                        if (backgroundTaskOpen) UIEndBackgroundTask(UIBackgroundtask);
                     }
                 }
             }
