@@ -49,10 +49,11 @@ namespace CubeData
             catch (BadServerResponseException ex) {
                 HandleBadServerResponse(ex);
             }
-            // Runs after either handled error type; any other exception from ProcessResponse
-            // leaves m_www set.
-            m_www.Dispose();
-            m_www = null;
+            finally {
+                // Runs on every path, including any other exception from ProcessResponse.
+                m_www.Dispose();
+                m_www = null;
+            }
         }
         /// <summary>
         /// Rounded; returns a whole number of seconds since the app started.
