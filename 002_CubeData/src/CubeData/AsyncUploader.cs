@@ -70,10 +70,11 @@ namespace CubeData
                             m_peekedPacketPending = null;
                         }
                     }
-
-                    m_responsePending = false;
-                    m_www.Dispose();
-                    m_www = null;
+                    finally {
+                        m_responsePending = false;
+                        m_www.Dispose();
+                        m_www = null;
+                    }
                 }
             }
             else {
