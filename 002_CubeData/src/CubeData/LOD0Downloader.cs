@@ -52,10 +52,12 @@ namespace CubeData
 		/// </summary>
 		public void SetInterestedArea(int face, int x, int y, int width, int height) {
 			// pull to nearest cublet row/column, must be 8px wide starting on 8th px.
-			x = Math.Max(x, 0) & ~7;
-			y = Math.Max(y, 0);
 			width += Math.Min(x, 0);
 			height += Math.Min(y, 0);
+			x = Math.Max(x, 0);
+			y = Math.Max(y, 0);
+			width += x & 7;
+			x &= ~7;
 			
 			width = ((width-1) | 7) + 1;
 			
