@@ -155,9 +155,9 @@ namespace CubeData
     {
         if (ResponseContainsKey(name))
         {
-            var text = m_responseParameters[name].ToString();
+            var text = System.Convert.ToString(m_responseParameters[name], System.Globalization.CultureInfo.InvariantCulture);
             float result = 0;
-            if (float.TryParse(text, out result))
+            if (float.TryParse(text, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out result))
             {
                 dest = result;
                 return true;
@@ -170,9 +170,9 @@ namespace CubeData
     {
         if (ResponseContainsKey(name))
         {
-            var text = m_responseParameters[name].ToString();
+            var text = System.Convert.ToString(m_responseParameters[name], System.Globalization.CultureInfo.InvariantCulture);
             double result = 0;
-            if (double.TryParse(text, out result))
+            if (double.TryParse(text, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out result))
             {
                 dest = result;
                 return true;
