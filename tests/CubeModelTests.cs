@@ -216,6 +216,18 @@ public class CubeModelTests
         Assert.Equal(255, Lod(cube, 0, 2, 12, 12));
     }
 
+    // As a game reset that keeps the process does: the saved layer is cleared, then the same layer comes in again.
+    [Fact]
+    public void ALayerSavedAgainAfterItWasClearedIsThereAfterARestart()
+    {
+        StartAt(90);
+        CubeLayerMetaData.ClearCachedInformation();
+        var layer = new CubeLayerMetaData();
+        layer.Dimen = 90;
+        layer.SaveToPlayerPrefs();
+        Assert.Equal(90, Restart().Dimen);
+    }
+
     [Fact]
     public void ClearedCubeletsStayClearedAfterARestart()
     {

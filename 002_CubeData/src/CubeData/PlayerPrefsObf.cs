@@ -14,7 +14,7 @@ namespace CubeData {
 
 		public static void DeleteKey(string name) {
 			UnityEngine.PlayerPrefs.DeleteKey (name);
-			// for now keep s_values as is
+			s_values.Remove (name);
 		}
 
 		public static bool HasKey(string name) {
@@ -83,12 +83,12 @@ namespace CubeData {
 				return (int)s_values [name];
 			}
 
-			// A value that can't be parsed returns def, and def is then cached as if it were
-			// stored.
+			// A value that can't be parsed returns def, and def is not cached, since it was
+			// never stored.
 			string str = GetStringBase(name, string.Empty);
 			int v;
 			if (!Int32.TryParse(str, out v)) {
-				v = def;
+				return def;
 			}
 
 			s_values [name] = v;
@@ -121,7 +121,7 @@ namespace CubeData {
 			string str = GetStringBase(name, string.Empty);
 			float v;
 			if (!Single.TryParse(str, out v)) {
-				v = def;
+				return def;
 			}
 
 			s_values [name] = v;
@@ -152,7 +152,7 @@ namespace CubeData {
 			string str = GetStringBase(name, string.Empty);
 			double v;
 			if (!Double.TryParse(str, out v)) {
-				v = def;
+				return def;
 			}
 			
 			s_values [name] = v;
@@ -183,7 +183,7 @@ namespace CubeData {
 			string str = GetStringBase(name, string.Empty);
 			long v;
 			if (!Int64.TryParse(str, out v)) {
-				v = def;
+				return def;
 			}
 			
 			s_values [name] = v;
