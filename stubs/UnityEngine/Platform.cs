@@ -170,6 +170,7 @@ namespace UnityEngine
 		public static void Log(object message) { Write("Log", message); }
 		internal static void LogWarning(object message) { Write("Warning", message); }
 		internal static void LogError(object message) { Write("Error", message); }
+		public static void LogException(Exception exception) { Write("Exception", exception); }
 
 		static readonly object s_Lock = new object();
 

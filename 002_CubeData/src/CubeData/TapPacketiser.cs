@@ -791,7 +791,19 @@ namespace CubeData
 				while (true)
 				{
 					ICommand command = m_commands.Dequeue();
-					command.Process(engine);
+					try
+					{
+						command.Process(engine);
+					}
+					catch (MailboxDecomissionedException)
+					{
+						throw;
+					}
+					catch (Exception e) // NOSONAR
+					{
+						// Log the failed command and keep serving the queue
+						Debug.LogException(e);
+					}
 					lock (this) 
 					{
 						m_commandsOut++;
