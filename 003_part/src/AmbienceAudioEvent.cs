@@ -237,6 +237,13 @@ public class AmbienceAudioEvent : AudioEvent
                 }
             }
         }
+        else
+        {
+            foreach (FadingAudioSource source in playingAudioSources)
+            {
+                source.SetCurrentMaxVolume(MaxVolume * audioManger.masterVolume);
+            }
+        }
     }
 
     protected override void OnEnable()
