@@ -118,8 +118,8 @@ namespace Host
 			AudioClipGroup whiteout = new AudioClipGroup { audioClips = new[] { AudioClip.Create("whiteout_01", 44100, 1, 44100, false, false) } };
 			// The hum loops start with the game and change key as the combos go (KeyShift): one of each at a time, so a
 			// new key takes over from the old. Ambient Tapping and Drip follow the layer: their clips load once its meta
-			// is in, after GAMELOAD, and they start themselves (after loading, and on Drip's timer). Drip's clip count
-			// changes with the layer while its place in the clips stays, so it takes them in turn.
+			// is in, after GAMELOAD, and they start themselves (after loading, and on Drip's timer). Drip takes its clips
+			// in turn.
 			AmbienceAudioEvent hum = Sound<AmbienceAudioEvent>(audioGo, "Hum loops", GameEventType.GAMELOAD);
 			AmbienceAudioEvent support = Sound<AmbienceAudioEvent>(audioGo, "Hum support loops", GameEventType.GAMELOAD);
 			hum.isMusic = support.isMusic = true;

@@ -257,6 +257,7 @@ public abstract class AudioEvent : MonoBehaviour {
 			// change. The old index arrays and the loading flag are then left as they were.
 			if (loadedNewClips) {
 				ResetAudioClipIndexes();
+				shuffleIndices.Clear();
 			
 				clipLoadingComplete = true;
 			}
