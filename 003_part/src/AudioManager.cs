@@ -222,7 +222,7 @@ public class AudioManager : MonoBehaviour
 		if (type == GameEventType.COMBOLOST) {
 			// A resolve is queued only on the first combo loss after a level-up; repeated losses
 			// leave pendingResolve as it was.
-			pendingResolve = !comboLost;
+			pendingResolve = pendingResolve || !comboLost;
 			comboLost = true;
 			foreach (AudioEvent ae in AudioEvents) {
 				ae.ComboLost ();
