@@ -175,8 +175,9 @@ public class CubeDataManager : MonoBehaviour
 		// We also track when the shop was opened and when the user bought stats on the stats screen
 		m_shopUnlockPending = 0;
 		// Dates are stored with the current culture's ToString and read back with Parse. If the
-		// device culture changes between saving and loading, the stored text may no longer parse.
-		lastTimeShopWasOpened = DateTime.Parse(PlayerPrefsObf.GetString(PLAYER_PREFS_LAST_TIME_SHOP_WAS_OPENED,
+		// device culture changes between saving and loading, the stored text may no longer parse,
+		// and the shop date then falls back to tick zero.
+		lastTimeShopWasOpened = ParseStoredDate(PlayerPrefsObf.GetString(PLAYER_PREFS_LAST_TIME_SHOP_WAS_OPENED,
 			new DateTime(0).ToString()));
 		lastTimeStatsWereBought = DateTime.Parse(PlayerPrefsObf.GetString(PLAYER_PREFS_LAST_TIME_STATS_WERE_BOUGHT,
 			new DateTime(0).ToString()));
@@ -200,6 +201,12 @@ public class CubeDataManager : MonoBehaviour
 	public void SetGodusDismissed(bool b)
 	{
 		PlayerPrefsObf.SetInt(PLAYER_PREFS_GODUS_DISMISSED, b ? 1 : 0);
+	}
+
+	private static DateTime ParseStoredDate(string stored)
+	{
+		DateTime parsed;
+		return DateTime.TryParse(stored, out parsed) ? parsed : new DateTime(0);
 	}
 
 	// Section to manage whether the (visual) shop was opened
