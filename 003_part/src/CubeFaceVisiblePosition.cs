@@ -64,6 +64,7 @@ public class CubeFaceVisiblePosition
             {
                 oldViewDirection = this.viewDirection;
                 prevFace = viewData.cubeFace.faceID;
+                if (OnViewDirectionChanged != null) OnViewDirectionChanged(this.viewDirection);
             }
         }
 
