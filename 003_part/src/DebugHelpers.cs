@@ -20,5 +20,6 @@ public static class DebugHelpers {
 		tex.SetPixels(colors);
 		tex.Apply(false);
 		File.WriteAllBytes(name, tex.EncodeToPNG());
+		Object.DestroyImmediate(tex);
 	}
 }

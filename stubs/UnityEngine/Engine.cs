@@ -199,7 +199,7 @@ namespace UnityEngine
 			Coroutines.RemoveAll(c => c.m_Done);
 		}
 
-		static void DestroyNow(Object o)
+		internal static void DestroyNow(Object o)
 		{
 			if (o.m_Dead) return;
 			if (o is GameObject go)

@@ -17,6 +17,7 @@ namespace UnityEngine
 		}
 
 		public static void Destroy(Object obj) { Engine.Destroy(obj); }
+		public static void DestroyImmediate(Object obj) { if ((object)obj != null) Engine.DestroyNow(obj); }
 		public static Object Instantiate(Object original) { return Cloner.Instantiate(original); }
 		public static void DontDestroyOnLoad(Object target) { }
 
