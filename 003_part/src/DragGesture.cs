@@ -99,7 +99,7 @@ public class DragGesture : Gesture
 		MapInput (inputState);
 		lastFrameWasStart = true;
 		
-		startPosition = inputState.Position;
+		startPosition = currentInput.Position;
 		RaiseOnBegin(currentInput.Position);
 	}
 	
@@ -118,6 +118,7 @@ public class DragGesture : Gesture
 		if (inputState.Count >= requiredInput && inputState.Count < previousInputCount)
 		{
 			MapInput(inputState);
+			startPosition = currentInput.Position;
 			requiresIDRemap = true;
 		}
 		
