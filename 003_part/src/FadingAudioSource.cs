@@ -280,7 +280,9 @@ public class FadingAudioSource : MonoBehaviour
 			isReversed = false;
 			flaggedAsFree = true;
             isPlaying = false;
-			OnStoppedPlaying (this);
+			if (OnStoppedPlaying != null) {
+				OnStoppedPlaying (this);
+			}
 		}
 	}
 
