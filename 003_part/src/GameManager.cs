@@ -1992,6 +1992,8 @@ public partial class GameManager : MonoBehaviour
 			HUDScript.toolElementHolder.ZIndex = 101f;
 			HUDScript.toolElementHolder.Init(hudManager, tools, toolManager);
 		}
+		if (tools == null)
+			return;
 
 		foreach (Tool tool in tools)
 		{
