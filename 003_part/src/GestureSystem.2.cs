@@ -121,7 +121,7 @@ public class GSInput : IGSInput
     {
         // A new press, going from ENDED or NONE to an active phase, resets start and last position
         // so earlier motion is not counted.
-        if ((oldPhase & (InputPhase.ENDED | InputPhase.NONE)) != 0 &&
+        if ((oldPhase == InputPhase.NONE || (oldPhase & InputPhase.ENDED) != 0) &&
             (phase & (InputPhase.BEGAN | InputPhase.MOVED | InputPhase.STATIONARY)) != 0)
         {
             lastPosition = position;
