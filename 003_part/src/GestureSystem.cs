@@ -74,7 +74,7 @@ public abstract class GestureSystem : MonoBehaviour
         for (int i = 0; i < Gestures.Gestures.Length; i++)
         {
             var g = Gestures.Gestures[i];
-            size += g.InputsProcessedSeperately ?  MaxInputs : 1;
+            size += g != null && g.InputsProcessedSeperately ?  MaxInputs : 1;
         }
 
         return size;
@@ -107,7 +107,7 @@ public abstract class GestureSystem : MonoBehaviour
         int index = 0;
         foreach (var g in Gestures.Gestures)
         {
-            // A null gesture skips its entry, leaving a null slot that Update would dereference.
+            // A null gesture skips its entry, leaving a null slot that Update passes over.
             if(g == null)
                 continue;
 
@@ -156,7 +156,8 @@ public abstract class GestureSystem : MonoBehaviour
 		for (int i = 0; i < activeGestures.Length; i++)
         {
             var g = activeGestures[i];
-            g.PostInputUpdate();
+            if (g != null)
+                g.PostInputUpdate();
         }
 	}
 
@@ -229,7 +230,8 @@ public abstract class GestureSystem : MonoBehaviour
 
 	protected void OnDestroy()
 	{
-		instance = null;
+		if (instance == this)
+			instance = null;
 	}
 
 	#endregion
