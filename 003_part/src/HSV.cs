@@ -13,8 +13,8 @@ public class HSV
     }
 
     /// <summary>
-    /// Returns the hue in degrees, or -1 for greys where max equals min. Because % keeps the sign,
-    /// a red-dominant colour can give a negative hue.
+    /// Returns the hue in degrees, or -1 for greys where max equals min. A red-dominant colour
+    /// is wrapped into the 0..360 range.
     /// </summary>
     public static float GetHueFromColor(Color32 color)
     {
@@ -28,7 +28,7 @@ public class HSV
         }
         else if (max == color.r)
         {
-            return (((color.g - color.b) / delta) % 6)*60.0f;
+            return ((((color.g - color.b) / delta) + 6) % 6)*60.0f;
         }
         else if (max == color.g)
         {
@@ -47,7 +47,7 @@ public class HSV
         Color output = new Color(0, 0, 0);
 
         // A hue of -1 with zero saturation keeps the value as a grey. Any other zero-saturation
-        // input returns black.
+        // input also returns a grey of the value.
         if (input.s <= 0.0f)
         {  
             if (input.h == -1.0f)
@@ -57,9 +57,9 @@ public class HSV
                 output.b = input.v;
                 return output;
             }
-            output.r = 0.0f;
-            output.g = 0.0f;
-            output.b = 0.0f;
+            output.r = input.v;
+            output.g = input.v;
+            output.b = input.v;
             return output;
         }
 
