@@ -621,8 +621,8 @@ public class HUDDraggableElement : HUDStateElement
 		}		
 		// The finish test depends on direction: an element that opens toward larger coordinates is
 		// done once it drops below isResetEpsilon past its rest edge, and one that opens toward
-		// smaller coordinates once it rises above it.
-		if((increasesToTarget && progress < isResetEpsilon) || (!increasesToTarget && progress > isResetEpsilon))
+		// smaller coordinates once it rises above -isResetEpsilon.
+		if((increasesToTarget && progress < isResetEpsilon) || (!increasesToTarget && progress > -isResetEpsilon))
 		{
 			// reset draggable element back to the easy position
 			if(dragDirection == DragDirectionType.X)
