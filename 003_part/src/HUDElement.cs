@@ -452,9 +452,10 @@ public class HUDElement : HUDElementSuper, IHUDElementSnappable, ISpriteSheetHud
 		
 		this.type = type;
 		
-		// Any direct change also becomes the roll target, so a later roll request for this type is
-		// ignored.
-		targetType = Type;
+		// Any direct change outside a roll, or once a roll is being force-ended, also becomes the
+		// roll target, so a later roll request for this type is ignored.
+		if(!rolling || interruptRoll)
+			targetType = Type;
 		
 		CalculateUVs();
 		UpdateVertexPositions();
@@ -644,11 +645,11 @@ public class HUDElement : HUDElementSuper, IHUDElementSnappable, ISpriteSheetHud
 			
 			if (draggedScreenPositionx != -1)
 			{
-				tl.x = draggedScreenPositionx - (screenTL - screenBR).x * 0.5f;
-				tr.x = draggedScreenPositionx + (screenTL - screenBR).x * 0.5f;
+				tl.x = draggedScreenPositionx - (screenBR - screenTL).x * 0.5f;
+				tr.x = draggedScreenPositionx + (screenBR - screenTL).x * 0.5f;
 				
-				bl.x = draggedScreenPositionx - (screenTL - screenBR).x * 0.5f;
-				br.x = draggedScreenPositionx + (screenTL - screenBR).x * 0.5f;
+				bl.x = draggedScreenPositionx - (screenBR - screenTL).x * 0.5f;
+				br.x = draggedScreenPositionx + (screenBR - screenTL).x * 0.5f;
 			}
 			
 			Vector2 distFromPivot = (offset - pivotOffset + rollingOffset + m_TransitionOffset) * HUDManager.DPIScale();
