@@ -24,6 +24,8 @@ public class HUDElementIndependentSpriteSheet : HUDElementIndependent, ISpriteSh
 		InitWithImage(hudManager, hudManager.GetComponent<Renderer>().material.mainTexture);
 		
 		ChangeType(type);
+		CalculateUVs();
+		UpdateVertexPositions();
 		
 		// Recomputed because InitWithImage sized the element from the whole atlas.
 		elementWidth = sizeWidth * GetImageWidth() * HUDManager.DPIScale();
