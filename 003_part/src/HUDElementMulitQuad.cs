@@ -124,6 +124,7 @@ public class HUDElementMulitQuad
             {
                 foreach (HUDElement elem in elemArr)
                 {
+                    if (elem == null) continue;
                     elem.normalColor = c;
                     elem.UpdateColors(fadeTime);
                 }
@@ -140,6 +141,7 @@ public class HUDElementMulitQuad
             {
                 foreach (HUDElement elem in elemArr)
                 {
+                    if (elem == null) continue;
                     elem.IgnoresInput = ignore;
                 }
             }
