@@ -100,8 +100,14 @@ public class HUDManager : MonoBehaviour {
 			HUDManager.canvasHeight = Screen.width;
 			break;
 		default:
-			canvasWidth = Screen.width;
-			canvasHeight = Screen.height;
+			if(canvasOrientation == 90 || canvasOrientation == 270) {
+				canvasWidth = Screen.height;
+				canvasHeight = Screen.width;
+			}
+			else {
+				canvasWidth = Screen.width;
+				canvasHeight = Screen.height;
+			}
 			break;
 		}
 
@@ -235,7 +241,7 @@ public class HUDManager : MonoBehaviour {
 	}
 
 	public bool ProcessHoldEnd(Vector2 screenPoint) {
-		return ProcessGeneric(elem => elem.ProcessHold(screenPoint));
+		return ProcessGeneric(elem => elem.ProcessHoldEnd(screenPoint));
 	}
 
 	public bool ProcessDragBegin(Vector2 screenPoint) {
