@@ -34,6 +34,7 @@ public class HUDNotificationManager : MonoBehaviour
 	private bool showing = false;
 
 	private Queue<string> queue = new Queue<string>();
+	private Queue<bool> holdQueue = new Queue<bool>();
 
 	private float minSecs = 4f;
 	private string currentText;
@@ -126,6 +127,7 @@ public class HUDNotificationManager : MonoBehaviour
 			HUDElementSuper.TransitionPhase.Out,0,true);
 
 		queue = new Queue<string>();
+		holdQueue = new Queue<bool>();
 		// StopCoroutine by name only stops coroutines started by name; PresentFromTop is started
 		// with an IEnumerator, so this call does not stop it.
 		StopCoroutine("PresentFromTop");
@@ -133,7 +135,7 @@ public class HUDNotificationManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// While a banner is showing, the text is only queued and permaHold is not recorded for it; a
+	/// While a banner is showing, the text is queued together with its permaHold flag; a
 	/// permaHold banner keeps showing set, so every later message queues behind it.
 	/// </summary>
 	public void PresentUninvasiveNotification(string text,bool permaHold = false)
@@ -141,6 +143,7 @@ public class HUDNotificationManager : MonoBehaviour
 		if(showing)
 		{
 			queue.Enqueue(text);
+			holdQueue.Enqueue(permaHold);
 			return;
 		}
 
@@ -273,6 +276,7 @@ public class HUDNotificationManager : MonoBehaviour
 			// The next message reuses the same element and GameObject; the old mesh and texture
 			// are cleared before the new image is attached.
 			currentText = queue.Dequeue();
+			permaHold = holdQueue.Dequeue();
 
 			textTexture = GetTexture();
 
