@@ -37,7 +37,7 @@ public class HUDNumberElement : NumberElementSuper {
 
 	protected override void ShrinkDigits (int size) {
 		if (size >= digits.Length) return;
-		for (int a = size-1; a < digits.Length; a++) {
+		for (int a = size; a < digits.Length; a++) {
 			if (digits[a] != null) { hudManager.RemoveElement(digits[a]); digits[a] = null; }
 		}
 		HUDElement[] oldDigits = digits;
@@ -150,7 +150,7 @@ public class HUDNumberElement : NumberElementSuper {
 				newOffsets[i] = new Vector2(newOffsets[i-1].x + spacingcolonextra, 0);
 			} else if (digits[i-1].Type == HUDElement.ImageType.coin) {
 				// A coin takes a full glyph width instead of the tighter digit spacing.
-				newOffsets[i] = new Vector2(newOffsets[i-1].x + width, 0);
+				newOffsets[i] = new Vector2(newOffsets[i-1].x + (spacing < 0 ? -width : width), 0);
 			} else {
 				newOffsets[i] = new Vector2(newOffsets[i-1].x + spacing + halfSpaceOffset, 0);
 			}
@@ -161,7 +161,7 @@ public class HUDNumberElement : NumberElementSuper {
 			elementWidth = 0;
 			// The width is the span from the first to the last offset plus the last element's own
 			// width, so it includes group gaps and separators.
-			elementWidth = newOffsets[digits.Length-1].x - zeroOffset + digits[digits.Length-1].ElementWidth;
+			elementWidth = Mathf.Abs(newOffsets[digits.Length-1].x - zeroOffset) + digits[digits.Length-1].ElementWidth;
 		}
 		
 
