@@ -69,7 +69,7 @@ public class HUDToolElementHolder : MonoBehaviour {
 		{
 			foreach (HUDToolElement ele in toolElements)
 			{
-				if (ele.MyTool != null && ele.MyTool.dataID == id)
+				if (ele != null && ele.MyTool != null && ele.MyTool.dataID == id)
 				{
 					return ele.GetTexture();
 				}
@@ -142,7 +142,7 @@ public class HUDToolElementHolder : MonoBehaviour {
 			foreach (HUDToolElement ele in toolElements)
 			{
 				// Compares by reference, so only the same Tool instance matches.
-				if (ele.MyTool == t)
+				if (ele != null && ele.MyTool == t)
 				{
 					ele.OverrideState (true);
 					chosenElement = ele;
