@@ -12,7 +12,11 @@ public class ImageSaver : MonoBehaviour {
 
     public static void SaveTexture(Texture2D tex, string saveAs)
     {
-        saveAs = Application.persistentDataPath + "/" + saveAs + (count++) + ".png";
+        var baseName = saveAs;
+        do
+        {
+            saveAs = Application.persistentDataPath + "/" + baseName + (count++) + ".png";
+        } while (File.Exists(saveAs));
         var bytes = tex.EncodeToPNG();
         // CreateNew throws if the file already exists.
         var file = new FileStream(saveAs, FileMode.CreateNew);
