@@ -58,18 +58,14 @@ public static class InputExtension
     }
 
     /// <summary>
-    /// The count is only bumped on the last slot, once the buffer is full, so unfilled slots are
-    /// never averaged. If one sample was added, index is 1 and only slot 0 is used.
+    /// The index counts the filled slots, so unfilled slots are never averaged. If one sample was
+    /// added, index is 1 and only slot 0 is used.
     /// </summary>
     private static Vector3 GetAverageOffset()
     {
         Vector3 average = Vector3.zero;
         int k = index;
 
-        if (k + 1 == lastPositions.Length)
-        {
-            k++;
-        }
         if (k == 0)
         {
             return average;
@@ -90,19 +86,19 @@ public static class InputExtension
     /// </summary>
     private static void AddPositionAverageOffset(Vector3 pos)
     {
-        if (index < lastPositions.Length - 1)
+        if (index < lastPositions.Length)
         {
             lastPositions[index] = pos;
             index++;
         }
         else
         {
-            for (int i = 0; i < index; ++i)
+            for (int i = 0; i < index - 1; ++i)
             {
                 lastPositions[i] = lastPositions[i + 1];
             }
 
-            lastPositions[index] = pos;
+            lastPositions[index - 1] = pos;
         }
     }
 
@@ -124,10 +120,6 @@ public static class InputExtension
         float average = 0.0f;
         int k = index;
 
-        if (k + 1 == itemArray.Length)
-        {
-            k++;
-        }
         if (k == 0)
         {
             return average;
@@ -144,19 +136,19 @@ public static class InputExtension
 
     private static void AddFloatAverageOffset(float newValue, float[] itemArray, ref int index)
     {
-        if (index < itemArray.Length - 1)
+        if (index < itemArray.Length)
         {
             itemArray[index] = newValue;
             index = index + 1;
         }
         else
         {
-            for (int i = 0; i < index; ++i)
+            for (int i = 0; i < index - 1; ++i)
             {
                 itemArray[i] = itemArray[i + 1];
             }
 
-            itemArray[index] = newValue;
+            itemArray[index - 1] = newValue;
         }
     }
 
