@@ -87,7 +87,7 @@ public class PlacedTool
 
         // A batch holds at most 16000 elements. When it is full, Init returns false before any
         // element is added, and isOnFace stays false.
-        if (pteMeshManager.NumElements >= 16000 && pteMeshManager.NextFreeElementIndex >= 15999)
+        if (pteMeshManager != null && pteMeshManager.NumElements >= 16000 && pteMeshManager.NextFreeElementIndex >= 15999)
         {
             return false;
         }
@@ -214,7 +214,7 @@ public class PlacedTool
 
     public void UpdateUVs()
     {
-        if (tool.dataID != (int)ToolID.TOOLID_PAINT_CAN)
+        if (m_toolID != (int)ToolID.TOOLID_PAINT_CAN)
             return;
 
         // With a neighbour on a side, the UVs are cropped by 1/8 on that side. With no neighbour,
