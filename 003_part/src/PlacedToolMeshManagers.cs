@@ -28,12 +28,11 @@ public class PlacedToolMeshManagers : MonoBehaviour {
     public PlacedToolMeshManager SetUpMeshManagerForTool(int toolId, Texture tex, CubeFace face) {
         PlacedToolMeshManager ptmm = GetMeshManagerForToolId(toolId, tex, face);
         if (ptmm == null) {
-            // A new manager from the prefab has ToolID 0 and no texture, so Init runs below,
-            // except for tool ID 0.
+            // A new manager from the prefab is not yet registered, so Init runs below.
             GameObject go = (GameObject)Instantiate(PlacedToolMeshManagerPrefab);
             ptmm = go.GetComponent<PlacedToolMeshManager>();
         }
-        if (ptmm.ToolID != toolId && ptmm.CurrentTexture != tex) {
+        if (!placedToolMeshManagerDict.ContainsKey(toolId)) {
             ptmm.Init(toolId, tex, face);
             placedToolMeshManagerDict.Add(toolId, ptmm);
         }
