@@ -137,6 +137,7 @@ public class QuadText {
 			// reset transform
 			textPlaneObject.transform.localPosition = Vector3.zero;
 			
+			gameObjectPool.FlagFreeItem(textPlaneObject);
 			textPlaneObject = null;
 			
 			UnityEngine.Object.Destroy(textPlaneObject);
