@@ -54,9 +54,9 @@ public class SplashScreenBG : MonoBehaviour
 		colors[0] = color1;
 		colors[1] = color1;
 		colors[2] = color2;
-		colors[3] = color3;
+		colors[3] = color2;
 		colors[4] = color3;
-		colors[5] = color2;
+		colors[5] = color3;
 		plane.colors = colors;
 		plane.RecalculateNormals();
 		plane.RecalculateBounds();
@@ -85,9 +85,9 @@ public class SplashScreenBG : MonoBehaviour
 		vertices[1] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, (float)myCamera.pixelHeight + num, this.bgZPosition));
 		// Edge points sit on the mid line shifted by num, so the bands slope at gradientAngle.
 		vertices[2] = myCamera.ScreenToWorldPoint(new Vector3(0f, ((float)myCamera.pixelHeight - num) / 2f, this.bgZPosition));
-		vertices[3] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, 0f, this.bgZPosition));
+		vertices[3] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, ((float)myCamera.pixelHeight + num) / 2f, this.bgZPosition));
 		vertices[4] = myCamera.ScreenToWorldPoint(new Vector3(0f, -num, this.bgZPosition));
-		vertices[5] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, ((float)myCamera.pixelHeight + num) / 2f, this.bgZPosition));
+		vertices[5] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, 0f, this.bgZPosition));
 		plane.vertices = vertices;
 	}
 }
