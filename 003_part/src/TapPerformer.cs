@@ -3,8 +3,8 @@ using System;
 using System.Collections;
 
 /// <summary>
-/// Plays one tool firing. Every nonzero cell of the Affect pattern becomes a coroutine that waits
-/// that many frames, then destroys the cell it maps to.
+/// Plays one tool firing. Every cell of the Affect pattern becomes a coroutine; a nonzero cell
+/// waits that many frames, then destroys the cell it maps to.
 /// </summary>
 public class TapPerformer : MonoBehaviour {
 
@@ -57,13 +57,15 @@ public class TapPerformer : MonoBehaviour {
 		for(int i = 0; i < image.Length; i++)
 		{
 			byte framesToWait = image[i];
-            // Zero cells are skipped: they get no routine, take no part in the bounds and do not
-            // affect the miss test.
-            if (framesToWait == 0)
-                continue;
-
             int iIndex = i;
 			routines[i] = (Vector3 pos) => { return TapRoutine(iIndex, x, y, framesToWait, pos, cols, rows, templateTypeTool, fingerTapped); };
+
+            // Zero cells destroy nothing: they take no part in the bounds and do not affect the
+            // miss test.
+            if (framesToWait == 0) {
+                cubletsToTap--;
+                continue;
+            }
 
             // Get position of index
             int newX = 0;
