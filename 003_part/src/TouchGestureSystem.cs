@@ -37,7 +37,7 @@ public class TouchGestureSystem : GestureSystem
 
     void UpdateInputMap()
     {
-        // Points at the last touch; a value of -1 means there are no touches left to match.
+        // Counts the touches left to match, less one; a value of -1 means there are none left.
         int activeInputCount = Input.touchCount - 1;
         int curActive = 0;
 
@@ -50,20 +50,29 @@ public class TouchGestureSystem : GestureSystem
             {
                 curActive++;
             }
+            bool matched = false;
             if (activeInputCount > -1)
             {
-                Touch touch = Input.GetTouch(activeInputCount);
-
-                // A touch whose fingerId does not equal this slot is left for a lower slot; if no
-                // slot matches, the touch is never applied.
-                if (touch.fingerId == index)
+                for (int t = 0; t < Input.touchCount; ++t)
                 {
-                    input.Id = index;
-                    input.SetPosition(touch.position);
-                    input.SetPhase(GetMappedPhase(touch.phase));
-                    activeInputCount--;
-                    continue;
+                    Touch touch = Input.GetTouch(t);
+
+                    // A touch whose fingerId does not equal this slot is left for another slot; if no
+                    // slot matches, the touch is never applied.
+                    if (touch.fingerId == index)
+                    {
+                        input.Id = index;
+                        input.SetPosition(touch.position);
+                        input.SetPhase(GetMappedPhase(touch.phase));
+                        activeInputCount--;
+                        matched = true;
+                        break;
+                    }
                 }
+            }
+            if (matched)
+            {
+                continue;
             }
             // A slot with no matching touch goes straight to NONE, so the frame only shows ENDED
             // if Unity reported it.
