@@ -353,6 +353,8 @@ public class WallTextObject : MonoBehaviour
 				// revert this quad back to whole
 				textMesh[prevLeftClippedQuad].ClipWidthLeft(prevLeftClippedWidth, prevLeftClippedWidth);
 			}
+			prevLeftClippedQuad = quadLeftClipped;
+			prevLeftClippedWidth = wLeftClipped;
 		}
 	}
 
