@@ -47,9 +47,8 @@ public class NumberMeshObject : NumberElementSuper
 		{
 			return;
 		}
-		// Begins at size - 1, so the last kept slot is destroyed too and nulled. GenerateElements
-		// then creates a fresh sprite for it.
-		for (int i = size - 1; i < this.digits.Length; i++)
+		// Begins at size, so the kept slots keep their sprites and state.
+		for (int i = size; i < this.digits.Length; i++)
 		{
 			if (this.digits[i] != null)
 			{
