@@ -25,10 +25,10 @@ namespace CubeData.Algorithms
             {
                 m_internal = _MMalloc(size, name, landfill);
             }
-            catch (System.EntryPointNotFoundException)
+            catch (System.Exception e) when (e is System.EntryPointNotFoundException || e is System.DllNotFoundException)
             {
-                // Fallback when _MMalloc is absent; the memory is filled with landfill by hand so
-                // both paths start with the same contents.
+                // Fallback when _MMalloc or its library is absent; the memory is filled with landfill
+                // by hand so both paths start with the same contents.
                 m_internal = (byte*)Marshal.AllocHGlobal(size);
                 for(int i = 0; i < size; i++)
                 {
