@@ -75,7 +75,7 @@ public class DebugManager : MonoBehaviour
 
             return m_BuildTimeStamp;
         }
-        catch (System.EntryPointNotFoundException)
+        catch (System.Exception e) when (e is System.EntryPointNotFoundException || e is System.DllNotFoundException)
         {
             return "Not Found";
         }
