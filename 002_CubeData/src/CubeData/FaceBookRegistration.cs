@@ -500,10 +500,10 @@ namespace CubeData
 
 					ResetCredentials();
 					m_needToDoTest = false;
+				}finally{
+					m_clientWWW.Dispose();
+					m_clientWWW = null;
 				}
-
-				m_clientWWW.Dispose();
-				m_clientWWW = null;
 			}
 			
 			if(m_authWWW != null && m_authWWW.IsDone){
@@ -589,10 +589,10 @@ namespace CubeData
 				catch(HandledBadServerResponseException){
 					ResetCredentials();
 					m_needToDoTest = false;
+				}finally{
+					m_authWWW.Dispose();
+					m_authWWW = null;
 				}
-
-				m_authWWW.Dispose();
-				m_authWWW = null;
 				
 				// Sets the one-second delay that Update checks before sending the test request.
 				m_waitForTestUntil = AsyncDownloaderBase.Time() + 1;
@@ -679,10 +679,10 @@ namespace CubeData
 					}
 
 					m_waitForTestUntil = AsyncDownloaderBase.Time() + 1;
+				}finally{
+					m_testWWW.Dispose();
+					m_testWWW = null;
 				}
-
-				m_testWWW.Dispose();
-				m_testWWW = null;
 			}
 			
 			// Runs after the request handling so that a manifest loaded at startup sets the active
