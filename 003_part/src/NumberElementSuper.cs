@@ -240,24 +240,24 @@ public abstract class NumberElementSuper : IHUDElementSnappable, IHUDFadeable, I
 			return;
 		}
 		// Slot count, for example 1200 with an x prefix gives 4 digits plus 1 = 5 sprites.
-		int num = this.GetLength(number) + (this._hasxPrefix ? 1 : 0) + (coinPrefix ? 1 : 0);
+		int slotCount = this.GetLength(number) + (this._hasxPrefix ? 1 : 0) + (coinPrefix ? 1 : 0);
 		ISpriteSheetHudElement[] digitsSpriteSheet = this.DigitsSpriteSheet;
-		bool flag = false;
-		if (num > digitsSpriteSheet.Length)
+		bool resized = false;
+		if (slotCount > digitsSpriteSheet.Length)
 		{
-			this.ExpandDigitSize(num - digitsSpriteSheet.Length);
-			flag = true;
+			this.ExpandDigitSize(slotCount - digitsSpriteSheet.Length);
+			resized = true;
 		}
-		else if (num < digitsSpriteSheet.Length)
+		else if (slotCount < digitsSpriteSheet.Length)
 		{
-			this.ShrinkDigits(num);
-			flag = true;
+			this.ShrinkDigits(slotCount);
+			resized = true;
 		}
 		// Fetched again because Expand or Shrink replaces the array.
 		digitsSpriteSheet = this.DigitsSpriteSheet;
 		// Only a lone digit with no prefix reaches this branch, because either prefix makes the
 		// count at least 2.
-		if (num == 1)
+		if (slotCount == 1)
 		{
 			for (int i = 0; i < digitsSpriteSheet.Length; i++)
 			{
@@ -266,34 +266,34 @@ public abstract class NumberElementSuper : IHUDElementSnappable, IHUDFadeable, I
 		}
 		else
 		{
-			int num2 = 0;
+			int slot = 0;
 			// The loop below writes nothing for zero, so zero fills one slot here.
 			if (number == 0L)
 			{
-				this.ChangeNumberType(0L, digitsSpriteSheet[num2], instant, false, 9);
-				num2++;
+				this.ChangeNumberType(0L, digitsSpriteSheet[slot], instant, false, 9);
+				slot++;
 			}
 			while (number > 0L)
 			{
 				// Digits come out least significant first: 305 fills slots 0, 1, 2 with 5, 0, 3.
-				int num3 = (int)(number % 10L);
+				int digit = (int)(number % 10L);
 				number /= 10L;
-				this.ChangeNumberType((long)num3, digitsSpriteSheet[num2], instant, false, 9);
-				num2++;
+				this.ChangeNumberType(digit, digitsSpriteSheet[slot], instant, false, 9);
+				slot++;
 			}
 			if (this._hasxPrefix)
 			{
-				digitsSpriteSheet[num2].ChangeType(HUDElement.ImageType.xSymbol);
-				num2++;
+				digitsSpriteSheet[slot].ChangeType(HUDElement.ImageType.xSymbol);
+				slot++;
 			}
 			if (coinPrefix)
 			{
-				digitsSpriteSheet[num2].ChangeType(HUDElement.ImageType.coin);
+				digitsSpriteSheet[slot].ChangeType(HUDElement.ImageType.coin);
 			}
 		}
 		// The layout is rebuilt only when the slot count changed. A same-length update reuses the
 		// positions already in place.
-		if (flag)
+		if (resized)
 		{
 			this.GenerateElements();
 		}
@@ -369,12 +369,12 @@ public abstract class NumberElementSuper : IHUDElementSnappable, IHUDFadeable, I
 	public float GetElementWidth()
 	{
 		HUDElementSuper[] digits = this.Digits;
-		float num = 0f;
+		float width = 0f;
 		if (digits != null && digits.Length > 0 && digits[0] != null)
 		{
-			num += digits[0].ElementWidth;
+			width += digits[0].ElementWidth;
 		}
-		return num;
+		return width;
 	}
 
 	/// <summary>
@@ -468,19 +468,19 @@ public abstract class NumberElementSuper : IHUDElementSnappable, IHUDFadeable, I
 		HUDElementSuper[] digits = this.Digits;
 		if (digits != null)
 		{
-			float num = 0f;
+			float offset = 0f;
 			// Goes from the last slot to the first, so the leftmost character starts first. Each
 			// later slot gets one more digit width of delay when transOutOffset is set.
 			for (int i = digits.Length - 1; i >= 0; i--)
 			{
-				digits[i].StartTransition(type, phase, fTransitionTimeOffset, bInstant, num + extraOffset);
+				digits[i].StartTransition(type, phase, fTransitionTimeOffset, bInstant, offset + extraOffset);
 				if (type == HUDElementSuper.TransitionType.LinearSlideX || type == HUDElementSuper.TransitionType.SlideX)
 				{
-					num += ((!transOutOffset) ? 0f : (HUDElement.uvMapAvergeWidth * this.size * this.digitSpacingFactor));
+					offset += ((!transOutOffset) ? 0f : (HUDElement.uvMapAvergeWidth * this.size * this.digitSpacingFactor));
 				}
 				else
 				{
-					num += ((!transOutOffset) ? 0f : (HUDElement.uvMapAvergeWidth * this.size * this.digitSpacingFactor));
+					offset += ((!transOutOffset) ? 0f : (HUDElement.uvMapAvergeWidth * this.size * this.digitSpacingFactor));
 				}
 			}
 		}
@@ -501,12 +501,12 @@ public abstract class NumberElementSuper : IHUDElementSnappable, IHUDFadeable, I
 	/// </summary>
 	protected int GetLength(long number)
 	{
-		int num = 0;
+		int length = 0;
 		while (number > 0L)
 		{
 			number /= 10L;
-			num++;
+			length++;
 		}
-		return (num <= 0) ? 1 : num;
+		return (length <= 0) ? 1 : length;
 	}
 }

@@ -58,21 +58,21 @@ public class NumberMeshObject : NumberElementSuper
 				this.digits[i] = null;
 			}
 		}
-		HUDElementIndependentSpriteSheet[] array = this.digits;
+		HUDElementIndependentSpriteSheet[] oldDigits = this.digits;
 		this.digits = new HUDElementIndependentSpriteSheet[size];
 		for (int j = 0; j < this.digits.Length; j++)
 		{
-			this.digits[j] = array[j];
+			this.digits[j] = oldDigits[j];
 		}
 		this.GenerateElements();
 	}
 
 	protected override void ExpandDigitSize(int expandAmount)
 	{
-		HUDElementIndependentSpriteSheet[] array = this.digits;
+		HUDElementIndependentSpriteSheet[] oldDigits = this.digits;
 		// The new slots stay null until GenerateElements fills them.
-		this.digits = new HUDElementIndependentSpriteSheet[array.Length + expandAmount];
-		array.CopyTo(this.digits, 0);
+		this.digits = new HUDElementIndependentSpriteSheet[oldDigits.Length + expandAmount];
+		oldDigits.CopyTo(this.digits, 0);
 		this.GenerateElements();
 	}
 
@@ -87,38 +87,34 @@ public class NumberMeshObject : NumberElementSuper
 
 	public override void GenerateElements()
 	{
-		float num = HUDElement.uvMapAvergeWidth * this.size;
-		float num2 = num * this.digitSpacingFactor;
-		float num3 = num * this.afterCoinSpacingFactor;
-		float num4 = num * this.colonSpacingFactor;
-		float num5 = num2;
-		float num6 = num4;
-		float num7 = num4;
-		float num8 = num3;
-		// num9 is the x position of slot 0. Slots step leftward from it, so left and centre
+		float width = HUDElement.uvMapAvergeWidth * this.size;
+		float digitWidth = width * this.digitSpacingFactor;
+		float afterCoinWidth = width * this.afterCoinSpacingFactor;
+		float colonWidth = width * this.colonSpacingFactor;
+		// zeroOffset is the x position of slot 0. Slots step leftward from it, so left and centre
 		// origins shift the number right by its width, or by half its width when centred.
-		float num9 = 0f;
+		float zeroOffset = 0f;
 		if (this.m_origin == HUDElementSuper.OriginPosition.BottomLeft || this.m_origin == HUDElementSuper.OriginPosition.MiddleLeft || this.m_origin == HUDElementSuper.OriginPosition.TopLeft || this.m_origin == HUDElementSuper.OriginPosition.TopCenter || this.m_origin == HUDElementSuper.OriginPosition.BottomCenter)
 		{
-			num9 = (float)(this.digits.Length - 1) * num2;
+			zeroOffset = (this.digits.Length - 1) * digitWidth;
 			if (this.m_numberAlignment == NumberElementSuper.Alignment.CENTRE)
 			{
-				num9 *= 0.5f;
+				zeroOffset *= 0.5f;
 			}
 			if (this._hasCoinPrefix)
 			{
 				// Gives the coin slot its narrower after-coin gap in place of a full digit step.
-				float num10 = num + num5 - num8;
+				float coinGap = width + digitWidth - afterCoinWidth;
 				if (this.m_numberAlignment == NumberElementSuper.Alignment.CENTRE)
 				{
-					num10 *= 0.5f;
+					coinGap *= 0.5f;
 				}
-				num9 -= num10;
+				zeroOffset -= coinGap;
 			}
 		}
 		if (this.digits != null)
 		{
-			Vector2[] array = new Vector2[this.digits.Length];
+			Vector2[] offsets = new Vector2[this.digits.Length];
 			for (int i = 0; i < this.digits.Length; i++)
 			{
 				if (this.digits[i] == null)
@@ -143,37 +139,37 @@ public class NumberMeshObject : NumberElementSuper
 				}
 				if (i == 0)
 				{
-					array[i] = new Vector2(num9, 0f);
+					offsets[i] = new Vector2(zeroOffset, 0f);
 				}
 				else if (this.digits[i].Type == HUDElement.ImageType.colon || this.digits[i].Type == HUDElement.ImageType.Dot)
 				{
-					array[i] = new Vector2(array[i - 1].x - num6, 0f);
+					offsets[i] = new Vector2(offsets[i - 1].x - colonWidth, 0f);
 				}
 				else if (this.digits[i - 1].Type == HUDElement.ImageType.colon || this.digits[i - 1].Type == HUDElement.ImageType.Dot)
 				{
-					array[i] = new Vector2(array[i - 1].x - num7, 0f);
+					offsets[i] = new Vector2(offsets[i - 1].x - colonWidth, 0f);
 				}
 				else if (this.digits[i].Type == HUDElement.ImageType.coin)
 				{
-					array[i] = new Vector2(array[i - 1].x - num8, 0f);
+					offsets[i] = new Vector2(offsets[i - 1].x - afterCoinWidth, 0f);
 				}
 				else
 				{
-					array[i] = new Vector2(array[i - 1].x - num5, 0f);
+					offsets[i] = new Vector2(offsets[i - 1].x - digitWidth, 0f);
 				}
 			}
 			for (int j = 0; j < this.digits.Length; j++)
 			{
 				this.digits[j].Size = this.size;
-				this.digits[j].Offset = this.m_offset + array[j];
-				this.digits[j].PivotOffset = new Vector2(-num5 * (float)j, 0f);
+				this.digits[j].Offset = this.m_offset + offsets[j];
+				this.digits[j].PivotOffset = new Vector2(-digitWidth * j, 0f);
 			}
 			if (this.digits.Length >= 1)
 			{
 				this.elementWidth = 0f;
 				// Span from slot 0 to the far edge of the last slot, measured with the final
 				// offsets.
-				this.elementWidth = -array[this.digits.Length - 1].x + num9 + this.digits[this.digits.Length - 1].ElementWidth;
+				this.elementWidth = -offsets[this.digits.Length - 1].x + zeroOffset + this.digits[this.digits.Length - 1].ElementWidth;
 			}
 		}
 	}
