@@ -40,14 +40,14 @@ public class SplashScreenBG : MonoBehaviour
 		// middle edge.
 		for (int i = 0; i < triangles.Length / 6; i++)
 		{
-			int num = i * 6;
-			int num2 = 2 * i;
-			triangles[num++] = num2;
-			triangles[num++] = num2 + 1;
-			triangles[num++] = num2 + 2;
-			triangles[num++] = num2 + 1;
-			triangles[num++] = num2 + 3;
-			triangles[num++] = num2 + 2;
+			int index = i * 6;
+			int firstVertex = 2 * i;
+			triangles[index++] = firstVertex;
+			triangles[index++] = firstVertex + 1;
+			triangles[index++] = firstVertex + 2;
+			triangles[index++] = firstVertex + 1;
+			triangles[index++] = firstVertex + 3;
+			triangles[index++] = firstVertex + 2;
 		}
 		plane.triangles = triangles;
 		colors = new Color[6];
@@ -80,13 +80,13 @@ public class SplashScreenBG : MonoBehaviour
 	{
 		// Vertical rise across the full width for the gradient tilt. A 20 degree angle gives about
 		// 0.36 times the pixel width.
-		float num = (float)myCamera.pixelWidth * Mathf.Tan(gradientAngle * 3.14159274f / 180f);
+		float rise = myCamera.pixelWidth * Mathf.Tan(gradientAngle * Mathf.PI / 180f);
 		vertices[0] = myCamera.ScreenToWorldPoint(new Vector3(0f, myCamera.pixelHeight, this.bgZPosition));
-		vertices[1] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, (float)myCamera.pixelHeight + num, this.bgZPosition));
-		// Edge points sit on the mid line shifted by num, so the bands slope at gradientAngle.
-		vertices[2] = myCamera.ScreenToWorldPoint(new Vector3(0f, ((float)myCamera.pixelHeight - num) / 2f, this.bgZPosition));
-		vertices[3] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, ((float)myCamera.pixelHeight + num) / 2f, this.bgZPosition));
-		vertices[4] = myCamera.ScreenToWorldPoint(new Vector3(0f, -num, this.bgZPosition));
+		vertices[1] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, myCamera.pixelHeight + rise, this.bgZPosition));
+		// Edge points sit on the mid line shifted by rise, so the bands slope at gradientAngle.
+		vertices[2] = myCamera.ScreenToWorldPoint(new Vector3(0f, (myCamera.pixelHeight - rise) / 2f, this.bgZPosition));
+		vertices[3] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, (myCamera.pixelHeight + rise) / 2f, this.bgZPosition));
+		vertices[4] = myCamera.ScreenToWorldPoint(new Vector3(0f, -rise, this.bgZPosition));
 		vertices[5] = myCamera.ScreenToWorldPoint(new Vector3(myCamera.pixelWidth, 0f, this.bgZPosition));
 		plane.vertices = vertices;
 	}

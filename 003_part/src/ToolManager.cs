@@ -1518,7 +1518,7 @@ public class ToolManager : MonoBehaviour
 
                     // Random deflection of -20..+20 degrees, converted to radians with pi/180, so
                     // bounces do not settle into a repeating path.
-                    float angleAdjust = (float)((rnd.NextDouble() * 40f - 20f) * 0.0174532925199f);
+                    float angleAdjust = (float)((rnd.NextDouble() * 40f - 20f) * Mathf.Deg2Rad);
 
                     float sinRF = Mathf.Sin(angleAdjust);
                     float cosRF = Mathf.Cos(angleAdjust);

@@ -42,13 +42,13 @@ public class WhiteoutManager : MonoBehaviour
 	private void Update()
 	{
 		GameManager.UpdateWhiteout();
-		float num = GameManager.WhiteoutAlpha();
+		float alpha = GameManager.WhiteoutAlpha();
 		// Below the threshold the element is hidden instead of being drawn almost fully
 		// transparent.
-		if (num > 0.001f)
+		if (alpha > 0.001f)
 		{
 			this.whiteoutHudElem.Hidden = false;
-			this.whiteoutHudElem.SetNormalColor(new Color(1f, 1f, 1f, num), -1f);
+			this.whiteoutHudElem.SetNormalColor(new Color(1f, 1f, 1f, alpha), -1f);
 		}
 		else
 		{
