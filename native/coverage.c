@@ -1,4 +1,4 @@
-/* Coverage maps: SubSampledLOD_Debug's results (001_CubeData) and the LOD0 area scan. */
+/* Coverage maps: SubSampledLOD_Debug's results (CubeData) and the LOD0 area scan. */
 #include "native.h"
 
 typedef long long ll;

@@ -1,4 +1,4 @@
-/* File-backed shared memory maps for MMapData (001_CubeData). */
+/* File-backed shared memory maps for MMapData (CubeData.Algorithms). */
 #include <fcntl.h>
 #include <pthread.h>
 #include <stdlib.h>
