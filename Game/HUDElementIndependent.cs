@@ -194,11 +194,11 @@ public class HUDElementIndependent : HUDElementSuper {
 			
 			if (draggedScreenPositionx != -1)
 			{
-				tl.x = draggedScreenPositionx + (screenTL - screenBR).x * 0.5f;
-				tr.x = draggedScreenPositionx - (screenTL - screenBR).x * 0.5f;
+				tl.x = draggedScreenPositionx - (screenBR - screenTL).x * 0.5f;
+				tr.x = draggedScreenPositionx + (screenBR - screenTL).x * 0.5f;
 				
-				bl.x = draggedScreenPositionx + (screenTL - screenBR).x * 0.5f;
-				br.x = draggedScreenPositionx - (screenTL - screenBR).x * 0.5f;
+				bl.x = draggedScreenPositionx - (screenBR - screenTL).x * 0.5f;
+				br.x = draggedScreenPositionx + (screenBR - screenTL).x * 0.5f;
 			}
 			
 			
