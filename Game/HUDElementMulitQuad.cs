@@ -94,8 +94,8 @@ public class HUDElementMulitQuad
         {
             foreach (HUDElement elem in elemArr)
             {
-                // Hidden is only changed after GenerateElements has filled every slot; before that
-                // the entries are null.
+                // Slots not generated yet are null; GenerateElements hides them when it fills them.
+                if (elem == null) continue;
                 elem.Hidden = hidden;
             }
         }
@@ -176,6 +176,7 @@ public class HUDElementMulitQuad
 
                     subElements[colIndex][rowIndex].normalColor = normalColor;
                     subElements[colIndex][rowIndex].IgnoresInput = ignoresInput;
+                    subElements[colIndex][rowIndex].Hidden = hidden;
                 }
 				// Corners start as square pieces of size * cornerSizeFactor, scaled down by DPI;
 				// the middle row and column are then overwritten below.

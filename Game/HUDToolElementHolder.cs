@@ -165,9 +165,10 @@ public class HUDToolElementHolder : MonoBehaviour {
 				}
 			}
 		}
-		// Clear drops the array, so calling GenerateElements afterwards with tools still set
-		// throws.
+		// Clear drops the array and the tools with it, so GenerateElements shows nothing until the
+		// next Init.
 		toolElements = null;
+		tools = null;
 	}
 
 	public void ClearItems()

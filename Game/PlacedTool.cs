@@ -327,12 +327,13 @@ public class PlacedTool
 
     public void RemoveFromFace()
     {
-        // Doodle and null markers are hidden by sizing their plane to zero. Batched markers are
-        // removed from their manager only when an element was created.
+        // Doodle and null markers get no plane from Init, so there is nothing to size to zero.
+        // Batched markers are removed from their manager only when an element was created.
         if (m_toolID == (int)ToolID.TOOLID_DOODLE ||
             m_toolID == -1/* hidden */)
         {
-            plane.SetSize(0, 0);
+            if (plane != null)
+                plane.SetSize(0, 0);
         }
         else if (pteMeshManager != null && pte != null)
         {
